@@ -1,0 +1,67 @@
+using System.Net.Http;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+
+namespace SysaTix.Service;
+
+/// <summary>
+/// Looks up album art for a title/artist via Apple's iTunes Search API and returns the
+/// artwork URL scaled up to 600x600. Results, including misses, are cached in-memory.
+/// </summary>
+public sealed class ItunesArtService
+{
+	private readonly ILogger<ItunesArtService> _logger;
+	private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(6) };
+	private readonly Dictionary<string, string?> _cache = new(StringComparer.OrdinalIgnoreCase);
+
+	public ItunesArtService(ILogger<ItunesArtService> logger)
+	{
+		_logger = logger;
+	}
+
+	/// <summary>iTunes artwork for title+artist, or null when there is no match.</summary>
+	public async Task<string?> LookupAsync(string title, string? artist, CancellationToken ct)
+	{
+		if (string.IsNullOrWhiteSpace(title)) return null;
+		// The NUL separator keeps title and artist apart in the key, so "a b"+"c" and "a"+"b c"
+		// stay distinct. A null artist gives the same key as an empty one.
+		string key = title.ToLowerInvariant() + "\0" + (artist ?? "").ToLowerInvariant();
+		if (_cache.TryGetValue(key, out string? hit)) return hit;
+
+		// A null artist concatenates as empty, and Trim drops the leading space, leaving just the
+		// title.
+		string term = Uri.EscapeDataString((artist + " " + title).Trim());
+		string url = $"https://itunes.apple.com/search?term={term}&entity=song&media=music&limit=5";
+		try
+		{
+			using HttpResponseMessage resp = await _http.GetAsync(url, ct);
+			// Non-success responses are cached as misses, so that title/artist is not requested
+			// again for the life of this instance.
+			if (!resp.IsSuccessStatusCode) { _cache[key] = null; return null; }
+			string json = await resp.Content.ReadAsStringAsync(ct);
+			using JsonDocument doc = JsonDocument.Parse(json);
+			JsonElement results = doc.RootElement.GetProperty("results");
+			foreach (JsonElement r in results.EnumerateArray())
+			{
+				if (!r.TryGetProperty("artworkUrl100", out JsonElement art)) continue;
+				string? a = art.GetString();
+				if (string.IsNullOrEmpty(a)) continue;
+				// Only the size segment changes, e.g. ".../100x100bb.jpg" becomes
+				// ".../600x600bb.jpg". URLs without it are returned unchanged.
+				a = a.Replace("100x100bb", "600x600bb");
+				_cache[key] = a;
+				_logger.LogDebug("iTunes art: [{Artist}] {Title} → {Url}", artist, title, a);
+				return a;
+			}
+		}
+		catch (OperationCanceledException) { }
+		catch (Exception ex)
+		{
+			_logger.LogDebug(ex, "iTunes art lookup failed for [{Artist}] {Title}.", artist, title);
+		}
+		// Parse errors, missing "results", no usable artwork and cancellation all end here and are
+		// cached as null.
+		_cache[key] = null;
+		return null;
+	}
+}

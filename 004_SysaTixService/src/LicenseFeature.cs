@@ -1,0 +1,33 @@
+namespace SysaTix.Service;
+
+/// <summary>
+/// Capability gates checked against the license.
+/// </summary>
+public enum LicenseFeature
+{
+    // Standard tier (entry-level)
+    IcyStreaming,
+    /// <summary>
+    /// Members have no explicit values; inserting one shifts the numbers of all later members.
+    /// </summary>
+    SingleMp3Stream,
+
+    // Pro tier and above
+    WasapiLoopbackInput,
+    MultipleStreams,
+    NonMp3Codecs,
+    AdjustableReconnect,
+    Processor,
+    AacCodec,
+    AutomationNowPlaying,
+
+    // Premium tier only
+    AdInsertion,
+    DeClipper,
+    S3Upload,
+
+    /// <summary>
+    /// Listed after the Premium-only group without a heading of its own.
+    /// </summary>
+    WasapiOutput,
+}

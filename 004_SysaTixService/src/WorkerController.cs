@@ -1,0 +1,62 @@
+using System.Threading;
+
+namespace SysaTix.Service;
+
+/// <summary>
+/// Shared controller to request automation / audio / delivery worker
+/// restarts and read their <see cref="WorkerStatus"/>.
+/// </summary>
+public sealed class WorkerController
+{
+    /// <summary>
+    /// Each token source is single-use; a restart swaps in a fresh one and cancels the old one.
+    /// </summary>
+    private CancellationTokenSource _automationResetCts = new CancellationTokenSource();
+    private CancellationTokenSource _audioResetCts = new CancellationTokenSource();
+    private CancellationTokenSource _deliveryResetCts = new CancellationTokenSource();
+
+    /// <summary>Triggered whenever an automation worker restart is requested.</summary>
+    public CancellationToken AutomationResetToken => _automationResetCts.Token;
+    /// <summary>Triggered whenever an audio worker restart is requested.</summary>
+    public CancellationToken AudioResetToken => _audioResetCts.Token;
+    /// <summary>Triggered whenever a delivery worker restart is requested.</summary>
+    public CancellationToken DeliveryResetToken => _deliveryResetCts.Token;
+
+    /// <summary>Current automation worker status.</summary>
+    public WorkerStatus AutomationStatus { get; set; } = WorkerStatus.Stopped;
+    /// <summary>Current audio worker status.</summary>
+    public WorkerStatus AudioStatus { get; set; } = WorkerStatus.Stopped;
+    /// <summary>Current delivery worker status.</summary>
+    public WorkerStatus DeliveryStatus { get; set; } = WorkerStatus.Stopped;
+
+    /// <summary>
+    /// Status is set before cancelling so a worker woken by the token already sees Restarting.
+    /// </summary>
+    public void RequestAutomationRestart()
+    {
+        AutomationStatus = WorkerStatus.Restarting;
+        // Interlocked.Exchange publishes the new source atomically, so a reader of
+        // AutomationResetToken gets either the old or the new token, never a torn reference.
+        var oldCts = Interlocked.Exchange(ref _automationResetCts, new CancellationTokenSource());
+        oldCts.Cancel();
+        // A token fetched before the swap stays cancelled after Dispose; registering on it
+        // afterwards can still run the callback at once.
+        oldCts.Dispose();
+    }
+
+    public void RequestAudioRestart()
+    {
+        AudioStatus = WorkerStatus.Restarting;
+        var oldCts = Interlocked.Exchange(ref _audioResetCts, new CancellationTokenSource());
+        oldCts.Cancel();
+        oldCts.Dispose();
+    }
+
+    public void RequestDeliveryRestart()
+    {
+        DeliveryStatus = WorkerStatus.Restarting;
+        var oldCts = Interlocked.Exchange(ref _deliveryResetCts, new CancellationTokenSource());
+        oldCts.Cancel();
+        oldCts.Dispose();
+    }
+}

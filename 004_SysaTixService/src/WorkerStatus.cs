@@ -1,0 +1,11 @@
+namespace SysaTix.Service;
+
+/// <summary>
+/// Operational state of a background worker.
+/// </summary>
+public enum WorkerStatus
+{
+    Stopped,
+    Running,
+    Restarting
+}
