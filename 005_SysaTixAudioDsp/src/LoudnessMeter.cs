@@ -113,8 +113,8 @@ public sealed class LoudnessMeter
             var r = interleavedStereo[i + 1];
 
             // ── K-weighting ────────────────────────────────────────────
-            var lk = _stage2[0].Process(_stage1[0].Process(l, channelIndex: 0), channelIndex: 0);
-            var rk = _stage2[1].Process(_stage1[1].Process(r, channelIndex: 1), channelIndex: 1);
+            var lk = _stage2[0].Process(_stage1[0].Process(l, channel: 0), channel: 0);
+            var rk = _stage2[1].Process(_stage1[1].Process(r, channel: 1), channel: 1);
 
             // ── True Peak (sample-peak approximation) ──────────────────
             // Uses the abs-value sample maximum without oversampling, so

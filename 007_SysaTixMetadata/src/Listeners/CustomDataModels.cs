@@ -1,8 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace SysaTix.Metadata.Listeners;
 
 /// <summary>
 /// The transport protocol used by <see cref="GenericTcpListener"/> and <see cref="GenericUdpListener"/>.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CustomSourceMode
 {
     /// <summary>
@@ -31,16 +34,17 @@ public enum CustomSourceMode
 
 /// <summary>
 /// The wire format of the packets received by <see cref="GenericTcpListener"/> or
-/// <see cref="GenericUdpListener"/>. <see cref="AutoDetect"/> examines the first
+/// <see cref="GenericUdpListener"/>. <see cref="Auto"/> examines the first
 /// non-whitespace byte of each packet to choose the parser automatically.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CustomParserFormat
 {
     /// <summary>
     /// Detects the format from the first character: <c>{</c> or <c>[</c> → JSON,
     /// <c>&lt;</c> → XML, anything else → delimited text.
     /// </summary>
-    AutoDetect,
+    Auto,
 
     Xml,
     Json,
@@ -56,6 +60,7 @@ public enum CustomParserFormat
 /// <summary>
 /// The unit used by the Duration field when the value is not already in seconds.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum DurationUnit
 {
     Milliseconds,

@@ -43,9 +43,9 @@ public sealed class FaaiListener : TcpServerListenerBase
 
         packet = bufStr[..endOfLine].TrimEnd('\r');
         buffer.Remove(0, endOfLine + 1);
-        // Blank lines such as keepalives are removed from the buffer but report false, which ends
-        // the caller's extraction loop.
-        return !string.IsNullOrWhiteSpace(packet);
+        // Blank lines such as keepalives are removed from the buffer and reported as packets;
+        // the caller skips them and goes on extracting the lines behind them.
+        return true;
     }
 
     protected override void HandlePacket(string packet, DateTimeOffset arrivedAt)

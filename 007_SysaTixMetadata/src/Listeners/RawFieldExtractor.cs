@@ -281,12 +281,12 @@ public static class RawFieldExtractor
 
     // ── delimited ─────────────────────────────────────────────────────────────
 
-    private static string GetDelimited(string[] parts, List<string> fieldOrder, string fieldName)
+    private static string GetDelimited(string[] parts, List<string>? fieldOrder, string fieldName)
     {
         // The item's position in fieldOrder is its column index. For example, ["Artist","Title"]
-        // reads Title from parts[1].
-        int idx = fieldOrder.FindIndex(f =>
-            f.Equals(fieldName, StringComparison.OrdinalIgnoreCase));
+        // reads Title from parts[1]. Without a field order no column is named.
+        int idx = fieldOrder?.FindIndex(f =>
+            f.Equals(fieldName, StringComparison.OrdinalIgnoreCase)) ?? -1;
         // A name that is not configured, or a column beyond the end of the line, gives "".
         if (idx < 0 || idx >= parts.Length) return string.Empty;
         return parts[idx].Trim();

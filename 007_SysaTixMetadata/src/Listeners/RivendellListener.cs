@@ -67,7 +67,7 @@ public sealed class RivendellListener : UdpListenerBase
                 : Str(el, "cart_number", "cart", "Cart");
             double lengthMs = el.TryGetProperty("length", out JsonElement lenEl) ? lenEl.GetDouble() : 0;
 
-            string mapped = _categoryMapper.Map(group, cart, announcer: string.Empty);
+            string mapped = _categoryMapper.Map(group, cart);
             string ident = group + cart;
 
             if (ident == _prevIdentifier)

@@ -78,7 +78,7 @@ public static class XmlPacketFramer
             i = end_of_junk + terminator.Length;
         }
 
-        if (s[i] != '<') { return false; }
+        if (i >= s.Length || s[i] != '<') { return false; }
 
         // Extract the root element name.
         int nameEnd = i + 1;

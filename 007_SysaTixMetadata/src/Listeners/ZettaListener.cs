@@ -49,7 +49,7 @@ public sealed class ZettaListener : UdpListenerBase
                 ? secs * 1000.0
                 : 0;
 
-            string mapped = _categoryMapper.Map(category, cut, announcer: string.Empty);
+            string mapped = _categoryMapper.Map(category, cut);
             string ident = category + cut;
 
             if (ident == _prevIdentifier)

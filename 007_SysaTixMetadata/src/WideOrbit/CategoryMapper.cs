@@ -27,7 +27,7 @@ public sealed class CategoryMapper
     /// Resolve the final SysaTix category for a WOMS entry.
     /// Rewrite rules take priority; falls back to the raw category string.
     /// </summary>
-    public string Map(string category, string cart, string mediaType)
+    public string Map(string category, string cart, string mediaType = "")
     {
         // Prefixes match against category and cart joined with no separator, e.g. "AD" + "1234"
         // gives "AD1234", which the prefix "AD12" matches.

@@ -49,29 +49,36 @@ public sealed class WideOrbitListener : IAutomationListener, IDisposable
         _listener.Start();
         _logger.LogInformation("WideOrbit listener started on {Addr}:{Port}.", bindAddr, _port);
 
-        while (!ct.IsCancellationRequested)
+        try
         {
-            try
+            while (!ct.IsCancellationRequested)
             {
-                // Accept returns with an OperationCanceledException on cancellation, which ends
-                // the loop below.
-                var client = await _listener.AcceptTcpClientAsync(ct);
-                _logger.LogInformation("WideOrbit connected from {Remote}.", client.Client.RemoteEndPoint);
-                // Each client runs without being awaited so the loop can accept the next
-                // connection; its own catch keeps failures from going unobserved.
-                _ = HandleClientAsync(client, ct);
+                try
+                {
+                    // Accept returns with an OperationCanceledException on cancellation, which ends
+                    // the loop below.
+                    var client = await _listener.AcceptTcpClientAsync(ct);
+                    _logger.LogInformation("WideOrbit connected from {Remote}.", client.Client.RemoteEndPoint);
+                    // Each client runs without being awaited so the loop can accept the next
+                    // connection; its own catch keeps failures from going unobserved.
+                    _ = HandleClientAsync(client, ct);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "WideOrbit listener error.");
+                    // The delay keeps a repeating accept failure from spinning the loop, and on
+                    // cancellation it throws out of RunAsync.
+                    await Task.Delay(2000, ct);
+                }
             }
-            catch (OperationCanceledException)
-            {
-                break;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex, "WideOrbit listener error.");
-                // The delay keeps a repeating accept failure from spinning the loop, and on
-                // cancellation it throws out of RunAsync.
-                await Task.Delay(2000, ct);
-            }
+        }
+        finally
+        {
+            _listener.Stop();
         }
     }
 
