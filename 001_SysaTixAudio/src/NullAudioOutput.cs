@@ -8,7 +8,7 @@ public sealed class NullAudioOutput : IAudioOutput, IDisposable
   /// </summary>
   public float LevelDb { set { } }
 
-  public void Start(string deviceId) { }
+  public void Start(string? deviceId) { }
   public void Stop() { }
   public void Enqueue(byte[] pcm) { }
   public void Dispose() { }

@@ -20,12 +20,12 @@ public sealed class PortAudioCapture : IAudioSource, IDisposable
   private readonly Func<string> _deviceIdProvider;
   private readonly ILogger<PortAudioCapture> _logger;
 
-  private Stream? _stream;
+  private PortAudioSharp.Stream? _stream;
   /// <summary>
   /// The delegate is held in a field so it is not garbage-collected while native PortAudio still
   /// calls it.
   /// </summary>
-  private Stream.Callback? _callback;
+  private PortAudioSharp.Stream.Callback? _callback;
 
   // 480 frames ≈ 10 ms @ 48 kHz.
   private const int FramesPerBuffer = 480;
@@ -58,7 +58,7 @@ public sealed class PortAudioCapture : IAudioSource, IDisposable
     };
 
     _callback = OnCallback;
-    _stream = new Stream(p, null, _format.SampleRate, FramesPerBuffer, StreamFlags.NoFlag, _callback, IntPtr.Zero);
+    _stream = new PortAudioSharp.Stream(p, null, _format.SampleRate, FramesPerBuffer, StreamFlags.NoFlag, _callback, IntPtr.Zero);
     _stream.Start();
   }
 

@@ -10,12 +10,12 @@ namespace SysaTix.Audio;
 [SupportedOSPlatform("windows")]
 public sealed class WasapiDeviceProvider : IAudioDeviceProvider
 {
-    public IReadOnlyList<(string Id, string Name)> ListInputDevices()
+    public IReadOnlyList<(string id, string display)> ListInputDevices()
     {
         return Enumerate(DataFlow.Capture);
     }
 
-    public IReadOnlyList<(string Id, string Name)> ListOutputDevices()
+    public IReadOnlyList<(string id, string display)> ListOutputDevices()
     {
         return Enumerate(DataFlow.Render);
     }
@@ -24,7 +24,7 @@ public sealed class WasapiDeviceProvider : IAudioDeviceProvider
     /// Any enumeration failure yields an empty list instead of an exception, so callers can show an
     /// empty device list.
     /// </summary>
-    private static IReadOnlyList<(string Id, string Name)> Enumerate(DataFlow flow)
+    private static IReadOnlyList<(string id, string display)> Enumerate(DataFlow flow)
     {
         try
         {
@@ -36,7 +36,7 @@ public sealed class WasapiDeviceProvider : IAudioDeviceProvider
         }
         catch
         {
-            return Array.Empty<(string Id, string Name)>();
+            return Array.Empty<(string id, string display)>();
         }
     }
 }
