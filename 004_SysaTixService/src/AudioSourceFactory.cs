@@ -162,7 +162,7 @@ public sealed class AudioSourceFactory
                 { OnDeviceResolved = onDeviceResolved }
             : new WasapiCapture(_format, deviceIdProvider,
                 _loggerFactory.CreateLogger<WasapiCapture>(),
-                captureProcessor: null, captureHealth: _captureHealth)
+                processor: null, health: _captureHealth)
                 { OnDeviceResolved = onDeviceResolved };
         return captured;
     }

@@ -77,7 +77,7 @@ public sealed class DiagnosticSniffer : IDisposable
         {
             var config = new CustomListenerConfig
             {
-                Mode = CustomSourceMode.Tcp,
+                Mode = CustomSourceMode.TcpServer,
                 Port = port,
                 BindIp = bindIp,
                 Format = CustomParserFormat.Auto,
@@ -156,9 +156,9 @@ public sealed class DiagnosticSniffer : IDisposable
     private void PushPacket(SniffPacketData packet, string protocol)
     {
         var seq = Interlocked.Increment(ref _packetSeq);
-        // Format names the listener does not recognise fall back to Unknown rather than failing
+        // Format names the listener does not recognise fall back to Raw rather than failing
         // the packet.
-        var format = Enum.TryParse<CustomParserFormat>(packet.Format, out var fmt) ? fmt : CustomParserFormat.Unknown;
+        var format = Enum.TryParse<CustomParserFormat>(packet.Format, out var fmt) ? fmt : CustomParserFormat.Raw;
         var sys = RawFieldExtractor.IdentifySystem(packet.Fields, format);
         var result = new
         {

@@ -6,17 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace SysaTix.Service
 {
-    public enum LicenseTier { Trial = 0, Basic = 1, Essentials = 3, Plus = 4, Pro = 5, Expired }
-
-    public enum LicenseFeature
-    {
-        IcyStreaming, SingleMp3Stream, WasapiLoopbackInput,               // Trial+
-        MultipleStreams, NonMp3Codecs, AdjustableReconnect,               // Essentials+
-        Processor, AacCodec, AutomationNowPlaying,                        // Plus+
-        AdInsertion, DeClipper, S3Upload,                                 // Pro
-        WasapiOutput,                                                     // Trial+
-    }
-
     /// <summary>
     /// Manages license validation, trial period, and tier persistence.
     ///
@@ -25,7 +14,7 @@ namespace SysaTix.Service
     /// On each subsequent launch: loads the cached tier and re-validates in the background.
     ///
     /// license.json format:
-    ///   { "installDate": "…", "key": "…", "tier": "Plus", "lastValidated": "…" }
+    ///   { "installDate": "…", "key": "…", "tier": "Pro", "lastValidated": "…" }
     /// </summary>
     public sealed class LicenseService : IDisposable
     {
@@ -82,26 +71,26 @@ namespace SysaTix.Service
 
             return feature switch
             {
-                // Trial + Basic + Essentials + Plus + Pro
+                // Trial + Basic + Standard + Pro + Premium
                 LicenseFeature.IcyStreaming          => _tier >= LicenseTier.Trial,
                 LicenseFeature.SingleMp3Stream       => _tier >= LicenseTier.Trial,
                 LicenseFeature.WasapiLoopbackInput   => _tier >= LicenseTier.Trial,   // loopback audio = Trial+
                 LicenseFeature.WasapiOutput          => _tier >= LicenseTier.Trial,   // WASAPI direct output = all tiers
 
-                // Essentials + Plus + Pro
-                LicenseFeature.MultipleStreams        => _tier >= LicenseTier.Essentials,
-                LicenseFeature.NonMp3Codecs           => _tier >= LicenseTier.Essentials,
-                LicenseFeature.AdjustableReconnect    => _tier >= LicenseTier.Essentials,
+                // Standard + Pro + Premium
+                LicenseFeature.MultipleStreams        => _tier >= LicenseTier.Standard,
+                LicenseFeature.NonMp3Codecs           => _tier >= LicenseTier.Standard,
+                LicenseFeature.AdjustableReconnect    => _tier >= LicenseTier.Standard,
 
-                // Plus + Pro
-                LicenseFeature.Processor             => _tier >= LicenseTier.Plus,
-                LicenseFeature.AacCodec              => _tier >= LicenseTier.Plus,
-                LicenseFeature.AutomationNowPlaying  => _tier >= LicenseTier.Plus,
+                // Pro + Premium
+                LicenseFeature.Processor             => _tier >= LicenseTier.Pro,
+                LicenseFeature.AacCodec              => _tier >= LicenseTier.Pro,
+                LicenseFeature.AutomationNowPlaying  => _tier >= LicenseTier.Pro,
 
-                // Pro only
-                LicenseFeature.AdInsertion           => _tier >= LicenseTier.Pro,
-                LicenseFeature.DeClipper             => _tier >= LicenseTier.Pro,
-                LicenseFeature.S3Upload              => _tier >= LicenseTier.Pro,
+                // Premium only
+                LicenseFeature.AdInsertion           => _tier >= LicenseTier.Premium,
+                LicenseFeature.DeClipper             => _tier >= LicenseTier.Premium,
+                LicenseFeature.S3Upload              => _tier >= LicenseTier.Premium,
 
                 _ => false
             };

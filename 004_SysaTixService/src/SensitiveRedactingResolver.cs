@@ -12,6 +12,16 @@ namespace SysaTix.Service;
 public sealed class SensitiveRedactingResolver : DefaultJsonTypeInfoResolver
 {
     /// <summary>
+    /// Options for exports that leave the engine (profiles, support bundles): property names as
+    /// stored, every [Sensitive] value masked.
+    /// </summary>
+    public static JsonSerializerOptions ExportOptions { get; } = new()
+    {
+        WriteIndented = true,
+        TypeInfoResolver = new SensitiveRedactingResolver(),
+    };
+
+    /// <summary>
     /// The masking converter is applied only when the serializer options use this resolver; other
     /// options leave values as they are.
     /// </summary>

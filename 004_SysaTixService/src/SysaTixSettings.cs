@@ -31,7 +31,7 @@ public sealed class SysaTixSettings
     public string? JockMonitorDeviceId { get; set; }
 
     /// <summary>Where the local monitor tap is fed from.</summary>
-    public MonitorTapPoint JockMonitorTapPoint { get; set; } = MonitorTapPoint.Master;
+    public MonitorTapPoint JockMonitorTapPoint { get; set; } = MonitorTapPoint.PreLimiter;
 
     public bool JockMonitorExclusive { get; set; } = true;
 

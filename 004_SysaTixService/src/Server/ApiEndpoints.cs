@@ -1,0 +1,184 @@
+using System.IO.Ports;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using SysaTix.Audio;
+
+namespace SysaTix.Service.Server;
+
+/// <summary>
+/// The REST API the desktop's EngineClient calls (JSON camelCase, enums as strings).
+/// </summary>
+internal static class ApiEndpoints
+{
+    /// <summary>How the desktop reads and writes settings: camelCase, secrets masked on the way out.</summary>
+    private static readonly JsonSerializerOptions SettingsApiOpts = new(JsonSerializerDefaults.Web)
+    {
+        TypeInfoResolver = new SensitiveRedactingResolver(),
+        Converters = { new JsonStringEnumConverter() },
+    };
+
+    public static void MapSysaTixApi(this WebApplication app)
+    {
+        var api = app.MapGroup("/api");
+
+        // ── version / update ──
+        api.MapGet("/version", () => new
+        {
+            current = typeof(ApiEndpoints).Assembly.GetName().Version?.ToString() ?? "0.0.0",
+            // No update feed is named anywhere, so no newer version is ever reported.
+            latest = (string?)null,
+            updateAvailable = false,
+            downloadUrl = "",
+        });
+        api.MapPost("/update", () => Results.Conflict(new { error = "No update is available." }));
+
+        // ── licence ──
+        api.MapGet("/license", (LicenseService l) => LicenseDto(l));
+        api.MapPost("/license/activate", async (LicenseActivateRequest req, LicenseService l) =>
+            Outcome(await l.ActivateAsync(req.Key ?? ""), l));
+        api.MapPost("/license/deactivate", async (LicenseService l) => Outcome(await l.DeactivateAsync(), l));
+        api.MapPost("/license/refresh", async (LicenseService l) =>
+        {
+            await l.RefreshAsync();
+            return Results.Ok(LicenseDto(l));
+        });
+        api.MapPost("/license/settings/backup", async (SettingsBackupRequest req, LicenseService l, SettingsStore store) =>
+            Outcome(await l.BackupSettingsAsync(JsonSerializer.Serialize(store.Current), req.Label), l));
+        api.MapGet("/license/settings/backups", async (LicenseService l) =>
+        {
+            var (ok, backups, error) = await l.ListSettingsBackupsAsync();
+            return ok ? Results.Ok(new { backups }) : Results.BadRequest(new { error });
+        });
+        api.MapPost("/license/settings/restore", async (RestoreRequest req, LicenseService l, SettingsStore store, WorkerController workers) =>
+        {
+            var (ok, json, error) = await l.DownloadSettingsBackupAsync(req.BackupId);
+            var restored = ok && json is not null ? JsonSerializer.Deserialize<SysaTixSettings>(json, SettingsApiOpts) : null;
+            if (restored is null) return Results.BadRequest(new { error = error ?? "The backup holds no settings." });
+            await store.SaveAsync(restored);
+            RestartWorkers(workers);
+            return Results.Ok();
+        });
+
+        // ── settings ──
+        api.MapGet("/settings", (SettingsStore store) => Results.Json(store.Current, SettingsApiOpts));
+        api.MapPut("/settings", async (HttpRequest request, SettingsStore store) =>
+        {
+            // A key the desktop patched in PascalCase stands after its camelCase twin, and the
+            // later of two keys wins, so the value that was sent is the one applied.
+            var incoming = await JsonSerializer.DeserializeAsync<SysaTixSettings>(request.Body, SettingsApiOpts);
+            if (incoming is null) return Results.BadRequest(new { error = "No settings in the body." });
+            var deactivated = await store.SaveAsync(incoming);
+            return Results.Ok(new { deactivatedMounts = deactivated });
+        });
+
+        // ── profiles ──
+        api.MapGet("/profiles", (ProfileService p) => p.List());
+        api.MapPost("/profiles/import", async (HttpRequest request, ProfileService p) =>
+        {
+            using var reader = new StreamReader(request.Body);
+            var (ok, error, name) = await p.ImportAsync(await reader.ReadToEndAsync());
+            return ok ? Results.Ok(new { name }) : Results.BadRequest(new { error });
+        });
+        api.MapPost("/profiles/{name}", async (string name, ProfileSaveRequest? req, ProfileService p, SettingsStore store) =>
+        {
+            await p.SaveAsync(name, store.Current, req?.Description);
+            return Results.Ok();
+        });
+        api.MapPost("/profiles/{name}/load", async (string name, ProfileService p, SettingsStore store, WorkerController workers) =>
+        {
+            var settings = p.Load(name);
+            if (settings is null) return Results.NotFound(new { error = $"No profile named '{name}'." });
+            await store.SaveAsync(settings);
+            RestartWorkers(workers);
+            return Results.Ok();
+        });
+        api.MapDelete("/profiles/{name}", (string name, ProfileService p) =>
+            p.Delete(name) ? Results.Ok() : Results.NotFound());
+        api.MapGet("/profiles/{name}/export", (string name, ProfileService p) =>
+            p.Export(name, SensitiveRedactingResolver.ExportOptions) is { } bytes
+                ? Results.File(bytes, "application/json", ProfileService.SlugOf(name) + ".json")
+                : Results.NotFound());
+
+        api.MapGet("/preencode-defaults", () =>
+            new[] { "heaac", "mp3", "aac", "ogg", "opus", "flac" }.ToDictionary(c => c, MountPreEncodeEq.DefaultsForCodec));
+
+        // ── diagnostics ──
+        api.MapPost("/diagnostics/collect", async (DiagnosticsCollector collector, CancellationToken ct) =>
+            Results.File(await collector.BuildAsync(ct), "application/zip", $"sysatix-diagnostics-{DateTime.Now:yyyyMMdd-HHmmss}.zip"));
+        api.MapPost("/diagnostics/send", async (HttpRequest request, DiagnosticsSender sender, CancellationToken ct) =>
+        {
+            using var reader = new StreamReader(request.Body);
+            return await sender.SendAsync(await reader.ReadToEndAsync(ct), ct);
+        });
+
+        // ── devices ──
+        api.MapGet("/com-ports", () => SerialPort.GetPortNames());
+        api.MapGet("/audio-devices", (IAudioDeviceProvider devices) => Devices(devices.ListInputDevices()));
+        api.MapGet("/audio-output-devices", (IAudioDeviceProvider devices) => Devices(devices.ListOutputDevices()));
+
+        // ── sniffer ──
+        api.MapGet("/sniffer/nics", () => NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses
+                .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
+                .Select(a => new { name = n.Name, ip = a.Address.ToString() })));
+        api.MapPost("/sniffer/start", (SnifferStartRequest req, DiagnosticSniffer sniffer) =>
+        {
+            sniffer.Start(req.BindIp, req.Port, req.Tcp, req.Udp);
+            return Results.Ok();
+        });
+        api.MapPost("/sniffer/stop", (DiagnosticSniffer sniffer) =>
+        {
+            sniffer.Stop();
+            return Results.Ok();
+        });
+        api.MapGet("/sniffer/last-packet", (DiagnosticSniffer sniffer) => LastPacket(sniffer.LastPacket));
+        api.MapPost("/sniffer/reanalyze", async (DiagnosticSniffer sniffer) =>
+        {
+            await sniffer.ReanalyzeAsync();
+            return Results.Ok();
+        });
+    }
+
+    private static object LicenseDto(LicenseService l) => new
+    {
+        tier = l.Tier.ToString(),
+        trialDaysRemaining = l.TrialDaysRemaining,
+        isExpired = l.IsExpiredOrNone || l.IsTrialExpired,
+        key = l.LicenseKey,
+        shouldNag = l.ShouldNag,
+    };
+
+    private static IResult Outcome((bool ok, string? error) result, LicenseService l) =>
+        result.ok ? Results.Ok(LicenseDto(l)) : Results.BadRequest(new { error = result.error });
+
+    private static IEnumerable<object> Devices(IReadOnlyList<(string id, string display)> list) =>
+        list.Select(d => new { id = d.id, name = d.display });
+
+    /// <summary>
+    /// The sniffer's last packet as the desktop reads it: its fields as an array of
+    /// <c>{key, value}</c> rows instead of an object. Nothing captured yet gives an empty reply.
+    /// </summary>
+    private static IResult LastPacket(object? packet)
+    {
+        if (packet is null) return Results.NoContent();
+        var json = JsonSerializer.SerializeToNode(packet, SettingsApiOpts)!.AsObject();
+        if (json["fields"] is JsonObject fields)
+            json["fields"] = new JsonArray(fields.Select(f => (JsonNode)new JsonObject
+            {
+                ["key"] = f.Key,
+                ["value"] = f.Value?.DeepClone(),
+            }).ToArray());
+        return Results.Json(json);
+    }
+
+    private static void RestartWorkers(WorkerController workers)
+    {
+        workers.RequestAudioRestart();
+        workers.RequestAutomationRestart();
+        workers.RequestDeliveryRestart();
+    }
+}
