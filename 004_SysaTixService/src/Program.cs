@@ -83,6 +83,9 @@ public static class Program
             return tokenizer;
         });
 
+        services.AddSingleton<CaptureRestartHistory>();
+        services.AddSingleton<AudioWorker>();
+        services.AddHostedService(sp => sp.GetRequiredService<AudioWorker>());
         services.AddHostedService<HeartbeatWorker>();
         services.AddHostedService<LdrHeartbeatWorker>();
         services.AddHostedService<StreamIntegrityWorker>();
@@ -100,6 +103,7 @@ public static class Program
         app.Use(RequireApiToken(app.Configuration["Network:ApiToken"]));
         app.MapHub<SysaTixHub>("/hub");
         app.MapSysaTixApi();
+        app.MapMonitorSockets();
         return app;
     }
 

@@ -31,6 +31,14 @@ public sealed class SettingsStore
 
     public SysaTixSettings Current => _settings.CurrentValue;
 
+    /// <summary>Saves a copy of the current settings with <paramref name="change"/> applied.</summary>
+    public Task UpdateAsync(Action<SysaTixSettings> change)
+    {
+        var copy = JsonSerializer.Deserialize<SysaTixSettings>(JsonSerializer.Serialize(Current, StoreOpts), StoreOpts)!;
+        change(copy);
+        return SaveAsync(copy);
+    }
+
     /// <summary>
     /// Keeps the stored secrets where <paramref name="incoming"/> carries the redaction sentinel
     /// (SentinelPreserver), then saves it. Returns the mounts that were deactivated for want of a

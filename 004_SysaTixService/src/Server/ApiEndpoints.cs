@@ -4,7 +4,10 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using System.Net.WebSockets;
 using SysaTix.Audio;
+using SysaTix.Audio.Chain;
+using SysaTix.Pipeline;
 
 namespace SysaTix.Service.Server;
 
@@ -119,6 +122,45 @@ internal static class ApiEndpoints
         api.MapGet("/audio-devices", (IAudioDeviceProvider devices) => Devices(devices.ListInputDevices()));
         api.MapGet("/audio-output-devices", (IAudioDeviceProvider devices) => Devices(devices.ListOutputDevices()));
 
+        // ── audio worker ──
+        api.MapGet("/workers", (WorkerController w) => new
+        {
+            audioRunning = w.AudioStatus == WorkerStatus.Running,
+            automationRunning = w.AutomationStatus == WorkerStatus.Running,
+            deliveryRunning = w.DeliveryStatus == WorkerStatus.Running,
+        });
+        api.MapPost("/workers/{name}/restart", (string name, WorkerController w) =>
+        {
+            Action? restart = name.ToLowerInvariant() switch
+            {
+                "audio" => w.RequestAudioRestart,
+                "automation" => w.RequestAutomationRestart,
+                "delivery" => w.RequestDeliveryRestart,
+                _ => null,
+            };
+            if (restart is null) return Results.NotFound(new { error = $"No worker named '{name}'." });
+            restart();
+            return Results.Ok();
+        });
+        api.MapPost("/mixer/live", (MixerLiveRequest req, LiveMixerState mixer) =>
+        {
+            if ((uint)req.Channel >= AudioSourceFactory.MixerChannelCount)
+                return Results.BadRequest(new { error = $"Channel must be 0..{AudioSourceFactory.MixerChannelCount - 1}." });
+            mixer.Set(req.Channel, req.GainDb, req.On);
+            return Results.Ok();
+        });
+        api.MapPut("/monitor-level", async (MonitorLevelRequest req, SettingsStore store) =>
+        {
+            await store.UpdateAsync(s => s.MonitorLevelDb = req.LevelDb);
+            return Results.Ok();
+        });
+        api.MapGet("/processor/settings", (SettingsStore store) => store.Current.Processor);
+        api.MapPut("/processor/settings", async (ProcessorSettings processor, SettingsStore store) =>
+        {
+            await store.UpdateAsync(s => s.Processor = processor);
+            return Results.Ok();
+        });
+
         // ── sniffer ──
         api.MapGet("/sniffer/nics", () => NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up)
@@ -141,6 +183,40 @@ internal static class ApiEndpoints
             await sniffer.ReanalyzeAsync();
             return Results.Ok();
         });
+    }
+
+    /// <summary>/ws/monitor (after the token delay) and /ws/monitor-lowdelay (before it): raw 48 kHz 16-bit stereo PCM frames.</summary>
+    public static void MapMonitorSockets(this WebApplication app)
+    {
+        app.Map("/ws/monitor", (HttpContext ctx, TokenizerService tokenizer) => StreamPcmAsync(ctx, tokenizer.Broadcaster));
+        app.Map("/ws/monitor-lowdelay", (HttpContext ctx, AudioWorker audio) => StreamPcmAsync(ctx, audio.LowDelayFeed));
+    }
+
+    private static async Task StreamPcmAsync(HttpContext ctx, ChunkBroadcaster feed)
+    {
+        if (!ctx.WebSockets.IsWebSocketRequest)
+        {
+            ctx.Response.StatusCode = StatusCodes.Status400BadRequest;
+            return;
+        }
+        using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
+        var (id, reader) = feed.Subscribe();
+        try
+        {
+            await foreach (var chunk in reader.ReadAllAsync(ctx.RequestAborted))
+            {
+                if (chunk.Pcm.Length > 0)
+                    await socket.SendAsync(chunk.Pcm, WebSocketMessageType.Binary, true, ctx.RequestAborted);
+            }
+        }
+        catch (Exception ex) when (ex is OperationCanceledException or WebSocketException)
+        {
+            // The listener went away.
+        }
+        finally
+        {
+            feed.Unsubscribe(id);
+        }
     }
 
     private static object LicenseDto(LicenseService l) => new
