@@ -86,6 +86,8 @@ public static class Program
         services.AddSingleton<CaptureRestartHistory>();
         services.AddSingleton<AudioWorker>();
         services.AddHostedService(sp => sp.GetRequiredService<AudioWorker>());
+        services.AddSingleton<AutomationWorker>();
+        services.AddHostedService(sp => sp.GetRequiredService<AutomationWorker>());
         services.AddHostedService<HeartbeatWorker>();
         services.AddHostedService<LdrHeartbeatWorker>();
         services.AddHostedService<StreamIntegrityWorker>();

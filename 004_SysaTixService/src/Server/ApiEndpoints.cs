@@ -7,6 +7,8 @@ using System.Text.Json.Serialization;
 using System.Net.WebSockets;
 using SysaTix.Audio;
 using SysaTix.Audio.Chain;
+using SysaTix.Core.Models;
+using SysaTix.Metadata.Listeners;
 using SysaTix.Pipeline;
 
 namespace SysaTix.Service.Server;
@@ -123,11 +125,12 @@ internal static class ApiEndpoints
         api.MapGet("/audio-output-devices", (IAudioDeviceProvider devices) => Devices(devices.ListOutputDevices()));
 
         // ── audio worker ──
-        api.MapGet("/workers", (WorkerController w) => new
+        api.MapGet("/workers", (WorkerController w, AutomationWorker automation) => new
         {
             audioRunning = w.AudioStatus == WorkerStatus.Running,
             automationRunning = w.AutomationStatus == WorkerStatus.Running,
             deliveryRunning = w.DeliveryStatus == WorkerStatus.Running,
+            automationNote = automation.Note,
         });
         api.MapPost("/workers/{name}/restart", (string name, WorkerController w) =>
         {
@@ -158,6 +161,52 @@ internal static class ApiEndpoints
         api.MapPut("/processor/settings", async (ProcessorSettings processor, SettingsStore store) =>
         {
             await store.UpdateAsync(s => s.Processor = processor);
+            return Results.Ok();
+        });
+
+        // ── automation worker ──
+        api.MapGet("/categories", (AutomationWorker automation, SettingsStore store) => new
+        {
+            seen = automation.SeenCategories,
+            flipBit = store.Current.FlipBitCategories ?? [],
+        });
+        api.MapDelete("/categories/{name}", (string name, AutomationWorker automation) =>
+            automation.ForgetCategory(name) ? Results.Ok() : Results.NotFound());
+        api.MapPut("/categories/flip-bit", async (List<string> categories, SettingsStore store) =>
+        {
+            await store.UpdateAsync(s => s.FlipBitCategories = categories);
+            return Results.Ok();
+        });
+        api.MapPost("/metadata/override", (MetadataOverrideRequest req, AutomationWorker automation) =>
+        {
+            // Blank fields of the override dialog arrive as null.
+            var now = DateTimeOffset.UtcNow;
+            automation.Publish(new Card
+            {
+                Title = req.Title ?? "",
+                Artist = req.Artist ?? "",
+                Album = req.Album ?? "",
+                Category = req.Category ?? "",
+                OriginalCategory = req.Category ?? "",
+                Cart = req.Cart ?? "",
+                Identifier = (req.Category ?? "") + (req.Cart ?? ""),
+                StartsAt = now,
+                EndsAt = now,
+            }, "override");
+            return Results.Ok();
+        });
+        api.MapPost("/ldr/test", async (LdrPusher ldr, AutomationWorker automation, CancellationToken ct) =>
+            await ldr.TestAsync(automation.CurrentCard, ct));
+        api.MapPost("/sniffer/save", async (SnifferSaveRequest req, DiagnosticSniffer sniffer, SettingsStore store) =>
+        {
+            // The sniffer holds the port the Custom listener is about to take.
+            sniffer.Stop();
+            var custom = CustomConfigFromSniff(req.Port, (JsonElement)req.Config);
+            await store.UpdateAsync(s =>
+            {
+                s.Custom = custom;
+                s.Automation.Type = AutomationType.Custom;
+            });
             return Results.Ok();
         });
 
@@ -217,6 +266,49 @@ internal static class ApiEndpoints
         {
             feed.Unsubscribe(id);
         }
+    }
+
+    /// <summary>
+    /// The desktop's sniffer mapping <c>{fields:[{source, mapsTo}]}</c> as a Custom listener
+    /// config: XML keys <c>&lt;title&gt;</c> / <c>Elem@Title</c> and JSON paths name the field by
+    /// their last part; delimited keys <c>[n]</c> name column n.
+    /// </summary>
+    private static CustomListenerConfig CustomConfigFromSniff(int port, JsonElement config)
+    {
+        var roles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var columns = new SortedDictionary<int, string>();
+        var format = CustomParserFormat.Json;
+        if (config.TryGetProperty("fields", out var fields) && fields.ValueKind == JsonValueKind.Array)
+        {
+            foreach (var row in fields.EnumerateArray())
+            {
+                string source = row.TryGetProperty("source", out var src) ? src.GetString() ?? "" : "";
+                string role = row.TryGetProperty("mapsTo", out var to) ? to.GetString() ?? "" : "";
+                if (source.StartsWith('[') && int.TryParse(source.Trim('[', ']'), out int column))
+                {
+                    format = CustomParserFormat.Delimited;
+                    columns[column] = role;
+                    continue;
+                }
+                if (source.StartsWith('<') || source.Contains('@')) format = CustomParserFormat.Xml;
+                string name = source.Trim('<', '>').Split('@')[^1].Split('.')[^1];
+                roles.TryAdd(role, name);
+            }
+        }
+        string Field(string role) => roles.TryGetValue(role, out var name) ? name : "";
+        return new CustomListenerConfig
+        {
+            Port = port,
+            Format = format,
+            TitleField = Field("Title"),
+            ArtistField = Field("Artist"),
+            CategoryField = Field("Category"),
+            TypeField = Field("Type"),
+            CartField = Field("Cart"),
+            DurationField = Field("Duration"),
+            DelimitedFields = columns.Count == 0 ? null
+                : Enumerable.Range(0, columns.Keys.Max() + 1).Select(i => columns.GetValueOrDefault(i, "Skip")).ToList(),
+        };
     }
 
     private static object LicenseDto(LicenseService l) => new
