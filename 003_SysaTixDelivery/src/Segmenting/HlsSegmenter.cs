@@ -55,7 +55,7 @@ public sealed class HlsSegmenter
 
     /// Pre-encode conditioning; null = off.
     private readonly PreEncodeProcessor? _preEncode;
-    private byte[] _preBuf;
+    private byte[] _preBuf = [];
 
     public HlsSegmenter(
         HlsSegmenterConfig config,

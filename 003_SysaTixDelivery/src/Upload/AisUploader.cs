@@ -127,7 +127,7 @@ public sealed class AisUploader : IDisposable
         LastError = null;
 
         // Add to sliding window and POST the updated m3u8
-        var duration = segment.FrameCount > 0 ? segment.FrameCount * 1024.0 / 48000.0 : 10.0;
+        var duration = segment.FrameCount > 0 ? segment.FrameCount * 2048.0 / 48000.0 : 10.0;
         _window.Enqueue((segment.Name, duration));
         if (_window.Count > 3) _window.Dequeue();
         _mediaSequence++;
@@ -204,7 +204,7 @@ public sealed class AisUploader : IDisposable
         // "128k" gives 128000; a bitrate that does not parse falls back to 128000.
         var kbps = int.TryParse(bitrate.TrimEnd('k', 'K'), out var v) ? v * 1000 : 128_000;
         var codecs = CodecInfo.HlsCodecs(codec, bitrate);
-        return $"#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH={kbps},CODECS='{codecs}'\n{mountPoint}/playlist.m3u8";
+        return $"#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH={kbps},CODECS=\"{codecs}\"\n{mountPoint}/playlist.m3u8";
     }
 
     private static string BuildStreamingM3u8((string name, double duration)[] segments, int mediaSequence)
@@ -241,8 +241,8 @@ public sealed class AisUploader : IDisposable
         // 00 02 2C.
         var sz = SyncSafe(frames.Length);
         var tag = new byte[10 + frames.Length + audio.Length];
-        // ID3v2.3 header: "ID3", version 3.0, no flags, then the syncsafe size of the frames only.
-        tag[0] = 0x49; tag[1] = 0x44; tag[2] = 0x33; tag[3] = 0x03; tag[4] = 0x00; tag[5] = 0x00;
+        // ID3v2.4 header: "ID3", version 4.0, no flags, then the syncsafe size of the frames only.
+        tag[0] = 0x49; tag[1] = 0x44; tag[2] = 0x33; tag[3] = 0x04; tag[4] = 0x00; tag[5] = 0x00;
         tag[6] = sz[0]; tag[7] = sz[1]; tag[8] = sz[2]; tag[9] = sz[3];
         Buffer.BlockCopy(frames, 0, tag, 10, frames.Length);
         Buffer.BlockCopy(audio, 0, tag, 10 + frames.Length, audio.Length);
@@ -254,11 +254,10 @@ public sealed class AisUploader : IDisposable
         var body = System.Text.Encoding.UTF8.GetBytes(text);
         var frame = new byte[11 + body.Length];
         frame[0] = (byte)id[0]; frame[1] = (byte)id[1]; frame[2] = (byte)id[2]; frame[3] = (byte)id[3];
-        // v2.3 frame sizes are plain big-endian, not syncsafe, and cover the encoding byte plus
+        // v2.4 frame sizes are syncsafe, like the header's, and cover the encoding byte plus
         // the text.
-        int bodySz = 1 + body.Length;
-        frame[4] = (byte)(bodySz >> 24); frame[5] = (byte)(bodySz >> 16);
-        frame[6] = (byte)(bodySz >> 8); frame[7] = (byte)(bodySz & 0xFF);
+        var sz = SyncSafe(1 + body.Length);
+        frame[4] = sz[0]; frame[5] = sz[1]; frame[6] = sz[2]; frame[7] = sz[3];
         // Bytes 8–9 stay zero as frame flags; encoding byte 3 marks the text as UTF-8.
         frame[10] = 0x03;
         Buffer.BlockCopy(body, 0, frame, 11, body.Length);

@@ -188,8 +188,8 @@ public sealed class IcyStreamer : IDisposable
                 {
                     bytesOut += frame.Length;
                     var packet = new EncoderTapPacket(
-                        streamKey, PacketKind.Sample, frame, bytesOut, DateTime.UtcNow);
-                    tap.Publish(ref packet);
+                        streamKey, PacketKind.IcyChunk, frame, bytesOut, DateTime.UtcNow);
+                    tap.Publish(in packet);
                 }
 
                 // Ensure we have a live TCP connection before writing
@@ -340,7 +340,7 @@ public sealed class IcyStreamer : IDisposable
         var sb = new System.Text.StringBuilder();
         sb.Append($"SOURCE {mount} HTTP/1.0\r\n");
         sb.Append($"Authorization: Basic {auth}\r\n");
-        sb.Append($"Content-Type: {ContentType(_config.EncConfig.Codec)}\r\n");
+        sb.Append($"Content-Type: {CodecInfo.ContentType(_config.EncConfig.Codec)}\r\n");
         sb.Append($"ice-name: {_config.StationName}\r\n");
         sb.Append("ice-public: 0\r\n");
         sb.Append($"ice-audio-info: bitrate={bitrate}\r\n");
@@ -380,6 +380,10 @@ public sealed class IcyStreamer : IDisposable
         sb.Append("icy-url:\r\n");
         sb.Append("icy-pub:0\r\n");
         sb.Append($"icy-br:{br}\r\n");
+        // Without it the server assumes MP3 and announces AAC/Ogg mounts to listeners as audio/mpeg.
+        sb.Append($"content-type:{CodecInfo.ContentType(_config.EncConfig.Codec)}\r\n");
+        // The server strips the in-stream metadata blocks at this cadence, so listeners get clean audio.
+        if (_config.MetaInt > 0) sb.Append($"icy-metaint:{_config.MetaInt}\r\n");
         sb.Append("\r\n");
 
         await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes(sb.ToString()), ct);
@@ -508,8 +512,8 @@ public sealed class IcyStreamer : IDisposable
     private async Task<long> WriteWithMetaAsync(
         NetworkStream stream, byte[] frame, long bytesSinceMeta, CancellationToken ct)
     {
-        // MetaInt=0 signals no metadata — write frame as-is.
-        if (_config.MetaInt <= 0)
+        // MetaInt=0 signals no metadata, and Icecast takes it through the admin API — write frame as-is.
+        if (_config.MetaInt <= 0 || _config.Protocol == IcyProtocol.Icecast)
         {
             await WriteTimedAsync(stream, frame, ct);
             return bytesSinceMeta;
@@ -623,19 +627,6 @@ public sealed class IcyStreamer : IDisposable
 
     /// <summary>Strip characters that would break the ICY quoting syntax.</summary>
     private static string IcySanitize(string s) => s.Replace("'", "").Replace(";", "");
-
-    /// <summary>
-    /// Unknown codecs are announced as audio/mpeg.
-    /// </summary>
-    private static string ContentType(string codec) => codec.ToLowerInvariant() switch
-    {
-        "mp3"   => "audio/mpeg",
-        "heaac" => "audio/aacp",
-        "aac"   => "audio/aac",
-        "ogg"   => "application/ogg",
-        "opus"  => "audio/ogg",
-        _       => "audio/mpeg"
-    };
 
     public void Dispose()
     {

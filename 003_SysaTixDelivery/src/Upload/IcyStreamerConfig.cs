@@ -47,13 +47,14 @@ public sealed record IcyStreamerConfig
     public string StationName { get; init; } = string.Empty;
 
     /// <summary>
-    /// Wire protocol. Defaults to <see cref="IcyProtocol.Icy"/>.
+    /// Wire protocol. Defaults to <see cref="IcyProtocol.Icecast"/>.
     /// </summary>
-    public IcyProtocol Protocol { get; init; } = IcyProtocol.Icy;
+    public IcyProtocol Protocol { get; init; } = IcyProtocol.Icecast;
 
     /// <summary>
-    /// Metadata cadence advertised to the receiver via the
-    /// <c>icy-metaint</c> header. Default <c>8192</c>.
+    /// SHOUTcast metadata cadence advertised to the receiver via the
+    /// <c>icy-metaint</c> header. Default <c>8192</c>. Icecast gets its
+    /// metadata through the admin API instead, never in the stream.
     /// </summary>
     public int MetaInt { get; init; } = 8192;
 

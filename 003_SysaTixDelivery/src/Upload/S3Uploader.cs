@@ -381,7 +381,10 @@ public sealed class S3Uploader
                 BucketName = cfg.Bucket,
                 Key = key,
                 InputStream = body,
-                ContentType = contentType
+                ContentType = contentType,
+                // The body is already in memory: sign it whole rather than as aws-chunked, which
+                // S3-compatible stores such as s3rver would keep verbatim.
+                UseChunkEncoding = false
             };
             await s3.PutObjectAsync(request, ct).ConfigureAwait(false);
             return true;
