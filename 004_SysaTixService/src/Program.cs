@@ -88,6 +88,9 @@ public static class Program
         services.AddHostedService(sp => sp.GetRequiredService<AudioWorker>());
         services.AddSingleton<AutomationWorker>();
         services.AddHostedService(sp => sp.GetRequiredService<AutomationWorker>());
+        services.AddSingleton<DeliveryWorker>();
+        services.AddHostedService(sp => sp.GetRequiredService<DeliveryWorker>());
+        services.AddHostedService<ChunkLedgerWorker>();
         services.AddHostedService<HeartbeatWorker>();
         services.AddHostedService<LdrHeartbeatWorker>();
         services.AddHostedService<StreamIntegrityWorker>();

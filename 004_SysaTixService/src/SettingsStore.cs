@@ -32,7 +32,7 @@ public sealed class SettingsStore
     public SysaTixSettings Current => _settings.CurrentValue;
 
     /// <summary>Saves a copy of the current settings with <paramref name="change"/> applied.</summary>
-    public Task UpdateAsync(Action<SysaTixSettings> change)
+    public Task<List<string>> UpdateAsync(Action<SysaTixSettings> change)
     {
         var copy = JsonSerializer.Deserialize<SysaTixSettings>(JsonSerializer.Serialize(Current, StoreOpts), StoreOpts)!;
         change(copy);

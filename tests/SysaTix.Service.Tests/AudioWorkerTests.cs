@@ -12,14 +12,14 @@ public class AudioWorkerTests(EngineFixture engine)
 {
     private EngineClient Client => engine.Client;
 
-    private static int FreeUdpPort()
+    internal static int FreeUdpPort()
     {
         using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 
     /// <summary>Sends a 1 kHz tone at half scale as L16 RTP, 10 ms a packet, until cancelled.</summary>
-    private static async Task SendToneAsync(int port, CancellationToken ct)
+    internal static async Task SendToneAsync(int port, CancellationToken ct)
     {
         using var sender = new RtpAudioSender("127.0.0.1", port);
         var pcm = new byte[1920];
@@ -34,7 +34,7 @@ public class AudioWorkerTests(EngineFixture engine)
         catch (OperationCanceledException) { }
     }
 
-    private static async Task<T> FirstAsync<T>(Action<Action<T>> subscribe, Func<T, bool> match)
+    internal static async Task<T> FirstAsync<T>(Action<Action<T>> subscribe, Func<T, bool> match)
     {
         var got = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         subscribe(v => { if (match(v)) got.TrySetResult(v); });
@@ -151,7 +151,7 @@ public class AudioWorkerTests(EngineFixture engine)
         Assert.False(read["limiterEnabled"]!.GetValue<bool>());
     }
 
-    private static async Task WaitForAsync(Func<Task<bool>> condition)
+    internal static async Task WaitForAsync(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(15);
         while (!await condition())

@@ -164,6 +164,42 @@ internal static class ApiEndpoints
             return Results.Ok();
         });
 
+        // ── delivery worker ──
+        api.MapGet("/mounts", (SettingsStore store) => Results.Json(store.Current.MountPoints ?? [], SettingsApiOpts));
+        // A masked password keeps the stored one (SentinelPreserver); the change restarts delivery.
+        api.MapPut("/mounts", async (List<MountPoint> mounts, SettingsStore store) =>
+            Results.Ok(new { deactivatedMounts = await store.UpdateAsync(s => s.MountPoints = mounts) }));
+        api.MapGet("/mounts/status", (DeliveryWorker delivery) => delivery.Status);
+        api.MapPost("/mounts/preencode", async (Dictionary<string, MountPreEncodeEq> byCodec, SettingsStore store) =>
+        {
+            var eq = new Dictionary<string, MountPreEncodeEq>(byCodec, StringComparer.OrdinalIgnoreCase);
+            await store.UpdateAsync(s =>
+            {
+                foreach (var m in s.MountPoints ?? [])
+                    if (eq.TryGetValue(m.Codec, out var e)) m.PreEncodeEq = e;
+            });
+            return Results.Ok();
+        });
+        api.MapPost("/s3/test", async (SettingsStore store, CancellationToken ct) =>
+        {
+            var cfg = DeliveryWorker.S3Config(store.Current);
+            try
+            {
+                var region = Amazon.RegionEndpoint.GetBySystemName(cfg.Region);
+                using var s3 = cfg.AccessKey.Length > 0 && cfg.SecretKey.Length > 0
+                    ? new Amazon.S3.AmazonS3Client(cfg.AccessKey, cfg.SecretKey, region)
+                    : new Amazon.S3.AmazonS3Client(region);
+                string key = $"sysatix-test-{Guid.NewGuid():N}.txt";
+                await s3.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = cfg.Bucket, Key = key, ContentBody = "test" }, ct);
+                await s3.DeleteObjectAsync(cfg.Bucket, key, ct);
+                return Results.Ok(new { ok = true, error = (string?)null });
+            }
+            catch (Exception ex)
+            {
+                return Results.Ok(new { ok = false, error = ex.Message });
+            }
+        });
+
         // ── automation worker ──
         api.MapGet("/categories", (AutomationWorker automation, SettingsStore store) => new
         {
