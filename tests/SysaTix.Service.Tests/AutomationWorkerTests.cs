@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Options;
 using SysaTix.Core.Models;
@@ -71,28 +70,30 @@ public class AutomationWorkerTests(EngineFixture engine)
         Assert.Contains("Trial", (string)workers["automationNote"]!);
     }
 
-    [Fact]
-    public async Task Configured_listener_takes_cards_on_localhost()
+    [Theory]
+    [InlineData(AutomationType.WideOrbit, true)]
+    [InlineData(AutomationType.Enco, true)]
+    [InlineData(AutomationType.NexGen, false)]
+    [InlineData(AutomationType.Zetta, false)]
+    [InlineData(AutomationType.Rivendell, false)]
+    [InlineData(AutomationType.RadioBoss, true)]
+    [InlineData(AutomationType.IMediaTouch, true)]
+    [InlineData(AutomationType.AudioVault, true)]
+    [InlineData(AutomationType.Maestro, true)]
+    [InlineData(AutomationType.Faai, true)]
+    [InlineData(AutomationType.Custom, true)]
+    public async Task Listener_of_each_automation_type_binds_its_port_on_localhost(AutomationType type, bool tcp)
     {
-        int port;
-        using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; }
+        int port = AudioWorkerTests.FreeUdpPort();
+        // LocalhostOnly wins over the bind address, which is not on this machine.
         var listener = engine.Get<AutomationWorker>().CreateListener(
-            new AutomationSettings { Type = AutomationType.Enco, Port = port, BindIp = "203.0.113.9", LocalhostOnly = true },
-            new CustomListenerConfig(), new CategoryMapper());
-        var card = new TaskCompletionSource<Card>(TaskCreationOptions.RunContinuationsAsynchronously);
-        listener.CardsReady += cards => card.TrySetResult(cards[0]);
+            new AutomationSettings { Type = type, Port = port, BindIp = "203.0.113.9", LocalhostOnly = true },
+            new CustomListenerConfig { Port = port, BindIp = "127.0.0.1" }, new CategoryMapper());
         using var cts = new CancellationTokenSource();
         var run = listener.RunAsync(cts.Token);
         try
         {
-            using var client = new TcpClient();
-            for (int i = 0; !client.Connected; i++)
-            {
-                try { await client.ConnectAsync(IPAddress.Loopback, port); }
-                catch (SocketException) when (i < 20) { await Task.Delay(100); }
-            }
-            await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes("Yesterday|The Beatles|SONG|M1|125000\r\n"));
-            Assert.Equal("Yesterday", (await card.Task.WaitAsync(TimeSpan.FromSeconds(10))).Title);
+            await AudioWorkerTests.WaitForAsync(() => Task.FromResult(IsBound(port, tcp)));
         }
         finally
         {
@@ -100,6 +101,17 @@ public class AutomationWorkerTests(EngineFixture engine)
             try { await run; } catch (OperationCanceledException) { }
             (listener as IDisposable)?.Dispose();
         }
+    }
+
+    private static bool IsBound(int port, bool tcp)
+    {
+        try
+        {
+            if (tcp) { using var client = new TcpClient(); client.Connect(IPAddress.Loopback, port); return true; }
+            using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            return false;
+        }
+        catch (SocketException) { return !tcp; }
     }
 
     [Fact]

@@ -52,6 +52,11 @@ public class DeliveryWorkerTests(EngineFixture engine)
             await ffmpeg.WaitForExitAsync();
             Assert.Equal(0, ffmpeg.ExitCode);
             Assert.Equal("", errors.Trim());
+
+            // A card on the timeline reaches the mount's metadata.
+            (await Client.PushMetadataOverrideAsync("Icy Song", "Band", "", "MUS", "")).EnsureSuccessStatusCode();
+            using var status = new HttpClient();
+            await WaitForAsync(async () => (await status.GetStringAsync("http://127.0.0.1:18000/status-json.xsl")).Contains("Band - Icy Song"));
         }
         finally
         {
