@@ -122,11 +122,11 @@ public sealed class DeliveryWorker : BackgroundService
                     disposables.Add(streamer);
                     streamer.OnStatusChanged = (ok, error) => SetStatus(mount.Name, ok, error);
                     _icy[id] = streamer;
-                    runs.Add(streamer.RunAsync(WithCards(reader, streamer.UpdateCard, ct), ct));
+                    runs.Add(RunMountAsync(mount.Name, () => streamer.RunAsync(WithCards(reader, streamer.UpdateCard, ct), ct)));
                 }
                 else
                 {
-                    runs.Add(RunSegmentedAsync(mount, s, enc, id, reader, disposables, ct));
+                    runs.Add(RunMountAsync(mount.Name, () => RunSegmentedAsync(mount, s, enc, id, reader, disposables, ct)));
                 }
             }
 
@@ -141,6 +141,20 @@ public sealed class DeliveryWorker : BackgroundService
             _hls.Clear();
             foreach (var d in disposables) d.Dispose();
             _workers.DeliveryStatus = WorkerStatus.Restarting;
+        }
+    }
+
+    /// <summary>A mount that fails (ffmpeg missing or refusing the codec) says why and leaves the others running.</summary>
+    private async Task RunMountAsync(string name, Func<Task> run)
+    {
+        try
+        {
+            await run();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "[{Name}] delivery stopped.", name);
+            SetStatus(name, false, ex.Message);
         }
     }
 
