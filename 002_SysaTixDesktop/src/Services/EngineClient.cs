@@ -153,7 +153,7 @@ public sealed class EngineClient : IDisposable, IAsyncDisposable
         return JsonNode.Parse(body) as JsonObject;
     }
 
-    public async Task<HttpResponseMessage> PostMixerLiveAsync(int channel, float? gainDb, bool? on, CancellationToken ct = default)
+    public async Task<HttpResponseMessage> PostMixerLiveAsync(int channel, float? gainDb, bool? on = null, CancellationToken ct = default)
     {
         var payload = new JsonObject
         {

@@ -79,7 +79,7 @@ public static class LicenseGate
     /// "couldn't verify" notice when an owner window is given). This never falls back to a
     /// guessed default tier.
     /// </summary>
-    public static async Task<string?> FetchTierOrWarnAsync(EngineClient engine, Window owner)
+    public static async Task<string?> FetchTierOrWarnAsync(EngineClient engine, Window? owner)
     {
         try
         {

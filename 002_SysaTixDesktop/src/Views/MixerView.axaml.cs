@@ -53,13 +53,10 @@ public partial class MixerView : UserControl
         _engine = engine;
         InitializeComponent();
         BuildStrips();
-        Loaded += async (_, _) =>
-        {
-            // Handlers are wired before the load. During the load they fire, but _suppressApply
-            // makes them do nothing.
-            WireLiveApply();
-            await LoadAsync();
-        };
+        // Handlers are wired once, before any load. During a load they fire, but _suppressApply
+        // makes them do nothing. The page is cached, so Loaded runs on every revisit.
+        WireLiveApply();
+        Loaded += async (_, _) => await LoadAsync();
         Unloaded += (_, _) =>
         {
             // These detach the handlers added at the end of LoadAsync.

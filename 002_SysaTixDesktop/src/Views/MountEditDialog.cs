@@ -225,6 +225,7 @@ public sealed class MountEditDialog : Window
         ReconnectDelaySeconds = m.ReconnectDelaySeconds,
         SegmentSeconds = m.SegmentSeconds,
         FuturiNodes = m.FuturiNodes is null ? null : new System.Collections.Generic.List<string>(m.FuturiNodes),
+        PreEncodeEq = m.PreEncodeEq,
     };
 
     private void ApplyType()
@@ -347,6 +348,8 @@ public sealed class MountEditDialog : Window
             SegmentSeconds = (int)(_segmentInput.Value ?? 10),
             FuturiNodes = futuriNodes,
             Active = _activeToggle.IsChecked ?? true,
+            // Not edited here; carried through so saving the list keeps the mount's EQ.
+            PreEncodeEq = _model.PreEncodeEq,
         };
         // Saved is raised before Close, so handlers run while the dialog is still open.
         Saved?.Invoke(saved);

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using SysaTix.Desktop.Models;
 using SysaTix.Desktop.Services;
 
 namespace SysaTix.Desktop.Views;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using SysaTix.Desktop.ViewModels;
 using SysaTix.Desktop.Services;
 using System;
 using Avalonia.Markup.Xaml;

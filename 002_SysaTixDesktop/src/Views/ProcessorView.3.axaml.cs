@@ -389,29 +389,8 @@ public partial class ProcessorView : UserControl
 
     private void OnProcessorMetrics(ProcessorMetricsDto m)
     {
-        Dispatcher.UIThread.Post(() =>
-        {
-            SetLufsBar("LufsBarOut", "LufsValOut", m.LufsOut);
-
-            // Gain reduction bars
-            var bm = this.FindControl<Border>("GrBarBassMid");
-            var td = this.FindControl<Border>("GrBarTreble");
-            var vb = this.FindControl<Border>("GrBarVocal");
-            var wt = this.FindControl<Border>("GrBarWarmth");
-
-            // Gain reduction is scaled against 20 dB and capped at full width; 10 dB fills half
-            // the track. All four bars use the bass/mid bar's track width, and the null-forgiving
-            // operator is harmless because GetTrackWidth falls back to 100 for null.
-            double grToWidth(float gr) => Math.Min(1, gr / 20.0) * GetTrackWidth(this.FindControl<Border>("GrBarBassMid")!);
-            if (bm != null) bm.Width = grToWidth(m.GrLowMid);
-            if (td != null) td.Width = grToWidth(m.GrHighMid);
-            if (vb != null) vb.Width = grToWidth(m.GrLowerMid);
-            if (wt != null) wt.Width = grToWidth(m.GrHigh);
-
-            var grText = this.FindControl<TextBlock>("GainReductionText");
-            if (grText != null)
-                grText.Text = $"GR: L {m.GrLowMid:F1} M {m.GrHighMid:F1} LoM {m.GrLowerMid:F1} H {m.GrHigh:F1} dB";
-        });
+        // Hub callbacks arrive off the UI thread; ApplyMetrics writes controls.
+        Dispatcher.UIThread.Post(() => ApplyMetrics(m));
     }
 
     // ── Helpers ─────────────────────────────────────────────────────────────

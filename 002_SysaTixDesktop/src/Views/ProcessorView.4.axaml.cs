@@ -44,7 +44,7 @@ public partial class ProcessorView : UserControl
     /// There is one row per band, ordered from low to high frequency. The range text is a display
     /// label only.
     /// </summary>
-    private static readonly (string band, string range, float thr, float rat, float gain, float att, float rel)[] BandDefaults =
+    private static readonly (string Band, string Label, float Threshold, float Ratio, float Attack, float Release, float Makeup)[] BandDefaults =
     {
         ("Bass", "< 200 Hz", -24f, 3f, 50f, 200f, 2f),
         ("Mid", "200–2000 Hz", -20f, 3f, 20f, 150f, 1f),

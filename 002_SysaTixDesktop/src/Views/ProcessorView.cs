@@ -19,7 +19,7 @@ namespace SysaTix.Desktop.Views
         private const uint InputBlue = 0xFF00B0FF;
         private const uint GreedColor = 0xFF997700;
 
-        private void BuildLayout()
+        private void InitializeComponent()
         {
             // Every named control below is registered in this one scope. It is attached to the
             // view and completed only after all builders have run, because an Avalonia NameScope

@@ -228,7 +228,7 @@ public partial class SettingsView : UserControl
         ImportSettingsBtn.Click += OnImportSettings;
         CloudBackupBtn.Click += OnCloudBackup;
         CloudRefreshBtn.Click += OnRefreshCloudBackups;
-        LdrTestButton.Click += OnTestLdrClicked;
+        LdrTestButton.Click += OnLdrTestClick;
         RefreshCatsBtn.Click += OnRefreshCategories;
 
         // Header row

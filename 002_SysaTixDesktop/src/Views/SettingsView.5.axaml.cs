@@ -164,16 +164,16 @@ public partial class SettingsView : UserControl
             // re-enables it.
             testButton.IsEnabled = false;
         }
-        SetTestLine(heartbeatLine, "Testing…", null);
-        SetTestLine(nowPlayingLine, "", null);
-        SetTestLine(sentLine, "", null);
+        SetLicenseMessageStatus(heartbeatLine, "Testing…", null);
+        SetLicenseMessageStatus(nowPlayingLine, "", null);
+        SetLicenseMessageStatus(sentLine, "", null);
         try
         {
             // The test runs against the saved settings, so the current fields are saved first and
             // nothing is tested if that fails.
             if (!await SaveLdrNowAsync())
             {
-                SetTestLine(heartbeatLine, "✗ Couldn't save the settings, so nothing was tested.", false);
+                SetLicenseMessageStatus(heartbeatLine, "✗ Couldn't save the settings, so nothing was tested.", false);
                 return;
             }
             JsonObject? result = await _engine.TestLdrAsync(default(CancellationToken));
@@ -182,16 +182,16 @@ public partial class SettingsView : UserControl
             // A missing section or "ok" field counts as a failure rather than throwing.
             bool heartbeatOk = (heartbeat?["ok"] as JsonValue)?.GetValue<bool>() ?? false;
             bool nowPlayingOk = (nowPlaying?["ok"] as JsonValue)?.GetValue<bool>() ?? false;
-            SetTestLine(heartbeatLine, (heartbeatOk ? "✓" : "✗") + " Heartbeat (API key): " + heartbeat?["detail"]?.GetValue<string>(), heartbeatOk);
-            SetTestLine(nowPlayingLine, (nowPlayingOk ? "✓" : "✗") + " Now playing: " + nowPlaying?["detail"]?.GetValue<string>(), nowPlayingOk);
+            SetLicenseMessageStatus(heartbeatLine, (heartbeatOk ? "✓" : "✗") + " Heartbeat (API key): " + heartbeat?["detail"]?.GetValue<string>(), heartbeatOk);
+            SetLicenseMessageStatus(nowPlayingLine, (nowPlayingOk ? "✓" : "✗") + " Now playing: " + nowPlaying?["detail"]?.GetValue<string>(), nowPlayingOk);
             string? sent = result?["sent"]?.GetValue<string>();
             // The sent line stays blank when the result has no "sent" text.
-            SetTestLine(sentLine, string.IsNullOrEmpty(sent) ? "" : "The now-playing check sent " + sent + ".", null);
+            SetLicenseMessageStatus(sentLine, string.IsNullOrEmpty(sent) ? "" : "The now-playing check sent " + sent + ".", null);
         }
         catch (Exception ex)
         {
             // Any failure is reported on the first line only; the other two stay as cleared above.
-            SetTestLine(heartbeatLine, "✗ " + ex.Message, false);
+            SetLicenseMessageStatus(heartbeatLine, "✗ " + ex.Message, false);
         }
         finally
         {

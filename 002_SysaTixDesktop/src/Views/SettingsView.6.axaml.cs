@@ -4,12 +4,16 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using SysaTix.Spoke.Models;
 
 namespace SysaTix.Desktop.Views;
 
 public partial class SettingsView : UserControl
 {
+    // Item templates of the profile, category and cloud-backup lists.
+    private Control ProfileRowTemplate() => new ProfileRowControl(this);
+    private Control CategoryRowTemplate() => new CategoryRowControl(this);
+    private Control CloudBackupRowTemplate() => new CloudBackupRowView(OnRestoreCloudBackup);
+
     // ── Profile row inline control (name + subtitle, Load / Export / × buttons tagged with the name) ──
     private sealed class ProfileRowControl : UserControl
     {

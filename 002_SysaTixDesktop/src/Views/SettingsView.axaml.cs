@@ -355,13 +355,7 @@ public partial class SettingsView : UserControl
         try
         {
             var list = await _engine.ListCloudBackupsAsync();
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                _cloudBackups.Clear();
-                foreach (var b in list) _cloudBackups.Add(new CloudBackupRow(b));
-                var noCbs = this.FindControl<TextBlock>("NoCloudBackupsLabel");
-                if (noCbs is not null) noCbs.IsVisible = _cloudBackups.Count == 0;
-            });
+            await Dispatcher.UIThread.InvokeAsync(() => ShowCloudBackups(list));
         }
         catch
         {

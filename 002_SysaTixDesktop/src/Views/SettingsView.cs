@@ -72,7 +72,6 @@ public partial class SettingsView : UserControl {
     private bool _suppressAudioApply;
     private bool _suppressLdr;
     private Timer? _ldrSaveDebounce;
-    private Timer? _icyReplDebounce;
     private bool _suppressIcyRepl;
 
     /// <summary>Hook the Audio panel controls so changing anything
@@ -160,37 +159,19 @@ public partial class SettingsView : UserControl {
             var password = ReadLdrSetting("ldrPassword");
             var heartbeat = (s?["ldrHeartbeatIntervalSeconds"] as JsonValue)?.GetValue<int>() ?? 60;
             await Dispatcher.UIThread.InvokeAsync(() => {
-                _suppressLdr = true;
-                try {
-                    var enabledCb = this.FindControl<CheckBox>("LdrEnabledToggle");
-                    if (enabledCb is not null) enabledCb.IsChecked = enabled;
-                    var fields = this.FindControl<StackPanel>("LdrFieldsPanel");
-                    if (fields is not null) fields.IsVisible = enabled;
-                    var key = this.FindControl<TextBox>("LdrApiKeyInput");
-                    if (key is not null) {
-                        key.Text = apiKey;
-                        key.Watermark = string.IsNullOrEmpty(apiKey)
-                            ? "paste NAYYeah API key"
-                            : "Saved (Encrypted)";
-                    }
-                    var apiUrlTb = this.FindControl<TextBox>("LdrApiUrlInput");
-                    if (apiUrlTb is not null) apiUrlTb.Text = apiUrl;
-                    var nowPlayUrlTb = this.FindControl<TextBox>("LdrNowPlayingUrlInput");
-                    if (nowPlayUrlTb is not null) nowPlayUrlTb.Text = nowPlayUrl;
-                    var sid = this.FindControl<TextBox>("LdrStationIdInput");
-                    if (sid is not null) sid.Text = stationId;
-                    var u = this.FindControl<TextBox>("LdrUsernameInput");
-                    if (u is not null) u.Text = username;
-                    var pw = this.FindControl<TextBox>("LdrPasswordInput");
-                    if (pw is not null) {
-                        pw.Text = password;
-                        pw.Watermark = string.IsNullOrEmpty(password)
-                            ? "station login password"
-                            : "Saved (Encrypted)";
-                    }
-                    var hb = this.FindControl<NumericUpDown>("LdrHeartbeatInput");
-                    if (hb is not null) hb.Value = heartbeat;
-                } finally { _suppressLdr = false; }
+                ApplyLdrSettings(enabled, apiKey, apiUrl, nowPlayUrl, stationId, username, password, heartbeat);
+                var key = this.FindControl<TextBox>("LdrApiKeyInput");
+                if (key is not null) {
+                    key.Watermark = string.IsNullOrEmpty(apiKey)
+                        ? "paste NAYYeah API key"
+                        : "Saved (Encrypted)";
+                }
+                var pw = this.FindControl<TextBox>("LdrPasswordInput");
+                if (pw is not null) {
+                    pw.Watermark = string.IsNullOrEmpty(password)
+                        ? "station login password"
+                        : "Saved (Encrypted)";
+                }
             });
         } catch (Exception ex) {
             ShowFooter("✗ Futuri Now Playing load: " + ex.Message, true);

@@ -126,7 +126,8 @@ public partial class SetupWizardWindow : Window
         if (combo is null) return;
         try
         {
-            var devices = await _engine.GetAudioDevicesAsync();
+            // Loopback captures what an output device plays, so it lists the output devices.
+            var devices = loopback ? await _engine.GetAudioOutputDevicesAsync() : await _engine.GetAudioDevicesAsync();
             combo.Items.Clear();
             foreach (var d in devices)
             {

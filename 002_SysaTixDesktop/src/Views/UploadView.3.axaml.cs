@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using SysaTix.Desktop.Services;
-using SysaTix.Desktop.ViewModels;
 using System.Text.Json.Nodes;
 
 namespace SysaTix.Desktop.Views;
@@ -34,7 +33,7 @@ public partial class UploadView : UserControl
         var required = LicenseGate.RequiredTierForCodec(selTag);
         if (required is null) { _lastCodecTag = selTag; return true; }    // no tier required
 
-        var tier = await LicenseGate.FetchTierOrWarnAsync(_engine);
+        var tier = await LicenseGate.FetchTierOrWarnAsync(_engine, null);
         // A newer selection started while the tier was being fetched; returning false leaves the
         // combo and _lastCodecTag to that newer call.
         if (seq != _codecGateSeq) return false;   // superseded
@@ -140,7 +139,7 @@ public partial class UploadView : UserControl
         if (this.FindControl<NumericUpDown?>("GpioDebounceInput") is { } gDeb)
             gDeb.Value = (decimal)((gpio?["debounceMs"] as JsonValue)?.GetValue<int>() ?? 50);
         // Rescan the port list and select the engine's saved port.
-        OnScanComPortsAndSelect((gpio?["comPort"] as JsonValue)?.GetValue<string>());
+        _ = OnScanComPortsAndSelect((gpio?["comPort"] as JsonValue)?.GetValue<string>());
         // Populate pin lists.
         _gpioOnPins.Clear(); _gpioOffPins.Clear();
         // Missing pin arrays become empty lists; entries that are not JSON values are skipped.

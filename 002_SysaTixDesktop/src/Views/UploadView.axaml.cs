@@ -101,7 +101,7 @@ public partial class UploadView : UserControl
         try
         {
             var ports = await _engine.GetComPortsAsync();
-            await Dispatcher.UIThread.InvokeAsync(() => { });
+            await Dispatcher.UIThread.InvokeAsync(() => ApplyGpioComPorts(ports));
         }
         catch { }
     }
@@ -130,7 +130,7 @@ public partial class UploadView : UserControl
             {
                 // The handler applies only when the gate returns true. A false result schedules
                 // nothing, so only an accepted codec triggers a patch.
-                if (!await EnforceCodecGateAsync(codec)) return;
+                if (!await ApplyCodecTierGateAsync(codec)) return;
                 ScheduleStreamApply();
             };
 

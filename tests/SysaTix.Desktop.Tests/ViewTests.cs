@@ -1,0 +1,166 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using SysaTix.Desktop.Services;
+using SysaTix.Desktop.Views;
+
+namespace SysaTix.Desktop.Tests;
+
+// No engine runs here: every page opens, its loads fail quietly, and its named controls resolve.
+public class ViewTests
+{
+    private static readonly EngineClient Engine = new();
+
+    private static Window Open(Control content)
+    {
+        var window = content as Window ?? new Window { Content = content, Width = 1280, Height = 900 };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static void AssertNamed(Control root, string names)
+    {
+        foreach (var name in names.Split(' '))
+            Assert.True(root.FindControl<Control>(name) is not null, $"{root.GetType().Name}: no control named {name}");
+    }
+
+    private static Button ButtonWith(Control root, string content) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, content));
+
+    private static void Click(Button b)
+    {
+        b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void MainWindowOpens() => AssertNamed(Open(new MainWindow()),
+        "VersionLabel ListenBtn ListenLowDelayBox NpArt NpArtFallback NpTitle NpArtist NpCategory NavList PageHost " +
+        "VuL VuR VuLPeak VuRPeak VuLDb VuRDb CauldronLava CauldronGlow Ember1 Ember5 EyesWatermark");
+
+    [AvaloniaTheory]
+    [InlineData("status", "MeterInL MeterInR DotAudio DotAutomation DotDelivery MountsList NoMountsLabel SegmentCounter SegmentsList NoSegmentsLabel")]
+    [InlineData("settings", "FooterMessage TierBadge LicenseStatus StationNameInput AudioInputCombo RtpPortRow MonitorLevelSlider SupportStatusLabel " +
+        "InstallUpdateBtn CloudBackupsList NoCloudBackupsLabel ProfilesList LdrEnabledToggle LdrFieldsPanel LdrTestButton CategoriesList IcyCategoryReplacementInput")]
+    [InlineData("mixer", "MixerEnableToggle Ch1Host Ch6Host MasterMeterL MasterMeterR MonEnableToggle MonDeviceCombo MonTapCombo MonExclusiveBox MonLevelSlider")]
+    [InlineData("processor", "EnabledToggle TormentSlider InputGain AgcEnabled LimEnabled MbEnabled StereoEnabled DeclipToggle BandsHost " +
+        "MBar SBar IBar GrBar AgcBar AgcGateLed ClipRate InL InR OutL OutR FooterMessage")]
+    [InlineData("mounts", "AddMountBtn MountsList EmptyLabel FooterMessage")]
+    [InlineData("automation", "TileList CfgTitle CfgPort CfgPortRow SnifferPanel SniffNicCombo SniffStartBtn SniffFieldsList FooterMessage")]
+    [InlineData("upload", "LockHeader LockOverlay UnlockInput UnlockError UnlockedContent CodecCombo BitrateCombo TokenDelayInput WatchdogToggle " +
+        "WdLeftInput WdRightInput StreamApplyStatus StationIdInput S3Enabled S3Bucket S3Region S3AccessKey S3SecretKey TestS3Result GpioEnabled " +
+        "GpioBody GpioComCombo GpioModeCombo GpioActiveCombo GpioDebounceInput GpioOnLabel GpioOffLabel GpioOnList GpioOffList GpioOffGroup FooterMessage")]
+    public void PageOpens(string page, string names)
+    {
+        Control view = page switch
+        {
+            "status" => new StatusView(Engine),
+            "settings" => new SettingsView(Engine),
+            "mixer" => new MixerView(Engine),
+            "processor" => new ProcessorView(Engine),
+            "mounts" => new MountPointsView(Engine),
+            "automation" => new AutomationView(Engine),
+            _ => new UploadView(Engine),
+        };
+        Open(view);
+        AssertNamed(view, names);
+    }
+
+    [AvaloniaFact]
+    public void SetupWizardOpens() => AssertNamed(Open(new SetupWizardWindow(Engine)),
+        "Step1 Step2 Step3 Step4 StationNameInput InputWasapi InputLoopback InputRtp DeviceRow InputDeviceCombo RtpRow " +
+        "DestFuturi DestAis DestIcecast DestShoutcast MountNameInput HostInput PortRow PortInput UserInput PathInput PassInput " +
+        "CodecCombo BitrateCombo StepLabel StatusLabel BackBtn SkipBtn NextBtn");
+
+    [AvaloniaFact]
+    public void ConfirmDialogReportsYes()
+    {
+        var owner = Open(new Window());
+        var dialog = ConfirmDialog.Build("Delete mount “m”?", "This cannot be undone.");
+        var confirmed = false;
+        dialog.Confirmed += () => confirmed = true;
+        var shown = dialog.ShowDialog(owner);
+        Dispatcher.UIThread.RunJobs();
+
+        Click(ButtonWith(owner.OwnedWindows.Single(), "Yes"));
+        Assert.True(confirmed);
+        Assert.True(shown.IsCompleted);
+    }
+
+    [AvaloniaFact]
+    public void CloudBackupRowCarriesItsId() // no click: Restore would POST to an engine that may be running
+    {
+        var settings = new SettingsView(Engine);
+        Open(settings);
+        var row = settings.FindControl<ItemsControl>("CloudBackupsList")!.ItemTemplate!.Build(null)!;
+        row.DataContext = new CloudBackupRow(7, "nightly", "Created now");
+        Open(row);
+        Assert.Equal(7, ButtonWith(row, "▶ Restore").Tag);
+    }
+
+    [AvaloniaFact]
+    public void UploadPinRowsBindBothWays()
+    {
+        var upload = new UploadView(Engine);
+        Open(upload);
+        var list = upload.FindControl<ItemsControl>("GpioOnList")!;
+        upload.FindControl<StackPanel>("UnlockedContent")!.IsVisible = true;
+        upload.FindControl<ToggleSwitch>("GpioEnabled")!.IsChecked = true; // shows the pin lists
+        Click(ButtonWith(upload, "＋ Pin"));
+        var pin = list.GetLogicalDescendants().OfType<NumericUpDown>().Single();
+        pin.Value = 5;
+        Assert.Equal(5, Assert.IsType<GpioPinRow>(list.Items[0]).Pin);
+
+        Click(list.GetLogicalDescendants().OfType<Button>().Single());
+        Assert.Empty(list.Items);
+    }
+
+    // ── Mount edit dialog: tier gates in their fixed order, and what a save carries ──
+
+    [AvaloniaTheory]
+    [InlineData("Icecast", "mp3", 20, 1, "Basic", "Multiple Streams Require Standard")]
+    [InlineData("Icecast", "mp3", 20, 1, "Standard", null)]
+    [InlineData("AIS", "aac", 20, 0, "Standard", "AAC Codec Requires Pro")]
+    [InlineData("AIS", "aac", 20, 0, "Pro", null)]
+    [InlineData("Icecast", "mp3", 30, 0, "Trial", "Adjustable Reconnect Requires Standard")]
+    [InlineData("AIS", "mp3", 30, 0, "Expired", null)]   // ungated: HLS ignores reconnect, MP3 is free
+    [InlineData("AIS", "flac", 20, 0, null, "")]         // tier unreadable: nothing saved, no prompt
+    public void MountEditGates(string type, string codec, int reconnect, int otherIcy, string? tier, string? prompt)
+    {
+        var existing = new MountInfo
+        {
+            Name = "m", Type = type, Host = "localhost", Path = "/live", User = "u", Pass = "***REDACTED***",
+            Codec = "mp3", PreEncodeEq = new JsonObject { ["bassDb"] = 2 },
+        };
+        var dialog = new MountEditDialog(existing, () => Task.FromResult(tier), otherIcy);
+        MountInfo? saved = null;
+        dialog.Saved += m => saved = m;
+        Open(dialog);
+        Field<ComboBox>(dialog, "_codecCombo").SelectedItem = codec;
+        Field<NumericUpDown>(dialog, "_reconnectInput").Value = reconnect;
+
+        Click(ButtonWith(dialog, "Save"));
+
+        if (prompt is null)
+        {
+            Assert.NotNull(saved);
+            Assert.Equal((codec, reconnect, "***REDACTED***"), (saved.Codec, saved.ReconnectDelaySeconds, saved.Pass));
+            Assert.Equal(2, (int)saved.PreEncodeEq!["bassDb"]!);
+            return;
+        }
+        Assert.Null(saved);
+        var shown = dialog.OwnedWindows.SingleOrDefault();
+        Assert.Equal(prompt, shown?.Title ?? "");
+        shown?.Close(); // the Save handler awaits the prompt; xunit waits for that handler
+        if (reconnect != 20) Assert.Equal(20, Field<NumericUpDown>(dialog, "_reconnectInput").Value); // reset for the retry
+    }
+
+    private static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+}
