@@ -25,11 +25,11 @@ public class AutomationWorkerTests(EngineFixture engine)
         Client.NowPlaying += np => { if (np.Title == "Override Song") nowPlaying.TrySetResult(np); };
         try
         {
-            (await Client.PushMetadataOverrideAsync("Override Song", "Band", null!, "OVR", "C1")).EnsureSuccessStatusCode();
+            (await Client.PushMetadataOverrideAsync("Override Song", "Band", null!, null!, null!)).EnsureSuccessStatusCode();
 
             var np = await nowPlaying.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal("Band", np.Artist);
-            Assert.Equal("OVR", np.Category);
+            Assert.Equal("SONG", np.Category);   // the dialog's blank category
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             Token token;
@@ -38,6 +38,7 @@ public class AutomationWorkerTests(EngineFixture engine)
                 var chunk = await reader.ReadAsync(cts.Token);
                 token = chunk.Tokens.FirstOrDefault(t => t.Card?.Title == "Override Song")!;
             } while (token is null);
+            Assert.False(string.IsNullOrEmpty(token.Card!.Cart));
             Assert.True(double.TryParse(token.Name, System.Globalization.CultureInfo.InvariantCulture, out double unix));
             Assert.InRange(unix, DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 30, DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1);
         }

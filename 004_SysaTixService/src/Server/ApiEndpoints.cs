@@ -215,17 +215,20 @@ internal static class ApiEndpoints
         });
         api.MapPost("/metadata/override", (MetadataOverrideRequest req, AutomationWorker automation) =>
         {
-            // Blank fields of the override dialog arrive as null.
+            // Blank fields of the override dialog arrive as null; as its watermarks say, the
+            // category defaults to SONG and the cart is made up.
             var now = DateTimeOffset.UtcNow;
+            string category = string.IsNullOrEmpty(req.Category) ? "SONG" : req.Category;
+            string cart = string.IsNullOrEmpty(req.Cart) ? $"OVR{now.ToUnixTimeSeconds()}" : req.Cart;
             automation.Publish(new Card
             {
                 Title = req.Title ?? "",
                 Artist = req.Artist ?? "",
                 Album = req.Album ?? "",
-                Category = req.Category ?? "",
-                OriginalCategory = req.Category ?? "",
-                Cart = req.Cart ?? "",
-                Identifier = (req.Category ?? "") + (req.Cart ?? ""),
+                Category = category,
+                OriginalCategory = category,
+                Cart = cart,
+                Identifier = category + cart,
                 StartsAt = now,
                 EndsAt = now,
             }, "override");
