@@ -5,18 +5,20 @@ namespace SysaTix.Service;
 /// </summary>
 public enum LicenseFeature
 {
-    // Standard tier (entry-level)
+    // Every tier (Trial and above)
     IcyStreaming,
     /// <summary>
     /// Members have no explicit values; inserting one shifts the numbers of all later members.
     /// </summary>
     SingleMp3Stream,
 
-    // Pro tier and above
+    // WasapiLoopbackInput: every tier; the next three: Standard tier and above
     WasapiLoopbackInput,
     MultipleStreams,
     NonMp3Codecs,
     AdjustableReconnect,
+
+    // Pro tier and above
     Processor,
     AacCodec,
     AutomationNowPlaying,
