@@ -261,7 +261,7 @@ public sealed class DeliveryWorker : BackgroundService
             s3?.Enqueue(segment);
             if (await uploader.UploadAsync(segment, ct))
             {
-                if (_status.TryGetValue(mount.Name, out var st) is false || !st.Ok) SetStatus(mount.Name, true, null);
+                if (!_status.TryGetValue(mount.Name, out var st) || !st.Ok) SetStatus(mount.Name, true, null);
                 await _hub.Clients.All.SegmentUploaded(segment.Name, segment.Data.Length, ++mediaSequence, segment.Codec, segment.Bitrate);
             }
             else
