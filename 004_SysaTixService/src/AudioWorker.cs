@@ -71,25 +71,16 @@ public sealed class AudioWorker : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         bool first = true;
-        while (!stoppingToken.IsCancellationRequested)
+        await WorkerController.RunUntilStoppedAsync(() => _workers.AudioResetToken, ct =>
         {
-            using var run = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _workers.AudioResetToken);
             if (!first) _restarts.Record();
             first = false;
-            try
-            {
-                await RunOnceAsync(run.Token);
-            }
-            catch (OperationCanceledException) when (run.IsCancellationRequested)
-            {
-            }
-            catch (Exception ex)
-            {
-                _workers.AudioStatus = WorkerStatus.Stopped;
-                _logger.LogError(ex, "Audio worker failed; retrying in 2 s.");
-                try { await Task.Delay(2000, run.Token); } catch (OperationCanceledException) { }
-            }
-        }
+            return RunOnceAsync(ct);
+        }, ex =>
+        {
+            _workers.AudioStatus = WorkerStatus.Stopped;
+            _logger.LogError(ex, "Audio worker failed; retrying in 2 s.");
+        }, stoppingToken);
         _workers.AudioStatus = WorkerStatus.Stopped;
     }
 

@@ -71,24 +71,12 @@ public sealed class AutomationWorker : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (!stoppingToken.IsCancellationRequested)
+        await WorkerController.RunUntilStoppedAsync(() => _workers.AutomationResetToken, RunOnceAsync, ex =>
         {
-            using var run = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _workers.AutomationResetToken);
-            try
-            {
-                await RunOnceAsync(run.Token);
-            }
-            catch (OperationCanceledException) when (run.IsCancellationRequested)
-            {
-            }
-            catch (Exception ex)
-            {
-                _workers.AutomationStatus = WorkerStatus.Stopped;
-                Note = ex.Message;
-                _logger.LogError(ex, "Automation listener failed; retrying in 2 s.");
-                try { await Task.Delay(2000, run.Token); } catch (OperationCanceledException) { }
-            }
-        }
+            _workers.AutomationStatus = WorkerStatus.Stopped;
+            Note = ex.Message;
+            _logger.LogError(ex, "Automation listener failed; retrying in 2 s.");
+        }, stoppingToken);
         _workers.AutomationStatus = WorkerStatus.Stopped;
     }
 

@@ -72,23 +72,11 @@ public sealed class DeliveryWorker : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (!stoppingToken.IsCancellationRequested)
+        await WorkerController.RunUntilStoppedAsync(() => _workers.DeliveryResetToken, RunOnceAsync, ex =>
         {
-            using var run = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _workers.DeliveryResetToken);
-            try
-            {
-                await RunOnceAsync(run.Token);
-            }
-            catch (OperationCanceledException) when (run.IsCancellationRequested)
-            {
-            }
-            catch (Exception ex)
-            {
-                _workers.DeliveryStatus = WorkerStatus.Stopped;
-                _logger.LogError(ex, "Delivery failed; retrying in 2 s.");
-                try { await Task.Delay(2000, run.Token); } catch (OperationCanceledException) { }
-            }
-        }
+            _workers.DeliveryStatus = WorkerStatus.Stopped;
+            _logger.LogError(ex, "Delivery failed; retrying in 2 s.");
+        }, stoppingToken);
         _workers.DeliveryStatus = WorkerStatus.Stopped;
     }
 

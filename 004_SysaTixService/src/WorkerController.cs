@@ -59,4 +59,30 @@ public sealed class WorkerController
         oldCts.Cancel();
         oldCts.Dispose();
     }
+
+    /// <summary>
+    /// The loop the workers share: build and run until <paramref name="resetToken"/> fires or the
+    /// engine stops, then build again; after a failure, <paramref name="failed"/> is told and the
+    /// next build waits 2 s.
+    /// </summary>
+    public static async Task RunUntilStoppedAsync(Func<CancellationToken> resetToken, Func<CancellationToken, Task> runOnce,
+        Action<Exception> failed, CancellationToken stoppingToken)
+    {
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            using var run = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, resetToken());
+            try
+            {
+                await runOnce(run.Token);
+            }
+            catch (OperationCanceledException) when (run.IsCancellationRequested)
+            {
+            }
+            catch (Exception ex)
+            {
+                failed(ex);
+                try { await Task.Delay(2000, run.Token); } catch (OperationCanceledException) { }
+            }
+        }
+    }
 }
