@@ -35,6 +35,7 @@ public sealed class AudioWorker : BackgroundService
 
     private volatile IAudioProcessor? _processor;
     private volatile IAudioOutput? _monitor;
+    private volatile IAudioOutput? _jockMonitor;
 
     public AudioWorker(IOptionsMonitor<SysaTixSettings> settings, AudioSourceFactory factory, TokenizerService tokenizer,
         WorkerController workers, LicenseService license, CaptureRestartHistory restarts,
@@ -58,6 +59,7 @@ public sealed class AudioWorker : BackgroundService
         {
             if (_processor is { } p) p.Settings = s.Processor;
             if (_monitor is { } m) m.LevelDb = s.MonitorLevelDb;
+            if (_jockMonitor is { } j) j.LevelDb = s.JockMonitorLevelDb;
             string key = BuildKey(s);
             if (key == built) return;
             built = key;
@@ -105,13 +107,14 @@ public sealed class AudioWorker : BackgroundService
 
         var meters = new Meters();
         using var jitter = new PcmJitterBuffer(_format, s.CaptureJitterBufferMs, s.CaptureJitterBufferMaxMs, JitterTickMs,
-            (wordClock, pcm) => OnPull(wordClock, pcm, processor, monitor, relay, meters),
+            (wordClock, pcm) => OnPull(wordClock, pcm, processor, monitor, jockMonitor, relay, meters),
             _loggerFactory.CreateLogger<PcmJitterBuffer>());
         _tokenizer.AttachJitterBuffer(jitter);
         source.DataAvailable += jitter.Push;
 
         _processor = processor;
         _monitor = monitor;
+        _jockMonitor = jockMonitor;
         try
         {
             jitter.Start();
@@ -129,6 +132,7 @@ public sealed class AudioWorker : BackgroundService
         {
             _processor = null;
             _monitor = null;
+            _jockMonitor = null;
             source.DataAvailable -= jitter.Push;
             source.Stop();
             _workers.AudioStatus = WorkerStatus.Restarting;
@@ -136,7 +140,7 @@ public sealed class AudioWorker : BackgroundService
     }
 
     private void OnPull(double wordClock, byte[] pcm, IAudioProcessor? processor, IAudioOutput monitor,
-        RtpAudioSender? relay, Meters meters)
+        IAudioOutput? jockMonitor, RtpAudioSender? relay, Meters meters)
     {
         var samples = new float[pcm.Length / 2];
         FormatConverter.Int16ToFloat(pcm, samples);
@@ -153,6 +157,8 @@ public sealed class AudioWorker : BackgroundService
         _tokenizer.OnPcm(wordClock, pcm);
         LowDelayFeed.Broadcast(new MarkedPcmChunk(wordClock, pcm, []));
         monitor.Enqueue(pcm);
+        // With the processor on, the headphones are fed from its tap point instead.
+        if (processor is null) jockMonitor?.Enqueue(pcm);
         relay?.Send(pcm);
     }
 
@@ -208,7 +214,7 @@ public sealed class AudioWorker : BackgroundService
         s.AudioSource, s.AudioBackend, s.AudioDeviceId, s.MixerEnabled,
         string.Join(',', s.MixerChannels.Select(c => c.Source + ":" + c.DeviceId)),
         s.RtpPort, s.RtpRelayEnabled, s.RtpRelayHost, s.RtpRelayPort,
-        s.AudioOutputDeviceId, s.JockMonitorEnabled, s.JockMonitorDeviceId, s.JockMonitorTapPoint, s.JockMonitorLevelDb,
+        s.AudioOutputDeviceId, s.JockMonitorEnabled, s.JockMonitorDeviceId, s.JockMonitorTapPoint,
         s.CaptureJitterBufferMs, s.CaptureJitterBufferMaxMs, s.ProcessorEnabled);
 
     /// <summary>Peak levels of the input and output since the last meter push.</summary>

@@ -102,6 +102,33 @@ public class AudioWorkerTests(EngineFixture engine)
         Assert.False((await Client.RestartWorkerAsync("nonsense")).IsSuccessStatusCode);
     }
 
+    [Fact]
+    public async Task Headphone_monitor_plays_unprocessed_audio_and_takes_its_level_without_a_restart()
+    {
+        var history = engine.Get<CaptureRestartHistory>();
+        var worker = engine.Get<AudioWorker>();
+        IAudioOutput? Jock() => (IAudioOutput?)Private(worker, "_jockMonitor");
+        await Client.PatchSettingsAsync(new JsonObject
+        {
+            ["audioSource"] = "Wasapi", ["mixerEnabled"] = false, ["processorEnabled"] = false,
+            ["jockMonitorEnabled"] = true, ["jockMonitorDeviceId"] = "pa:1", ["jockMonitorLevelDb"] = 0,
+        });
+        // The stand-in output device has taken a chunk of the tone.
+        await WaitForAsync(() => Task.FromResult(Jock() is PortAudioOutput o && Private(o, "_residual") is byte[] pcm && pcm.Any(b => b != 0)));
+        var jock = Jock()!;
+        int restarts = history.CountInWindow();
+
+        await Client.PatchSettingsAsync(new JsonObject { ["jockMonitorLevelDb"] = -6 });
+
+        await WaitForAsync(() => Task.FromResult((float)Private(jock, "_gainLinear")! < 0.6f));
+        await Task.Delay(500);
+        Assert.Same(jock, Jock());
+        Assert.Equal(restarts, history.CountInWindow());
+    }
+
+    private static object? Private(object o, string field) =>
+        o.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o);
+
     [Theory]
     [InlineData("/ws/monitor")]
     [InlineData("/ws/monitor-lowdelay")]
