@@ -1,11 +1,14 @@
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
+using Microsoft.AspNetCore.SignalR.Client;
 using SysaTix.Desktop.Services;
 using SysaTix.Desktop.Views;
 
@@ -159,6 +162,86 @@ public class ViewTests
         Assert.Equal(prompt, shown?.Title ?? "");
         shown?.Close(); // the Save handler awaits the prompt; xunit waits for that handler
         if (reconnect != 20) Assert.Equal(20, Field<NumericUpDown>(dialog, "_reconnectInput").Value); // reset for the retry
+    }
+
+    // ── Automation sniffer: what the mapping grid saves and what the engine's mapping shows ──
+
+    private static (FakeEngine Fake, AutomationView View, List<ComboBox> Roles) SnifferWithPacket()
+    {
+        var fake = new FakeEngine
+        {
+            Reply = call => call switch
+            {
+                "GET /api/settings" => """{"automation":{"type":"Custom","port":9100}}""",
+                "GET /api/sniffer/nics" => "[]",
+                "GET /api/sniffer/last-packet" => """
+                    {"seq":1,"protocol":"TCP","raw":"Night Drive|Mo Vega|MUS","format":"Delimited",
+                     "fields":[{"key":"[0]","value":"Night Drive"},{"key":"[1]","value":"Mo Vega"}]}
+                    """,
+                _ => "{}",
+            },
+        };
+        var view = new AutomationView(fake.Client);
+        Open(view);
+        Click(view.FindControl<Button>("SniffReanalyzeBtn")!);
+        var list = view.FindControl<ItemsControl>("SniffFieldsList")!;
+        FakeEngine.Until(() => list.GetLogicalDescendants().OfType<ComboBox>().Count() == 2);
+        return (fake, view, list.GetLogicalDescendants().OfType<ComboBox>().ToList());
+    }
+
+    [AvaloniaFact]
+    public void SniffMappingSavesTheRoleNames()
+    {
+        var (fake, view, roles) = SnifferWithPacket();
+        roles[0].SelectedIndex = 1;
+        roles[1].SelectedIndex = 2;
+
+        Click(view.FindControl<Button>("SniffSaveBtn")!);
+
+        FakeEngine.Until(() => fake.Requests.Any(r => r.Call == "POST /api/sniffer/save"));
+        var sent = JsonNode.Parse(fake.Requests.Single(r => r.Call == "POST /api/sniffer/save").Body)!;
+        Assert.Equal(["Title", "Artist"], sent["config"]!["fields"]!.AsArray().Select(f => (string)f!["mapsTo"]!));
+    }
+
+    [AvaloniaFact]
+    public void SniffMappingFromTheEngineFillsTheRowsAndShowsItsError()
+    {
+        var (fake, view, roles) = SnifferWithPacket();
+        var rows = view.FindControl<ItemsControl>("SniffFieldsList")!.Items.Cast<SniffFieldRow>().ToList();
+        rows[1].MapsTo = "Cart";
+
+        fake.Raise("SnifferAiMapping", JsonNode.Parse("""{"seq":2,"fieldMappings":{"[0]":"Title","[1]":"(ignore)"},"error":null}""")!);
+        FakeEngine.Until(() => rows[0].MapsTo == "Title");
+        Assert.Equal(("Title", "(unmapped)"), (roles[0].SelectedItem, roles[1].SelectedItem));
+
+        fake.Raise("SnifferAiMapping", JsonNode.Parse("""{"seq":3,"fieldMappings":null,"error":"No active license."}""")!);
+        var footer = view.FindControl<TextBlock>("FooterMessage")!;
+        FakeEngine.Until(() => footer.Text == "✗ No active license.");
+        Assert.Equal("Title", rows[0].MapsTo);
+    }
+
+    [AvaloniaFact]
+    public void StatusReloadsWorkersAndMountsWhenTheHubConnects()
+    {
+        var fake = new FakeEngine(); // the engine is away: every call fails
+        var status = new StatusView(fake.Client);
+        Open(status);
+        FakeEngine.Until(() => fake.Requests.Any(r => r.Call == "GET /api/workers"));
+        fake.Reply = call => call switch
+        {
+            "GET /api/workers" => """{"audioRunning":true,"automationRunning":false,"deliveryRunning":true}""",
+            "GET /api/mounts" => """[{"name":"m","type":"Icecast","active":true},{"name":"off","active":false}]""",
+            _ => null,
+        };
+
+        fake.Raise("HubStateChanged", HubConnectionState.Reconnecting);
+        fake.Raise("HubStateChanged", HubConnectionState.Connected);
+
+        var mounts = status.FindControl<ItemsControl>("MountsList")!;
+        FakeEngine.Until(() => mounts.Items.Count == 1);
+        Color Dot(string name) => ((ISolidColorBrush)status.FindControl<Ellipse>(name)!.Fill!).Color;
+        Assert.Equal((Color.Parse("#34c759"), Color.Parse("#aeaeb2")), (Dot("DotAudio"), Dot("DotAutomation")));
+        Assert.Equal(2, fake.Requests.Count(r => r.Call == "GET /api/workers"));
     }
 
     private static T Field<T>(object o, string name) =>

@@ -54,6 +54,8 @@ public sealed class EngineClient : IDisposable, IAsyncDisposable
         _hub.On<string, int, int, string, string>("SegmentUploaded",
             (n, s, q, c, b) => SegmentUploaded?.Invoke(n, s, q, c, b));
         _hub.On<string, bool, string>("MountStatus", (n, ok, err) => MountStatus?.Invoke(n, ok, err));
+        // The sniffer's field mapping for a packet or a re-analyze: { seq, fieldMappings, error }.
+        _hub.On<JsonObject>("SnifferAiMapping", m => SnifferAiMapping?.Invoke(m));
         // 17 args: 11 floats + 4 bools + 1 int + 1 bool isWarmingUp.
         _hub.On("ProcessorMetrics",
             new[] { typeof(float), typeof(float), typeof(float), typeof(float), typeof(float),
@@ -436,5 +438,6 @@ public sealed class EngineClient : IDisposable, IAsyncDisposable
     public event Action<string, int, int, string, string>? SegmentUploaded;
     public event Action<string, bool, string>? MountStatus;
     public event Action<ProcessorMetricsDto>? ProcessorMetrics;
+    public event Action<JsonObject>? SnifferAiMapping;
     public event Action<HubConnectionState>? HubStateChanged;
 }

@@ -52,6 +52,7 @@ namespace SysaTix.Desktop.Views
             if (tileList is not null) tileList.ItemsSource = _tiles;
 
             BuildTiles();
+            _engine.SnifferAiMapping += m => Dispatcher.UIThread.Post(() => ApplyAiMapping(m));
             // Settings are fetched once the view is attached, not during construction.
             Loaded += async (_, _) => await LoadAsync();
         }
@@ -392,6 +393,22 @@ namespace SysaTix.Desktop.Views
                     string mapsTo = o["mapsTo"]?.GetValue<string>() ?? o["maps_to"]?.GetValue<string>() ?? "(unmapped)";
                     _sniffFields.Add(new SniffFieldRow(source, sample, mapsTo));
                 }
+            }
+        }
+
+        /// <summary>
+        /// The engine's mapping for the latest packet: each row whose Source it names takes that
+        /// role ("(ignore)" shows as unmapped); an error goes to the footer.
+        /// </summary>
+        private void ApplyAiMapping(JsonObject mapping)
+        {
+            if (mapping["error"]?.GetValue<string>() is { Length: > 0 } error)
+                ShowFooter($"✗ {error}", true);
+            if (mapping["fieldMappings"] is not JsonObject roles) return;
+            foreach (var row in _sniffFields)
+            {
+                if (roles[row.Source]?.GetValue<string>() is not { } role) continue;
+                row.MapsTo = role == "(ignore)" ? "(unmapped)" : role;
             }
         }
 

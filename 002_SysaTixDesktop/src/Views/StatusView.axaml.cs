@@ -169,8 +169,13 @@ public partial class StatusView : UserControl
         });
     }
 
-    private void OnHubStateChanged(Microsoft.AspNetCore.SignalR.Client.HubConnectionState state)
+    private async void OnHubStateChanged(Microsoft.AspNetCore.SignalR.Client.HubConnectionState state)
     {
+        // Back in touch with the engine (first connect or reconnect): what was loaded while it
+        // was away is read again.
+        if (state != Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connected) return;
+        await LoadWorkersAsync();
+        await LoadMountsAsync();
     }
 
     private async System.Threading.Tasks.Task LoadMountsAsync()
