@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging.Abstractions;
 using SysaTix.Core.Models;
@@ -48,5 +49,39 @@ public class HlsSegmenterTests
         var (seconds, errors) = await Loopback.DecodeAsync(segments.SelectMany(s => s.Data).ToArray(), "aac");
         Assert.Equal("", errors);
         Assert.InRange(seconds, 5.4, 5.8);
+    }
+
+    [Fact]
+    public async Task Token_event_time_with_a_dot_is_read_the_same_under_a_comma_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var seg = new HlsSegmenter(
+                new HlsSegmenterConfig { MinPeriodSeconds = 0.5, MaxPeriodSeconds = 3 },
+                new FfmpegEncoderConfig { Codec = "aac", Bitrate = "64k" },
+                new SegmentNamer("aac"),
+                NullLogger<HlsSegmenter>.Instance);
+            var input = Channel.CreateUnbounded<MarkedPcmChunk>();
+            var run = seg.RunAsync(input.Reader, CancellationToken.None);
+
+            var token = new Token("1700000000.5");
+            token.Validate();
+            for (int i = 1; i <= 8; i++)
+                await input.Writer.WriteAsync(new MarkedPcmChunk(null, Loopback.Tone(0.1), i == 6 ? [token] : [], i));
+            input.Writer.Complete();
+            await run.WaitAsync(TimeSpan.FromSeconds(20));
+
+            var segments = new List<Segment>();
+            await foreach (var s in seg.Output.Reader.ReadAllAsync()) segments.Add(s);
+            Assert.NotEmpty(segments);
+            Assert.All(segments, s => Assert.EndsWith("-1700000000.5.aac", s.Name));
+            Assert.All(segments, s => Assert.Equal(1700000000.5, s.EventId));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -91,19 +92,25 @@ public sealed class HlsSegmenter
         }
         finally
         {
-            // If the input stream ends OR the task is stopped (outlet disabled in config),
-            // ensure remaining PCM is encoded and the final segment is emitted
-            // so it still gets uploaded to S3.
-            await _encoder.FlushAsync().ConfigureAwait(false);
+            try
+            {
+                // If the input stream ends OR the task is stopped (outlet disabled in config),
+                // ensure remaining PCM is encoded and the final segment is emitted
+                // so it still gets uploaded to S3.
+                await _encoder.FlushAsync().ConfigureAwait(false);
 
-            // Output is drained without waiting for the length limits, so a short final segment is
-            // still emitted.
-            var seg = DrainSegment(_currentSegmentBytes);
-            if (seg is not null)
-                await Output.Writer.WriteAsync(seg, CancellationToken.None).ConfigureAwait(false);
-
-            _encoder!.Dispose();
-            Output.Writer.Complete();
+                // Output is drained without waiting for the length limits, so a short final segment is
+                // still emitted.
+                var seg = DrainSegment(_currentSegmentBytes);
+                if (seg is not null)
+                    await Output.Writer.WriteAsync(seg, CancellationToken.None).ConfigureAwait(false);
+            }
+            finally
+            {
+                // A failed flush or final write still releases the encoder and ends the output.
+                _encoder!.Dispose();
+                Output.Writer.Complete();
+            }
         }
     }
 
@@ -155,9 +162,9 @@ public sealed class HlsSegmenter
         {
             if (_currentToken is not null)
             {
-                // The token name must parse as a number (event time in seconds); otherwise this
-                // throws and ends the run.
-                var eventTime = double.Parse(_currentToken.Name);
+                // The token name must parse as a number (event time in seconds, '.' as decimal
+                // point whatever the host culture); otherwise this throws and ends the run.
+                var eventTime = double.Parse(_currentToken.Name, CultureInfo.InvariantCulture);
                 _currentSegmentStartTime = eventTime;
             }
 

@@ -263,6 +263,11 @@ public sealed class IcyStreamer : IDisposable
         {
             stream?.Dispose();
             tcp?.Dispose();
+            // A connect attempt the loop has not taken up still owns its socket, now or when it
+            // completes.
+            if (stream == null)
+                _ = connectTask.ContinueWith(t => { if (t.Result is var (c, s)) { s.Dispose(); c.Dispose(); } },
+                    TaskContinuationOptions.OnlyOnRanToCompletion);
         }
     }
 
@@ -457,13 +462,14 @@ public sealed class IcyStreamer : IDisposable
         try
         {
             // The client is created on first push and its credentials are fixed from then on.
-            // Dispose releases it.
+            // Dispose releases it. When two first pushes race, the losing client is released.
             if (_adminHttp == null)
             {
                 string user = string.IsNullOrEmpty(_config.User) ? "source" : _config.User;
                 string auth = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(user + ":" + _config.Password));
-                _adminHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-                _adminHttp.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", auth);
+                var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", auth);
+                if (Interlocked.CompareExchange(ref _adminHttp, http, null) != null) http.Dispose();
             }
 
             // When a replacement is configured and the flip-bit check applies to this card,

@@ -166,7 +166,8 @@ public sealed class MetaApiClient
                 _logger.LogWarning("Post API POST {Url} → {Status}: {Body}",
                     url, (int)response.StatusCode, body);
         }
-        catch (OperationCanceledException) { }
+        // Only the caller's cancellation is quiet; the client's own timeout is logged below.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Post API POST {Url} failed.", url);
