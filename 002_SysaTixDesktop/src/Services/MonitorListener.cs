@@ -56,6 +56,10 @@ public sealed class MonitorListener : IDisposable
             return;
         }
 
+        // A stream the engine closed, or a connect that failed, leaves its socket, token source and
+        // output device behind; they are released before new ones are made.
+        await StopAsync();
+
         _ws = new ClientWebSocket();
         if (!string.IsNullOrEmpty(_token))
         {
@@ -140,6 +144,12 @@ public sealed class MonitorListener : IDisposable
         {
         }
 
+        // Awaited before anything is disposed, so the loop never touches a disposed socket or token
+        // source; its exceptions are swallowed because teardown must finish. It resumes off the UI
+        // thread, so Dispose blocking that thread cannot deadlock on it.
+        try { if (_pump is not null) { await _pump.ConfigureAwait(false); } } catch { }
+        _pump = null;
+
         try { _output?.Stop(); } catch { }
         _output?.Dispose();
         _output = null;
@@ -149,11 +159,6 @@ public sealed class MonitorListener : IDisposable
         _ws = null;
         _cts?.Dispose();
         _cts = null;
-
-        // Awaited last so the loop has observed cancellation; its exceptions are swallowed because
-        // teardown must finish.
-        try { if (_pump is not null) { await _pump; } } catch { }
-        _pump = null;
     }
 
     public void Dispose()
