@@ -264,6 +264,9 @@ public partial class MainWindow : Window
         try
         {
             using var resp = await _artHttp.GetAsync(url);
+            // A newer track has asked for other art since this fetch began, so this older result
+            // must not overwrite it on screen or in the cache.
+            if (!string.Equals(url, _lastArtUrl, StringComparison.Ordinal)) return;
             if (!resp.IsSuccessStatusCode)
             {
                 await Dispatcher.UIThread.InvokeAsync(() => SetArt(null));
@@ -271,6 +274,7 @@ public partial class MainWindow : Window
             }
 
             var bytes = await resp.Content.ReadAsByteArrayAsync();
+            if (!string.Equals(url, _lastArtUrl, StringComparison.Ordinal)) return;
             // The art bytes are cached before decoding. Bytes that fail to decode are still
             // written, and a later restore will then throw and be swallowed by its catch.
             WriteAlbumArtCache(bytes);
@@ -280,7 +284,8 @@ public partial class MainWindow : Window
         }
         catch
         {
-            await Dispatcher.UIThread.InvokeAsync(() => SetArt(null));
+            if (string.Equals(url, _lastArtUrl, StringComparison.Ordinal))
+                await Dispatcher.UIThread.InvokeAsync(() => SetArt(null));
         }
     }
 
@@ -308,8 +313,11 @@ public partial class MainWindow : Window
         var fallback = this.FindControl<TextBlock>("NpArtFallback");
         if (img != null)
         {
+            // The replaced bitmap is shown nowhere else, so its native memory is released here.
+            var previous = img.Source as Avalonia.Media.Imaging.Bitmap;
             img.Source = bmp;
             img.IsVisible = bmp != null;
+            if (!ReferenceEquals(previous, bmp)) previous?.Dispose();
         }
         if (fallback != null) fallback.IsVisible = bmp == null;
     }
@@ -472,14 +480,15 @@ public partial class MainWindow : Window
                 var resp = await _engine.ImportProfileAsync(json);
                 if (!resp.IsSuccessStatusCode)
                 {
-                    // The error body is read and discarded. A failed import shows nothing to the
-                    // user.
-                    await resp.Content.ReadAsStringAsync();
+                    // The engine's error body is shown, so a failed import is not taken for a
+                    // success.
+                    var error = await resp.Content.ReadAsStringAsync();
+                    await LicenseGate.ShowNoticeAsync(this, "Profile Import Failed", $"{file.Name}: HTTP {(int)resp.StatusCode} {error}");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Best-effort; the drop is silently ignored on failure.
+                await LicenseGate.ShowNoticeAsync(this, "Profile Import Failed", $"{file.Name}: {ex.Message}");
             }
         }
     }
