@@ -139,7 +139,7 @@ public sealed class MountEditDialog : Window
                 && !string.Equals(_nameInput.Text, existing.Name, System.StringComparison.Ordinal)
                 && _passInput.Tag is string tag && tag == "redacted")
             {
-                _passInput.Tag = null;
+                _passInput.Tag = "renamed";
                 _passInput.Watermark = "(re-enter on rename)";
             }
         };
@@ -262,6 +262,7 @@ public sealed class MountEditDialog : Window
         if (type != "Futuri" && host.Length == 0) { _errorLabel.Text = "Host is required."; return; }
         if (user.Length == 0) { _errorLabel.Text = "Radio ID / Username is required."; return; }
         if (path.Length == 0) { _errorLabel.Text = "Mount / Stream Name is required."; return; }
+        if (_passInput.Tag is "renamed" && passNew.Length == 0) { _errorLabel.Text = "Re-enter the password for the renamed mount."; return; }
 
         // Keys are collected in the order of the FuturiNodes table, not the order they were
         // checked.
@@ -325,8 +326,8 @@ public sealed class MountEditDialog : Window
         }
 
         // A stored password is kept only while the tag still says "redacted" and the box is empty;
-        // once the name changes the tag is cleared, so a blank box then submits an empty password
-        // instead of the sentinel.
+        // once the name changes the tag says "renamed" and a blank box is refused above, so the
+        // password typed then is submitted instead of the sentinel.
         var passSubmitted = (_passInput.Tag is string tag && tag == "redacted" && passNew.Length == 0)
             ? "***REDACTED***"
             : passNew;
