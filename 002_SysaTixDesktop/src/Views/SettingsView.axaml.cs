@@ -54,13 +54,15 @@ public partial class SettingsView : UserControl
                 {
                     ["IcyCategoryReplacement"] = text,
                 };
-                // Failures are swallowed here; nothing is shown, and the value is only retried on
-                // the next edit.
-                await _engine.PatchSettingsAsync(patch);
+                // A failure is shown in the footer; the value is only retried on the next edit.
+                var resp = await _engine.PatchSettingsAsync(patch);
+                if (!resp.IsSuccessStatusCode)
+                    Dispatcher.UIThread.Post(() => ShowFooter($"✗ Category replacement save failed: HTTP {(int)resp.StatusCode}", true));
             }
-            catch
+            catch (Exception ex)
             {
                 // Engine offline etc. — user can re-edit to retry.
+                Dispatcher.UIThread.Post(() => ShowFooter($"✗ Category replacement: {ex.Message}", true));
             }
         }, null, 500, System.Threading.Timeout.Infinite);
     }
@@ -636,25 +638,29 @@ public partial class SettingsView : UserControl
             ?? Path.Combine(AppContext.BaseDirectory, "SysaTix.Desktop.exe");
 
         // PowerShell that polls /api/version up to ~5 min for a version
-        // different from $before, then spawns the exe.
+        // different from $before, then spawns the exe. If none shows up in time,
+        // the exe is spawned only when this desktop process has gone, never beside it.
         string psScript = $@"
 $cur = '{before}'
 $exe = '{exePath.Replace("'", "''")}'
 # Wait up to 5 min for the service to come back up reporting a different
 # version than what was running when the update was triggered.
 $deadline = (Get-Date).AddMinutes(5)
+$updated = $false
 while ((Get-Date) -lt $deadline) {{
     try {{
         $r = Invoke-WebRequest -Uri 'http://localhost:5100/api/version' -UseBasicParsing -TimeoutSec 3
         if ($r.StatusCode -eq 200) {{
             $v = ($r.Content | ConvertFrom-Json).current
-            if ($v -and $v -ne $cur) {{ break }}
+            if ($v -and $v -ne $cur) {{ $updated = $true; break }}
         }}
     }} catch {{ }}
     Start-Sleep -Seconds 2
 }}
 Start-Sleep -Seconds 2
-Start-Process -FilePath $exe
+if ($updated -or -not (Get-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue)) {{
+    Start-Process -FilePath $exe
+}}
 ";
         // The whole script is passed inline through -Command, so embedded double quotes are
         // backslash-escaped to keep the argument in one piece; single quotes in the exe path were
