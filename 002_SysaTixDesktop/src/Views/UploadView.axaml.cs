@@ -103,7 +103,7 @@ public partial class UploadView : UserControl
             var ports = await _engine.GetComPortsAsync();
             await Dispatcher.UIThread.InvokeAsync(() => ApplyGpioComPorts(ports));
         }
-        catch { }
+        catch (Exception ex) { ShowFooter("✗ COM port scan: " + ex.Message, true); }
     }
 
     /// <summary>
