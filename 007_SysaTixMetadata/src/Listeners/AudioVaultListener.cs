@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -46,7 +47,7 @@ public sealed class AudioVaultListener : XmlTcpListenerBase
         var durStr = Attr(evt, "Duration", "Length");
 
         // An unparsable or missing duration becomes 0, so EndsAt equals StartsAt.
-        var durMs = double.TryParse(durStr, out var d) ? d : 0.0;
+        var durMs = double.TryParse(durStr, CultureInfo.InvariantCulture, out var d) ? d : 0.0;
         // Example: "215" becomes 215000 ms, while "215000" is kept as is; a real 9.5 s length sent
         // in milliseconds would become 9500000 ms.
         if (durMs > 0 && durMs < 10_000) durMs *= 1000; // values below 10000 are taken as seconds

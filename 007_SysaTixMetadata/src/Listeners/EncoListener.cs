@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -55,7 +56,7 @@ public sealed class EncoListener : TcpServerListenerBase
         var cart     = parts.Length > 3 ? parts[3].Trim() : string.Empty;
         // Duration is taken as milliseconds and is not trimmed, so " 215000" with a leading space
         // is parsed as written by double.TryParse.
-        var durMs    = parts.Length > 4 && double.TryParse(parts[4], out var d) ? d : 0.0;
+        var durMs    = parts.Length > 4 && double.TryParse(parts[4], CultureInfo.InvariantCulture, out var d) ? d : 0.0;
 
         var category   = _categoryMapper.Map(origCat, cart);
         // The dedupe key is category plus cart, so a new title on the same cart and category is

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -72,7 +73,7 @@ public sealed class FaaiListener : TcpServerListenerBase
         var title    = parts[offset + 1].Trim();
         var category = parts.Length > offset + 3 ? parts[offset + 3].Trim() : string.Empty;
         var type     = parts.Length > offset + 2 ? parts[offset + 2].Trim() : string.Empty;
-        var durSec   = parts.Length > offset + 4 && double.TryParse(parts[offset + 4].Trim(), out var ds) ? ds : 0.0;
+        var durSec   = parts.Length > offset + 4 && double.TryParse(parts[offset + 4].Trim(), CultureInfo.InvariantCulture, out var ds) ? ds : 0.0;
         // Airserver sends seconds, so 215 becomes 215000 ms.
         var durMs    = durSec * 1000.0;
 

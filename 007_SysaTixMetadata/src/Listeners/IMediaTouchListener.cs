@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -39,7 +40,7 @@ public sealed class IMediaTouchListener : XmlTcpListenerBase
         var cart   = Attr(evt, "Cart", "CartName", "cart", "ID");
         var durStr = Attr(evt, "Duration", "Length");
 
-        var durMs = double.TryParse(durStr, out var d) ? d : 0.0;
+        var durMs = double.TryParse(durStr, CultureInfo.InvariantCulture, out var d) ? d : 0.0;
         // Example: "240" seconds becomes 240000 ms; a real millisecond value under 10000 is
         // multiplied too.
         if (durMs > 0 && durMs < 10_000) durMs *= 1000; // values below 10000 are taken as seconds

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -33,7 +34,7 @@ public sealed class MaestroListener : XmlTcpListenerBase
         var cart   = Attr(np, "Cart", "CartID", "cart", "CutID");
         var durStr = Attr(np, "Duration", "Length", "RunTime");
 
-        var durMs = double.TryParse(durStr, out var d) ? d : 0.0;
+        var durMs = double.TryParse(durStr, CultureInfo.InvariantCulture, out var d) ? d : 0.0;
         // Example: "180" becomes 180000 ms; "180000" is kept as milliseconds.
         if (durMs > 0 && durMs < 10_000) durMs *= 1000; // values below 10000 are taken as seconds
 

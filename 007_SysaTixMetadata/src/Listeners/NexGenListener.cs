@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;
@@ -40,7 +41,7 @@ public sealed class NexGenListener : UdpListenerBase
             string cart     = GetField(root, "Cart", "CART", "cart", "ID", "id");
             // NexGen sends duration in seconds; converting here means "215.5" becomes 215500 ms. A
             // missing or unparsable value gives 0, so EndsAt equals StartsAt.
-            double duration = double.TryParse(GetField(root, "Duration", "DURATION"), out double d) ? d * 1000d : 0;
+            double duration = double.TryParse(GetField(root, "Duration", "DURATION"), CultureInfo.InvariantCulture, out double d) ? d * 1000d : 0;
 
             string internalCategory = _categoryMapper.Map(category, cart, string.Empty);
             // The duplicate key is category plus cart, not title. Two different songs that share

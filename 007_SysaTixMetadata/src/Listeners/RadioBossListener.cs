@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Sockets;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
@@ -34,7 +35,7 @@ public sealed class RadioBossListener : XmlTcpListenerBase
         string category = Attr(np, "Category", "Type", "category");
         string cart     = Attr(np, "CartName", "Cart", "cart", "Filename");
 
-        double duration = double.TryParse(Attr(np, "Duration", "Length"), out double dv) ? dv : 0;
+        double duration = double.TryParse(Attr(np, "Duration", "Length"), CultureInfo.InvariantCulture, out double dv) ? dv : 0;
         // RadioBOSS reports in seconds — convert to ms
         if (duration > 0 && duration < 10000) duration *= 1000;
 

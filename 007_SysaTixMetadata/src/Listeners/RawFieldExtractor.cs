@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -118,7 +119,7 @@ public static class RawFieldExtractor
             return null;
 
         // Parse duration
-        double.TryParse(duration, out double dv);
+        double.TryParse(duration, CultureInfo.InvariantCulture, out double dv);
         // With the Seconds unit, "180.5" gives 180500 ms. Otherwise the value is used as-is.
         double durationMs = config.DurationUnit == DurationUnit.Seconds ? dv * 1000 : dv;
 

@@ -1,5 +1,6 @@
 namespace SysaTix.Metadata.Listeners;
 
+using System.Globalization;
 using System.Net;
 using System.Xml.Linq;
 
@@ -45,7 +46,7 @@ public sealed class ZettaListener : UdpListenerBase
             string artist = ReadAttr(["ArtistName", "Artist", "artist"], root);
             string category = ReadAttr(["Category", "CAT", "category"], root);
             string cut = ReadAttr(["CutID", "Cut", "Cart", "cart"], root);
-            double durationMs = double.TryParse(ReadAttr(["Length", "Duration"], root), out double secs)
+            double durationMs = double.TryParse(ReadAttr(["Length", "Duration"], root), CultureInfo.InvariantCulture, out double secs)
                 ? secs * 1000.0
                 : 0;
 
