@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
+using SysaTix.Core.Models;
 using SysaTix.Metadata.Listeners;
 using SysaTix.Metadata.WideOrbit;
 
@@ -82,6 +83,39 @@ public class CustomListenerTests
         Assert.Equal(port, suggested.Port);
         Assert.Equal(("Song Q", "Artist Q", "MUS", "5", 200000d),
             RawFieldExtractor.ExtractCardFields(packet, suggested.Format, suggested));
+    }
+
+    [Fact]
+    public async Task Tcp_xml_document_split_after_an_inner_closing_tag_waits_for_its_root_end()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var listener = new CustomListener(
+            new CustomListenerConfig
+            {
+                Mode = CustomSourceMode.TcpServer, Port = port, BindIp = "127.0.0.1",
+                TitleField = "title", ArtistField = "artist",
+            },
+            new CategoryMapper(), NullLogger<CustomListener>.Instance);
+        var got = new TaskCompletionSource<Card>(TaskCreationOptions.RunContinuationsAsynchronously);
+        listener.CardsReady += cards => got.TrySetResult(cards[0]);
+
+        using var cts = new CancellationTokenSource();
+        Task run = listener.RunAsync(cts.Token);
+        using var client = new TcpClient();
+        await client.ConnectAsync("127.0.0.1", port);
+        var stream = client.GetStream();
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("<NowPlaying><title>Split</title>"));
+        await Task.Delay(300);
+        // The connection stays open: the card must come from the reads, not the final flush.
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("<artist>Band</artist></NowPlaying>"));
+        var card = await got.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        cts.Cancel();
+        await run;
+
+        Assert.Equal(("Split", "Band"), (card.Title, card.Artist));
     }
 
     [Fact]

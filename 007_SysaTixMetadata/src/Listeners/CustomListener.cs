@@ -46,6 +46,11 @@ public sealed class CustomListener : IAutomationListener, IDisposable
     /// detected format and kept for the listener's lifetime.
     /// </summary>
     private CustomParserFormat _resolvedFormat;
+    /// <summary>
+    /// Taken for each packet, so sources connected at once share the state above one packet at a
+    /// time.
+    /// </summary>
+    private readonly Lock _packetLock = new();
 
     // ── Event ─────────────────────────────────────────────────────────────────
 
@@ -167,7 +172,8 @@ public sealed class CustomListener : IAutomationListener, IDisposable
                     client.Client.RemoteEndPoint);
 
                 // Each client runs on its own without being awaited, so several sources can be
-                // connected at once; they all share the dedupe state and the resolved format.
+                // connected at once; they all share the dedupe state and the resolved format, which
+                // HandlePacket guards with its lock.
                 _ = HandleTcpClientAsync(client, ct);
             }
         }
@@ -247,7 +253,7 @@ public sealed class CustomListener : IAutomationListener, IDisposable
     /// Attempts to pull one complete packet out of the accumulated TCP buffer using
     /// this framing order:
     ///   1. Null byte \0 — explicit hard terminator
-    ///   2. XML — everything up to the last '&gt;' in buffers that start with '&lt;' and hold a closing tag
+    ///   2. XML — the first complete root element in buffers that start with '&lt;' and hold a closing tag
     ///   3. Newline \n — soft boundary for Delimiter-framed systems
     ///
     /// XML framing is tried before newline so that XML streams with no embedded
@@ -263,25 +269,16 @@ public sealed class CustomListener : IAutomationListener, IDisposable
         {
             packet = bufStr[..nullIdx].Trim();
             buffer.Remove(0, nullIdx + 1);
-            // An empty segment is removed but reports false, so the caller's loop ends early and
-            // the rest waits for the next read.
-            return !string.IsNullOrWhiteSpace(packet);
+            // An empty segment is removed and reported too; HandlePacket skips it and the caller
+            // goes on extracting the packets behind it.
+            return true;
         }
 
         // 2. XML element framing — buffer starts with '<' and contains '</'
-        //    Extract through the last '>' in the buffer.
+        //    Extract through the end of the first complete root element; an unfinished one waits
+        //    in the buffer for the next read.
         if (bufStr.TrimStart().StartsWith('<') && bufStr.Contains("</"))
-        {
-            var lastClose = bufStr.LastIndexOf('>');
-            // Everything up to the last '>' is taken, so several whole XML documents in one read
-            // become one packet, and an unfinished document that follows is cut at its last '>'.
-            if (lastClose >= 0 && bufStr.IndexOf("</") <= lastClose)
-            {
-                packet = bufStr[..(lastClose + 1)].Trim();
-                buffer.Remove(0, lastClose + 1);
-                return !string.IsNullOrWhiteSpace(packet);
-            }
-        }
+            return XmlPacketFramer.TryExtract(buffer, out packet);
 
         // 3. Newline — soft boundary for Delimiter-framed systems
         var nlIdx = bufStr.IndexOf('\n');
@@ -290,7 +287,8 @@ public sealed class CustomListener : IAutomationListener, IDisposable
             // CRLF and LF line endings both work; Trim also removes leading spaces.
             packet = bufStr[..nlIdx].TrimEnd('\r').Trim();
             buffer.Remove(0, nlIdx + 1);
-            return !string.IsNullOrWhiteSpace(packet);
+            // A blank line is reported too, so the lines behind it are not left waiting.
+            return true;
         }
 
         packet = string.Empty;
@@ -331,6 +329,7 @@ public sealed class CustomListener : IAutomationListener, IDisposable
     private void HandlePacket(string raw, DateTimeOffset arrivedAt)
     {
         if (string.IsNullOrWhiteSpace(raw)) return;
+        using var scope = _packetLock.EnterScope();
 
         // Auto-detect the format on the first packet; cache for subsequent packets.
         if (_resolvedFormat == CustomParserFormat.Auto)
