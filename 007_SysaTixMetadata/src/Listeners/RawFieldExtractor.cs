@@ -447,9 +447,10 @@ public static class RawFieldExtractor
         };
 
         // The first five sniffed keys, in dictionary order, are labelled with the chosen title,
-        // artist, category, cart and duration names. Every later column becomes "Skip".
+        // artist, category, cart and duration names. Every later column becomes "Skip". The
+        // delimiter is written as a JSON string, so a tab comes out as "\t".
         string delimited = format is CustomParserFormat.Delimited
-            ? $",\n  \"Delimiter\": \"{currentConfig.Delimiter}\",\n  \"DelimitedFields\": [{string.Join(", ", sniffedFields.Keys.Select((k, i) => $"\"{(i < 5 ? new[]{title,artist,category,cart,duration}[i] : "Skip")}\""))}]"
+            ? $",\n  \"Delimiter\": {JsonSerializer.Serialize(currentConfig.Delimiter)},\n  \"DelimitedFields\": [{string.Join(", ", sniffedFields.Keys.Select((k, i) => $"\"{(i < 5 ? new[]{title,artist,category,cart,duration}[i] : "Skip")}\""))}]"
             : string.Empty;
 
         // DurationUnit is always emitted as Milliseconds, whatever the sniffed data looks like.

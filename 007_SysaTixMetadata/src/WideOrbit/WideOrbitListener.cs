@@ -107,8 +107,10 @@ public sealed class WideOrbitListener : IAutomationListener, IDisposable
                 while (TryExtractPacket(buffer, out var xml))
                 {
                     var records = _parser.Parse(xml);
+                    // Clients connected at once share the one translator, so it takes one packet
+                    // at a time.
                     if (records.Count > 0)
-                        _translator.Process(records, DateTimeOffset.UtcNow);
+                        lock (_translator) _translator.Process(records, DateTimeOffset.UtcNow);
                 }
             }
         }
