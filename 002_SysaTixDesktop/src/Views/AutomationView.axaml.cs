@@ -55,6 +55,10 @@ namespace SysaTix.Desktop.Views
             _engine.SnifferAiMapping += m => Dispatcher.UIThread.Post(() => ApplyAiMapping(m));
             // Settings are fetched once the view is attached, not during construction.
             Loaded += async (_, _) => await LoadAsync();
+            // A running sniffer's poll pauses while the view is detached and resumes when it is
+            // attached again.
+            Unloaded += (_, _) => _sniffPollTimer?.Stop();
+            Loaded += (_, _) => { if (this.FindControl<Button>("SniffStopBtn")?.IsVisible == true) _sniffPollTimer?.Start(); };
         }
 
         /// <summary>
