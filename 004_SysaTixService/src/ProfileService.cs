@@ -121,7 +121,8 @@ public sealed class ProfileService
 
     /// <summary>
     /// Returns the file contents (UTF-8 bytes) wrapped in the envelope,
-    /// or null if the profile file is missing. With redacting options the
+    /// or null if the profile file is missing or, with redacting options,
+    /// cannot be read as a profile envelope. With redacting options the
     /// envelope metadata (schemaVersion, name, description, createdAt) is
     /// preserved verbatim and an <c>exportedAt</c> timestamp is added.
     /// </summary>
@@ -150,7 +151,7 @@ public sealed class ProfileService
             if (settings is null) return File.ReadAllBytes(filePath);
 
             // GetProperty throws when schemaVersion, name or createdAt is absent, which lands in
-            // the catch and returns the raw bytes.
+            // the catch and exports nothing.
             var envelope = new JsonObject
             {
                 ["schemaVersion"] = root.GetProperty("schemaVersion").GetInt32(),
@@ -164,8 +165,9 @@ public sealed class ProfileService
         }
         catch
         {
-            // On any parse/serialize failure fall back to raw bytes.
-            return File.ReadAllBytes(filePath);
+            // On any parse/serialize failure nothing is exported: the raw bytes would carry the
+            // secrets unmasked.
+            return null;
         }
     }
 

@@ -84,6 +84,33 @@ public class EngineApiTests(EngineFixture engine)
     }
 
     [Fact]
+    public async Task Profile_export_of_an_envelope_with_odd_metadata_never_shows_the_secrets()
+    {
+        Directory.CreateDirectory(ProfileService.ProfilesDir);
+        var envelopes = new[]
+        {
+            new JsonObject { ["schemaVersion"] = 1, ["name"] = "no-created-" + Guid.NewGuid().ToString("N")[..8], ["settings"] = new JsonObject { ["MetaApiKey"] = "meta-secret" } },
+            new JsonObject { ["schemaVersion"] = 1, ["name"] = "odd-desc-" + Guid.NewGuid().ToString("N")[..8], ["description"] = 5, ["createdAt"] = DateTime.UtcNow.ToString("o"), ["settings"] = new JsonObject { ["MetaApiKey"] = "meta-secret" } },
+        };
+        using var http = new HttpClient();
+        foreach (var envelope in envelopes)
+        {
+            string name = envelope["name"]!.GetValue<string>();
+            string path = Path.Combine(ProfileService.ProfilesDir, ProfileService.SlugOf(name) + ".json");
+            await File.WriteAllTextAsync(path, envelope.ToJsonString());
+            try
+            {
+                using var export = await http.GetAsync(Client.ProfileExportUrl(name));
+                Assert.DoesNotContain("meta-secret", await export.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+
+    [Fact]
     public async Task Diagnostics_bundle_holds_the_log_and_masked_settings()
     {
         await Client.PatchSettingsAsync(new JsonObject { ["s3AccessKey"] = "AKIA-SECRET" });
