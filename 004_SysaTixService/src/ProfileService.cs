@@ -58,8 +58,8 @@ public sealed class ProfileService
                 var name = root.TryGetProperty("name", out var n) ? n.GetString() ?? "" : Path.GetFileNameWithoutExtension(file);
                 var description = root.TryGetProperty("description", out var d) ? d.GetString() : null;
                 // Unparseable or non-string createdAt values fall back to the file's creation time
-                // in UTC.
-                var createdAt = root.TryGetProperty("createdAt", out var c) && c.ValueKind == JsonValueKind.String && DateTime.TryParse(c.GetString(), out var dt)
+                // in UTC; a stored UTC stamp stays UTC.
+                var createdAt = root.TryGetProperty("createdAt", out var c) && c.ValueKind == JsonValueKind.String && DateTime.TryParse(c.GetString(), null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
                     ? dt
                     : File.GetCreationTimeUtc(file);
                 summaries.Add(new ProfileSummary(name, description, createdAt));
