@@ -16,11 +16,21 @@ public sealed class WorkerController
     private CancellationTokenSource _deliveryResetCts = new CancellationTokenSource();
 
     /// <summary>Triggered whenever an automation worker restart is requested.</summary>
-    public CancellationToken AutomationResetToken => _automationResetCts.Token;
+    public CancellationToken AutomationResetToken => TokenOf(_automationResetCts);
     /// <summary>Triggered whenever an audio worker restart is requested.</summary>
-    public CancellationToken AudioResetToken => _audioResetCts.Token;
+    public CancellationToken AudioResetToken => TokenOf(_audioResetCts);
     /// <summary>Triggered whenever a delivery worker restart is requested.</summary>
-    public CancellationToken DeliveryResetToken => _deliveryResetCts.Token;
+    public CancellationToken DeliveryResetToken => TokenOf(_deliveryResetCts);
+
+    /// <summary>
+    /// A source read just before a concurrent restart may already be disposed; it was cancelled
+    /// first, so its token is reported as a cancelled one.
+    /// </summary>
+    private static CancellationToken TokenOf(CancellationTokenSource cts)
+    {
+        try { return cts.Token; }
+        catch (ObjectDisposedException) { return new CancellationToken(canceled: true); }
+    }
 
     /// <summary>Current automation worker status.</summary>
     public WorkerStatus AutomationStatus { get; set; } = WorkerStatus.Stopped;

@@ -111,6 +111,22 @@ public class EngineApiTests(EngineFixture engine)
     }
 
     [Fact]
+    public void Reset_token_read_during_a_restart_does_not_throw()
+    {
+        var workers = new WorkerController();
+        using var done = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        var restarts = Task.Run(() =>
+        {
+            while (!done.IsCancellationRequested)
+                workers.RequestAutomationRestart();
+        });
+
+        while (!done.IsCancellationRequested)
+            _ = workers.AutomationResetToken;
+        restarts.Wait();
+    }
+
+    [Fact]
     public async Task Diagnostics_bundle_holds_the_log_and_masked_settings()
     {
         await Client.PatchSettingsAsync(new JsonObject { ["s3AccessKey"] = "AKIA-SECRET" });
