@@ -390,7 +390,7 @@ public sealed partial class LdrPusher : IDisposable
                 // and does count as a failed attempt.
                 return false;
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 // The URL is passed through MaskKey so the API key never reaches the log; only the

@@ -3,7 +3,10 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using SysaTix.Desktop.Services;
 using SysaTix.Service.Hubs;
 
@@ -111,6 +114,26 @@ public class EngineApiTests(EngineFixture engine)
     }
 
     [Fact]
+    public async Task Ldr_heartbeat_attempt_that_times_out_is_retried()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var settings = new SysaTixSettings { LdrEnabled = true, LdrApiKey = "key", LdrApiUrl = $"http://127.0.0.1:{port}/" };
+        using var pusher = new LdrPusher(new FixedOptions(settings), NullLogger<LdrPusher>.Instance);
+        var server = Task.Run(async () =>
+        {
+            // The first attempt gets no answer and runs into the 30 s client timeout.
+            using var silent = await listener.AcceptTcpClientAsync();
+            using var second = await listener.AcceptTcpClientAsync();
+            return await AnswerOneRequestAsync(second, "{\"server_up\":true}");
+        });
+
+        Assert.True(await pusher.HeartbeatAsync(CancellationToken.None));
+        Assert.Contains("method=Station.HeartbeatEcho", await server.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public void Reset_token_read_during_a_restart_does_not_throw()
     {
         var workers = new WorkerController();
@@ -188,5 +211,38 @@ public class EngineApiTests(EngineFixture engine)
         Assert.Equal([true, false, true, false], dto.BandGated);
         Assert.Equal((7, true), (dto.ClipsRepaired, dto.IsWarmingUp));
         Assert.Equal("segment-1.aac/1234/5/aac/48k", await segment.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    /// <summary>Reads one HTTP request from <paramref name="client"/>, answers it with <paramref name="json"/>
+    /// and returns the request line and headers.</summary>
+    private static async Task<string> AnswerOneRequestAsync(TcpClient client, string json)
+    {
+        var stream = client.GetStream();
+        var received = new MemoryStream();
+        var buffer = new byte[65536];
+        int headLength = -1;
+        long total = long.MaxValue;
+        while (received.Length < total)
+        {
+            int n = await stream.ReadAsync(buffer);
+            if (n == 0) break;
+            received.Write(buffer, 0, n);
+            if (headLength < 0 && (headLength = Encoding.Latin1.GetString(received.ToArray()).IndexOf("\r\n\r\n")) >= 0)
+            {
+                var length = Regex.Match(Encoding.Latin1.GetString(received.ToArray(), 0, headLength), @"Content-Length: (\d+)", RegexOptions.IgnoreCase);
+                total = headLength + 4 + (length.Success ? long.Parse(length.Groups[1].Value) : 0);
+            }
+        }
+        byte[] body = Encoding.UTF8.GetBytes(json);
+        await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+        await stream.WriteAsync(body);
+        return Encoding.UTF8.GetString(received.ToArray(), 0, Math.Max(headLength, 0));
+    }
+
+    private sealed class FixedOptions(SysaTixSettings value) : IOptionsMonitor<SysaTixSettings>
+    {
+        public SysaTixSettings CurrentValue => value;
+        public SysaTixSettings Get(string? name) => value;
+        public IDisposable? OnChange(Action<SysaTixSettings, string?> listener) => null;
     }
 }
