@@ -69,7 +69,8 @@ public sealed partial class LdrPusher : IDisposable
         _ = PostNowPlayingAsync(card, CancellationToken.None);
     }
 
-    /// <summary>One now-playing POST; the outcome is only logged. Cancellation is silent.</summary>
+    /// <summary>One now-playing POST; the outcome is only logged. Cancellation is silent; the client timeout is
+    /// logged as a failure.</summary>
     private async Task PostNowPlayingAsync(Card card, CancellationToken ct)
     {
         var s = _options.CurrentValue;
@@ -83,13 +84,13 @@ public sealed partial class LdrPusher : IDisposable
         }
         try
         {
-            var form = BuildNowPlayingForm(s, card, out string songId, out string ts);
-            var resp = await _http.PostAsync(url, form, ct);
+            using var form = BuildNowPlayingForm(s, card, out string songId, out string ts);
+            using var resp = await _http.PostAsync(url, form, ct);
             resp.EnsureSuccessStatusCode();
             _logger.LogInformation("LDR NowPlaying posted: [{Cat}] {Artist} – {Title} (songID={SongId}, cart='{Cart}', timestamp={Ts})",
                 card.Category, card.Artist, card.Title, songId, card.Cart, ts);
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "LDR PostNowPlaying failed ({Url}).", url);
@@ -372,7 +373,7 @@ public sealed partial class LdrPusher : IDisposable
         {
             try
             {
-                var form = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("client", ClientName) });
+                using var form = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("client", ClientName) });
                 using var resp = await _http.PostAsync(url, form, ct);
                 // A non-2xx status throws here, so it is retried like a network error.
                 resp.EnsureSuccessStatusCode();
