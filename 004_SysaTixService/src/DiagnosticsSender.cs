@@ -77,8 +77,9 @@ public sealed class DiagnosticsSender
         var customerKey = _license.LicenseKey ?? "(unlicensed)";
         var stationName = _options.CurrentValue.StationName ?? "(unset)";
 
-        // A new client per send; acceptable for a rare, operator-triggered upload.
-        using var http = new HttpClient();
+        // A new client per send; acceptable for a rare, operator-triggered upload. Header values
+        // go out as UTF-8, so a station name with accented letters can be sent.
+        using var http = new HttpClient(new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => System.Text.Encoding.UTF8 });
         // 2-minute ceiling on the upload. Bundle is at most 50 MB; over a
         // typical 5 Mbit/s broadcast uplink that's ~80 seconds. Anything
         // beyond 2 minutes means the link is genuinely broken and we want
