@@ -290,7 +290,7 @@ public class ChunkLedgerWorker : BackgroundService
 
         // These are point-in-time process readings rather than window deltas. gen2 is the
         // cumulative count since the process started.
-        var proc = Process.GetCurrentProcess();
+        using var proc = Process.GetCurrentProcess();
         long rssMb = proc.WorkingSet64 / 1024 / 1024;
         int threadCount = proc.Threads.Count;
         int handleCount = proc.HandleCount;

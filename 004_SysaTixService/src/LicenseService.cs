@@ -371,7 +371,7 @@ namespace SysaTix.Service
             if (_licenseKey is null) return;
             try
             {
-                var proc = Process.GetCurrentProcess();
+                using var proc = Process.GetCurrentProcess();
                 var uptime = DateTime.UtcNow - proc.StartTime.ToUniversalTime();
                 int workingSetMb = (int)(proc.WorkingSet64 / 1024 / 1024);
                 int gcMemoryMb   = (int)(GC.GetTotalMemory(forceFullCollection: false) / 1024 / 1024);
