@@ -54,13 +54,14 @@ public sealed class ItunesArtService
 				return a;
 			}
 		}
-		catch (OperationCanceledException) { }
+		catch (OperationCanceledException) { return null; }
 		catch (Exception ex)
 		{
 			_logger.LogDebug(ex, "iTunes art lookup failed for [{Artist}] {Title}.", artist, title);
+			return null;
 		}
-		// Parse errors, missing "results", no usable artwork and cancellation all end here and are
-		// cached as null.
+		// No usable artwork ends here and is cached as null; a timeout, network or parse error is
+		// not cached, so the next lookup asks again.
 		_cache[key] = null;
 		return null;
 	}
