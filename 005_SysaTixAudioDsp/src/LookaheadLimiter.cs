@@ -144,11 +144,14 @@ public sealed class LookaheadLimiter
     /// <summary>Reset delay line and envelope (call on source switch).</summary>
     public void Reset()
     {
-        // Reset does not take _swapLock, so calling it during Process races with the audio thread.
-        Array.Clear(_delayL);
-        Array.Clear(_delayR);
-        Array.Fill(_delayGain, 1f);
-        _delayHead = 0;
-        _gainEnvelope = 1f;
+        // Takes _swapLock like SetLookahead, so a call from another thread waits for Process.
+        lock (_swapLock)
+        {
+            Array.Clear(_delayL);
+            Array.Clear(_delayR);
+            Array.Fill(_delayGain, 1f);
+            _delayHead = 0;
+            _gainEnvelope = 1f;
+        }
     }
 }
