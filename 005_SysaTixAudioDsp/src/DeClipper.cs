@@ -193,8 +193,9 @@ public sealed class DeClipper
         m0 = (p0 - pPre) * scale;
         m1 = (pPost - p1) * scale;
 
-        // limit tangents to prevent overshoot
-        var maxSwing = MathF.Max(MathF.Abs(p1 - p0) * 3f, 0.05f);
+        // limit tangents to prevent overshoot; the floor is 0.05 per sample step, rescaled like the
+        // tangents, so a peak between two like levels can still rise above them
+        var maxSwing = MathF.Max(MathF.Abs(p1 - p0) * 3f, 0.05f * scale);
         m0 = Math.Clamp(m0, -maxSwing, maxSwing);
         m1 = Math.Clamp(m1, -maxSwing, maxSwing);
     }

@@ -81,6 +81,20 @@ public class AudioChainTests
     }
 
     [Fact]
+    public void Declipper_rebuilds_the_peaks_of_a_clipped_sine_near_their_original_height()
+    {
+        float[] original = Sine(0.02, 1.5f, 200);
+        float[] clipped = original.Select(s => Math.Clamp(s, -1f, 1f)).ToArray();
+        var declipper = new DeClipper();
+
+        declipper.Process(clipped);
+
+        Assert.True(declipper.ClipsRepaired > 0);
+        Assert.InRange(clipped.Max(), 1.35f, 1.6f);
+        Assert.InRange(clipped.Min(), -1.6f, -1.35f);
+    }
+
+    [Fact]
     public void Resampler_keeps_a_tone_and_the_frame_count_across_calls()
     {
         var resampler = new StreamingLinearResampler(44100, Rate);
