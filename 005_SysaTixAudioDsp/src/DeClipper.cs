@@ -121,21 +121,20 @@ public sealed class DeClipper
 
                     st.InClip = false;
                     st.ClipLength = 0;
-                    // The next run's pre-points become the repaired boundary. PrePre takes the old
-                    // start point p0 rather than the real second-to-last sample.
-                    st.PrePre = st.P0;
+                    // The next run's pre-points become the repaired boundary: p1 and the sample
+                    // before it, or the old start point p0 when that sample was in an earlier block.
+                    st.PrePre = i > 0 ? buf[(i - 1) * stride + ch] : st.P0;
                     st.Pre = p1;
                 }
                 else
                 {
                     st.ClipLength++;
-                    // Abandoned runs keep their clipped values. The remaining clipped samples then
-                    // start a fresh run on the next frame.
+                    // Abandoned runs keep their clipped values. The run stays open to its end, where
+                    // it is counted once, so its rest is not rebuilt from the old pre-clip points;
+                    // the length is held just past the limit.
                     if (st.ClipLength > MaxClipSamples)
                     {
-                        st.InClip = false;
-                        st.ClipLength = 0;
-                        _clipsAbandoned++;
+                        st.ClipLength = MaxClipSamples + 1;
                     }
                 }
             }
