@@ -33,12 +33,12 @@ public sealed class GainComputer
             }
             else
             {
-                // inside knee: scale the full-ratio gain by the position within the knee
+                // inside knee: quadratic from the lower edge, by the position within the knee
                 var x = (inputDb - lowerKnee) / KneeDb;
                 // Gain at the lower knee edge is 0, and at the upper edge it equals the full-ratio
                 // value. For example, with threshold -20, knee 2 and ratio 3, an input of -20
-                // gives 0, and -19 gives -0.67 × 1 = -0.67 dB.
-                gainDb = (inputDb - ThresholdDb) * (1f / Ratio - 1f) * x;
+                // gives -0.67 × 1 × 0.5 / 2 = -0.17 dB, and -19 gives -0.67 × 2 × 1 / 2 = -0.67 dB.
+                gainDb = (1f / Ratio - 1f) * (inputDb - lowerKnee) * x / 2f;
             }
         }
         else
