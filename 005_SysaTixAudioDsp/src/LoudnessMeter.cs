@@ -45,7 +45,11 @@ public sealed class LoudnessMeter
     private readonly System.Collections.Generic.Queue<double> _gatedBlocks = new();
     private const int MaxGatedBlocks = 4500; // ~30 minutes of 400 ms blocks, bounded memory
 
-    // Loudness Range: 10th–95th percentile gap (EBU Tech 3341)
+    // Short-term values above the absolute gate, for the loudness range
+    private readonly System.Collections.Generic.Queue<double> _shortTermValues = new();
+    private const int MaxShortTermValues = 600; // ~30 minutes of 3 s values, bounded memory
+
+    // Loudness Range: 10th–95th percentile gap of the short-term values (EBU Tech 3342)
     private volatile float _loudnessRange;
     public float IntegratedLufs => _integratedLufs;
 
@@ -162,6 +166,13 @@ public sealed class LoudnessMeter
             {
                 var msShortTerm = _shortTermRaw[0] / _shortTermSamples;
                 _shortTermLufs = (float)(-0.691 + 10.0 * Math.Log10(Math.Max(msShortTerm, 1e-20)));
+                // Values that reach the −70 LUFS absolute gate feed the loudness range.
+                if (msShortTerm >= Math.Pow(10.0, (-70.0 + 0.691) / 10.0))
+                {
+                    if (_shortTermValues.Count >= MaxShortTermValues) _shortTermValues.Dequeue();
+                    _shortTermValues.Enqueue(msShortTerm);
+                    UpdateIntegrated();
+                }
                 _shortTermRaw[0] = 0;
                 _shortTermSamples = 0;
             }
@@ -205,15 +216,17 @@ public sealed class LoudnessMeter
         var avgGated = gated.Average();
         _integratedLufs = (float)(-0.691 + 10.0 * Math.Log10(Math.Max(avgGated, 1e-20)));
 
-        // ── Loudness Range (10th–95th percentile, EBU Tech 3341) ──
-        if (gated.Count >= 2)
+        // ── Loudness Range (10th–95th percentile of the short-term values, EBU Tech 3342) ──
+        if (_shortTermValues.Count >= 2)
         {
-            var sorted = gated.OrderBy(x => x).ToList();
-            // Percentile indices truncate; with 10 blocks they pick sorted[1] and sorted[9].
+            // Relative gate: 20 LU below the mean of the short-term values above the absolute gate.
+            var relativeGateStMs = _shortTermValues.Average() / 100.0;
+            var sorted = _shortTermValues.Where(x => x >= relativeGateStMs).OrderBy(x => x).ToList();
+            // Percentile indices truncate; with 10 values they pick sorted[1] and sorted[9].
             var lo = sorted[(int)(sorted.Count * 0.10)];
             var hi = sorted[(int)(sorted.Count * 0.95)];
-            // The range is the dB difference of the two block mean-squares, so the -0.691 offset
-            // cancels.
+            // The range is the dB difference of the two short-term mean-squares, so the -0.691
+            // offset cancels.
             var lra = 10.0 * Math.Log10(Math.Max(hi, 1e-20)) - 10.0 * Math.Log10(Math.Max(lo, 1e-20));
             _loudnessRange = (float)lra;
         }
@@ -236,6 +249,7 @@ public sealed class LoudnessMeter
         _shortTermSamples = 0;
         _gateBlockSampleCount = 0;
         _gatedBlocks.Clear();
+        _shortTermValues.Clear();
         _integratedLufs = float.NegativeInfinity;
         _shortTermLufs = float.NegativeInfinity;
         _momentaryLufs = float.NegativeInfinity;

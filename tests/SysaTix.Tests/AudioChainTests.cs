@@ -81,6 +81,20 @@ public class AudioChainTests
     }
 
     [Fact]
+    public void Loudness_range_of_a_programme_at_two_levels_15_lu_apart_is_about_15_lu()
+    {
+        var meter = new LoudnessMeter(Rate);
+        float[] loud = Sine(30, 0.1f);
+        float[] quiet = Sine(30, 0.1f * MathF.Pow(10, -15 / 20f));
+
+        foreach (float[] part in new[] { loud, quiet })
+            for (int i = 0; i < part.Length; i += 4800)
+                meter.Analyze(part.AsSpan(i, 4800));
+
+        Assert.InRange(meter.LoudnessRange, 14f, 16f);
+    }
+
+    [Fact]
     public void Declipper_rebuilds_the_peaks_of_a_clipped_sine_near_their_original_height()
     {
         float[] original = Sine(0.02, 1.5f, 200);
