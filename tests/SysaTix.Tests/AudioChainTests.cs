@@ -67,6 +67,18 @@ public class AudioChainTests
     }
 
     [Fact]
+    public void Settings_with_a_null_band_list_can_be_assigned_as_in_the_constructor()
+    {
+        using var processor = new AudioProcessor(new ProcessorSettings { Bands = null! });
+        var settings = new ProcessorSettings { Bands = null!, LimiterLookaheadMs = 2 };
+
+        processor.Settings = settings;
+
+        Assert.Same(settings, processor.Settings);
+        Assert.Equal(Sine(0.1, 0.5f).Length, Run(processor, Sine(0.1, 0.5f)).Length);
+    }
+
+    [Fact]
     public void Loudness_meter_reads_a_minus_20_dbfs_tone_as_about_minus_20_lufs()
     {
         var meter = new LoudnessMeter(Rate);
