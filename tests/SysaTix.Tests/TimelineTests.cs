@@ -86,4 +86,23 @@ public class TimelineTests
 
         Assert.InRange(token.Age, 29, 31);
     }
+
+    [Fact]
+    public void Token_age_reads_its_name_on_a_comma_decimal_culture_and_counts_a_non_numeric_name_from_creation()
+    {
+        double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var token = new Token((now - 30).ToString("F3", System.Globalization.CultureInfo.InvariantCulture));
+
+            Assert.InRange(token.Age, 29, 31);
+            Assert.InRange(new Token("break-1").Age, 0, 1);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
 }

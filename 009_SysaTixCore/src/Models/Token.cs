@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace SysaTix.Core.Models;
 
 /// <summary>
@@ -21,10 +23,14 @@ public sealed class Token(string name, string source = "", bool isWatchdog = fal
 	/// </summary>
 	public bool IsWatchdog { get; } = isWatchdog;
 
+	private readonly double _createdAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d;
+
 	/// <summary>
-	/// Time since token creation.
+	/// Time since token creation: since the Unix seconds its name carries, read the same on every
+	/// culture, or since it was made when the name is not a number.
 	/// </summary>
-	public double Age => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d - double.Parse(Name);
+	public double Age => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d
+		- (double.TryParse(Name, NumberStyles.Float, CultureInfo.InvariantCulture, out var created) ? created : _createdAt);
 
 	/// <summary>
 	/// Source identifier.
