@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading;
 using SysaTix.Core.Models;
 using SysaTix.Core.Pipeline;
@@ -173,12 +174,12 @@ public sealed class TokenizerService
         {
             var watchdogValidated = false;
             // Watchdog names and valid token names must parse as numbers, or double.Parse throws
-            // and the tick aborts inside the lock.
-            var wdVal = double.Parse(wd.Name);
+            // and the tick aborts inside the lock. They are read the same on every culture.
+            var wdVal = double.Parse(wd.Name, CultureInfo.InvariantCulture);
 
             if (_previousToken != null)
             {
-                var distLeft = wdVal - double.Parse(_previousToken.Name);
+                var distLeft = wdVal - double.Parse(_previousToken.Name, CultureInfo.InvariantCulture);
                 // Only a previous token that is earlier than the watchdog counts here, for example
                 // a previous token at 10.0 and a watchdog at 10.4 gives 0.4, which is inside the
                 // 1.0 default.
@@ -195,7 +196,7 @@ public sealed class TokenizerService
                 foreach (var t in _inBuff.GetTokens().Where(t => !t.IsWatchdog && t.IsValid))
                 {
                     // Here the distance is absolute, so valid tokens on either side are compared.
-                    var diff = Math.Abs(wdVal - double.Parse(t.Name));
+                    var diff = Math.Abs(wdVal - double.Parse(t.Name, CultureInfo.InvariantCulture));
                     if (diff < _config.WatchdogThresholdLeft || diff < _config.WatchdogThresholdRight)
                     {
                         wd.Invalidate();
