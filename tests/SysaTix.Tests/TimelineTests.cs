@@ -79,6 +79,28 @@ public class TimelineTests
     }
 
     [Fact]
+    public void Buffer_moves_a_token_back_and_stops_a_move_at_either_end()
+    {
+        var buffer = new MarkedPcmBuffer();
+        var token = new Token("1");
+        buffer.Append(BufferEntry.FromPcm(1, new byte[100]));
+        buffer.Append(new BufferEntry(2, new byte[100], [token]));
+
+        buffer.MoveToken(token, -30);
+        Assert.Equal(70, buffer.PcmView(token).before.Length);
+
+        buffer.MoveToken(token, 500);
+        Assert.Equal(200, buffer.PcmView(token).before.Length);
+
+        buffer.MoveToken(token, -500);
+        Assert.Empty(buffer.PcmView(token).before);
+        buffer.MoveToken(token, -10);
+        Assert.Empty(buffer.PcmView(token).before);
+        Assert.Equal(200, buffer.PcmView(token).after.Length);
+        Assert.Same(token, Assert.Single(buffer.GetTokens()));
+    }
+
+    [Fact]
     public void Token_age_counts_from_its_unix_seconds_name()
     {
         double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d;

@@ -197,13 +197,21 @@ public sealed class MarkedPcmBuffer()
     int offset = 0;
     int absDelta = Math.Abs(deltaBytes);
 
-    int i = entryIndex;
+    // Moving back, the bytes before the token start in the entry before it; with none, the token
+    // is already at the buffer start and stays.
+    int i = deltaBytes < 0 ? entryIndex - 1 : entryIndex;
+    if (i < 0)
+    {
+      srcEntry.AddToken(token);
+      return;
+    }
     BufferEntry current;
 
     while (true)
     {
       current = _buff[i];
-      if (offset + current.Pcm.Length >= absDelta)
+      // A move past either end of the buffer stops at that end.
+      if (offset + current.Pcm.Length >= absDelta || i == (deltaBytes < 0 ? 0 : _buff.Count - 1))
       {
         break;
       }
@@ -212,8 +220,11 @@ public sealed class MarkedPcmBuffer()
       i += deltaBytes < 0 ? -1 : 1;
     }
 
-    // With deltaBytes 150 and offset 100, splitPoint is 50.
-    int splitPoint = deltaBytes > 0 ? deltaBytes - offset : deltaBytes + offset;
+    // With deltaBytes 150 and offset 100, splitPoint is 50. Moving back it counts from the entry's
+    // end: deltaBytes -30 into a 100-byte entry gives 70.
+    int splitPoint = deltaBytes >= 0
+      ? Math.Min(deltaBytes - offset, current.Pcm.Length)
+      : Math.Max(current.Pcm.Length + deltaBytes + offset, 0);
 
     byte[] before = current.Pcm[..splitPoint];
     byte[] after = current.Pcm[splitPoint..];
