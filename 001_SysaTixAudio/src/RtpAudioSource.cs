@@ -26,9 +26,11 @@ public sealed class RtpAudioSource : IAudioSource
     public void Start()
     {
         // Each start creates a fresh token; the receive loop runs asynchronously and is not
-        // awaited here.
+        // awaited here. The socket is bound before the loop's first await, so a failed bind has
+        // already faulted the task and is thrown to the caller.
         _cts = new CancellationTokenSource();
         _receiveTask = ReceiveLoopAsync(_cts.Token);
+        if (_receiveTask.IsFaulted) _receiveTask.GetAwaiter().GetResult();
     }
 
     public void Stop()

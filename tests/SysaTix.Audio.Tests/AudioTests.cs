@@ -99,6 +99,16 @@ public class AudioTests
     }
 
     [Fact]
+    public void RtpAudioSource_start_throws_when_its_port_cannot_be_bound()
+    {
+        using var holder = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
+        int port = ((IPEndPoint)holder.Client.LocalEndPoint!).Port;
+        using var source = new RtpAudioSource(port, NullLogger<RtpAudioSource>.Instance);
+
+        Assert.Throws<SocketException>(() => source.Start());
+    }
+
+    [Fact]
     public void MixedAudioSource_mixes_with_per_channel_gain_and_on_off_and_reports_peaks()
     {
         var a = new FakeSource();
