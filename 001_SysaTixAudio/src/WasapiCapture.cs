@@ -60,6 +60,8 @@ public sealed partial class WasapiCapture : IAudioSource
         // The resampler is cleared so a restart on a different device cannot reuse state built for
         // the old rate.
         _resampler = null;
+        // A restart first unhooks and releases the previous capture and device.
+        Dispose();
         var enumerator = new MMDeviceEnumerator();
         var deviceId = _deviceId();
         // A null id selects the default communications capture endpoint.

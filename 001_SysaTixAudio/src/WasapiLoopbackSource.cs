@@ -52,6 +52,8 @@ public sealed partial class WasapiLoopbackSource : IAudioSource
         // Cleared so a restart cannot carry resampler state from a device with a different mix
         // format.
         _resampler = null;
+        // A restart first unhooks and releases the previous capture and device.
+        Dispose();
         var enumerator = new MMDeviceEnumerator();
         var deviceId = _deviceId();
         // Without an id, the default multimedia render endpoint is looped back, not the
