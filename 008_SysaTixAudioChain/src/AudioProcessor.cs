@@ -243,7 +243,7 @@ public sealed class AudioProcessor : IAudioProcessor, IDisposable
 
         // Only as many compressors as both sides have are updated; a null band list has none. Band
         // count and crossover edges are fixed at construction, so changed edges take no effect.
-        for (int b = 0; b < _bandCount && b < (s.Bands?.Length ?? 0); b++)
+        for (int b = 0; b < _bandCount && b < s.Bands?.Length; b++)
             _bandCompressors[b].UpdateSettings(s.Bands[b].Compressor);
 
         _enhancer.UpdateSettings(s.StereoEnhancer);
