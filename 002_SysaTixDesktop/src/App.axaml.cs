@@ -81,11 +81,13 @@ public partial class App : Application
             desktop.Shutdown();
             return;
         }
-        // Exit shuts down only when StopEngineAsync reports the engine down; a declined or failed
-        // stop keeps the app running.
+        // On Windows, Exit shuts down only when StopEngineAsync reports the engine down; a declined
+        // or failed stop keeps the app running. Elsewhere the app cannot stop the engine, so Exit
+        // shuts down once the stop command has been shown.
         if (await StopEngineAsync(window,
                 "Exit and stop the engine?",
-                "All streams and uploads stop until Streamin' Demon is opened again."))
+                "All streams and uploads stop until Streamin' Demon is opened again.")
+            || !OperatingSystem.IsWindows())
         {
             desktop.Shutdown();
         }
