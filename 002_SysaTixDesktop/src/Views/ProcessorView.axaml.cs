@@ -92,14 +92,18 @@ public partial class ProcessorView : UserControl
             };
 
         BuildBands();
-        _engine.AudioLevels += OnAudioLevels;
-        _engine.ProcessorMetrics += OnProcessorMetrics;
         // Tunnel routing lets this view see key presses before child controls such as sliders
         // consume them.
         AddHandler(KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         // The meter timer starts before settings load, so meters draw even if loading is slow or
-        // fails.
-        Loaded += async (_, _) => { StartRenderTimer(); await LoadAsync(); };
+        // fails. The engine events are subscribed on every load, as Unloaded removes them.
+        Loaded += async (_, _) =>
+        {
+            _engine.AudioLevels += OnAudioLevels;
+            _engine.ProcessorMetrics += OnProcessorMetrics;
+            StartRenderTimer();
+            await LoadAsync();
+        };
         // Unsubscribing here stops the engine from keeping this view alive and calling into it
         // after it leaves the visual tree.
         Unloaded += (_, _) =>
@@ -119,9 +123,9 @@ public partial class ProcessorView : UserControl
     /// <summary>Draws meters from peak-hold state at a steady cadence.</summary>
     private void StartRenderTimer()
     {
-        // Loaded can fire again after the view is re-attached, so an existing timer is reused
-        // instead of stacking a second one.
-        if (_renderTimer is not null) return;
+        // Loaded can fire again after the view is re-attached, so an existing timer (stopped by
+        // Unloaded) is restarted instead of stacking a second one.
+        if (_renderTimer is not null) { _renderTimer.Start(); return; }
         // 33 ms is about 30 redraws per second; peak-hold decay advances once per tick.
         _renderTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
         _renderTimer.Tick += (_, _) =>
