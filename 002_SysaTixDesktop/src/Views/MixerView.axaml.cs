@@ -22,7 +22,9 @@ public partial class MixerView : UserControl
 {
     private const int ChannelCount = 6;
     private readonly EngineClient _engine;
-    private bool _suppressApply;
+    // Set until a load has filled the controls, so the defaults they start with are never saved
+    // over the engine's settings when loading fails.
+    private bool _suppressApply = true;
     // ONE outstanding mixer-change timer — restarted on every change, it applies all
     // controls 250 ms after the last one.
     private System.Threading.Timer? _applyDebounce;
@@ -168,7 +170,8 @@ public partial class MixerView : UserControl
         try
         {
             var settings = await _engine.GetSettingsAsync();
-            // Null settings leave every control at its default and subscribe to no engine events.
+            // Null settings leave every control at its default, unsaved, and subscribe to no engine
+            // events.
             if (settings is null) return;
             // Both device lists are requested together. Result is read only after WhenAll, so it
             // does not block.
@@ -246,7 +249,12 @@ public partial class MixerView : UserControl
             _engine.ProcessorMetrics += OnProcessorMetrics;
             _engine.MixerLevels += OnMixerLevels;
         }
-        catch { /* view stays empty */ }
+        catch (Exception ex)
+        {
+            // The view stays empty and says why in place of the mixer state.
+            var lbl = this.FindControl<TextBlock>("MixerStateLabel");
+            if (lbl is not null) lbl.Text = $"✗ {ex.Message}";
+        }
     }
 
     private void OnProcessorMetrics(ProcessorMetricsDto m) { }
