@@ -67,7 +67,9 @@ namespace SysaTix.Desktop.Controls
 
         public override void Render(DrawingContext ctx)
         {
-            var bounds = Bounds;
+            // Render draws in the control's own coordinates, so the rect starts at 0,0 whatever
+            // the control's place in its parent.
+            var bounds = new Rect(Bounds.Size);
             // Below 20 px the 6 px bezel padding leaves almost no face to draw on.
             if (bounds.Width < 20 || bounds.Height < 20)
             {

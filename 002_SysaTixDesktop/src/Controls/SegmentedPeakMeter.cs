@@ -85,7 +85,9 @@ public sealed class SegmentedPeakMeter : Control
 
     public override void Render(DrawingContext ctx)
     {
-        var r = Bounds;
+        // Render draws in the control's own coordinates, so the rect starts at 0,0 whatever the
+        // control's place in its parent.
+        var r = new Rect(Bounds.Size);
         // Bounds that are too small draw nothing at all, not even the background.
         if (r.Width < 4 || r.Height < 20) return;
 
