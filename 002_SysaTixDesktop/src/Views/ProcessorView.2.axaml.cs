@@ -44,14 +44,13 @@ namespace SysaTix.Desktop.Views
                 var relS = MakeSlider(10, 2000, 10, d.Release);
                 var makS = MakeSlider(-6, 12, 0.5, d.Makeup);
 
-                // The initial label text is formatted with the current culture, but BindLabel
-                // formats with the invariant culture. Under a comma-decimal culture, the first
-                // move of the slider changes the decimal separator.
-                var thrV = MakeValLabel(d.Threshold.ToString("F0"));
-                var ratV = MakeValLabel(d.Ratio.ToString("F1"));
-                var attV = MakeValLabel(d.Attack.ToString("F0"));
-                var relV = MakeValLabel(d.Release.ToString("F0"));
-                var makV = MakeValLabel(d.Makeup.ToString("F1"));
+                // The initial label text is formatted with the invariant culture, as BindLabel
+                // formats later values.
+                var thrV = MakeValLabel(d.Threshold.ToString("F0", CultureInfo.InvariantCulture));
+                var ratV = MakeValLabel(d.Ratio.ToString("F1", CultureInfo.InvariantCulture));
+                var attV = MakeValLabel(d.Attack.ToString("F0", CultureInfo.InvariantCulture));
+                var relV = MakeValLabel(d.Release.ToString("F0", CultureInfo.InvariantCulture));
+                var makV = MakeValLabel(d.Makeup.ToString("F1", CultureInfo.InvariantCulture));
 
                 BindLabel(thrS, thrV, "F0");
                 BindLabel(ratS, ratV, "F1");

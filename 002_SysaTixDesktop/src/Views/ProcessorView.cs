@@ -150,8 +150,8 @@ namespace SysaTix.Desktop.Views
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(9, 2, 9, 2),
                 VerticalAlignment = VerticalAlignment.Center,
-                Background = Solid(0x99770022),
-                BorderBrush = Solid(0x99770055),
+                Background = Solid(0x22997700),
+                BorderBrush = Solid(0x55997700),
                 BorderThickness = new Thickness(1),
                 Child = badgeText
             });
