@@ -246,4 +246,134 @@ public class ViewTests
 
     private static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    // ── Tray, mixer, processor and VU meter ──
+
+    [AvaloniaFact]
+    public void TrayExitShutsDownWhereTheEngineIsStoppedByHand()
+    {
+        if (OperatingSystem.IsWindows()) return; // there Exit confirms and stops the service itself
+        var app = Avalonia.Application.Current!;
+        var lifetime = DispatchProxy.Create<Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime, TrayLifetime>();
+        var tray = (TrayLifetime)(object)lifetime;
+        tray.Main = Open(new MainWindow());
+        var lifetimeField = typeof(Avalonia.Application).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+            .Single(f => f.FieldType == typeof(Avalonia.Controls.ApplicationLifetimes.IApplicationLifetime)); // set once at start-up
+        lifetimeField.SetValue(app, lifetime);
+        try
+        {
+            typeof(App).GetMethod("OnTrayExitClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(app, [null, EventArgs.Empty]);
+            FakeEngine.Until(() => tray.Main.OwnedWindows.Any(w => w.Title == "Stop Engine"));
+            tray.Main.OwnedWindows.First(w => w.Title == "Stop Engine").Close();
+            FakeEngine.Until(() => tray.Shutdowns == 1);
+        }
+        finally { lifetimeField.SetValue(app, null); }
+    }
+
+    private static (FakeEngine Fake, MixerView View, Window Host) MixerWith(Func<string, string?> reply, string loadedLabel)
+    {
+        var fake = new FakeEngine { Reply = reply };
+        var view = new MixerView(fake.Client);
+        var host = Open(view);
+        var label = view.FindControl<TextBlock>("MixerStateLabel")!;
+        FakeEngine.Until(() => label.Text!.StartsWith(loadedLabel));
+        return (fake, view, host);
+    }
+
+    private static void Settle(TimeSpan time)
+    {
+        for (var end = DateTime.UtcNow + time; DateTime.UtcNow < end; Thread.Sleep(10))
+            Dispatcher.UIThread.RunJobs();
+    }
+
+    private static string? MixerSettings(string call) => call switch
+    {
+        "GET /api/settings" => """{"mixerEnabled":true,"mixerChannels":[{"source":"Rtp","gainDb":-3,"on":true,"name":"Mic"}]}""",
+        "GET /api/audio-devices" or "GET /api/audio-output-devices" => "[]",
+        _ => "{}",
+    };
+
+    [AvaloniaFact]
+    public void MixerOnButtonTogglesOnceAfterAReload()
+    {
+        var (fake, view, host) = MixerWith(MixerSettings, "Active");
+        host.Content = null;
+        host.Content = view;
+        FakeEngine.Until(() => fake.Requests.Count(r => r.Call == "GET /api/audio-output-devices") == 2);
+        Dispatcher.UIThread.RunJobs();
+
+        var ch1 = view.FindControl<ContentControl>("Ch1Host")!.GetLogicalDescendants().OfType<Button>().Single();
+        Click(ch1);
+
+        Assert.Equal("OFF", ch1.Content);
+        FakeEngine.Until(() => fake.Requests.Any(r => r.Call == "POST /api/mixer/live"));
+        Settle(TimeSpan.FromMilliseconds(400));
+        Assert.Single(fake.Requests, r => r.Call == "POST /api/mixer/live");
+    }
+
+    [AvaloniaFact]
+    public void MixerKeepsItsDefaultsUnsavedWhenTheLoadFails()
+    {
+        var (fake, view, _) = MixerWith(_ => null, "✗"); // the engine is away: the load fails and says so
+        fake.Reply = MixerSettings; // the engine is back, with real mixer settings
+
+        view.FindControl<ToggleSwitch>("MonEnableToggle")!.IsChecked = true;
+
+        Settle(TimeSpan.FromSeconds(1)); // well past the 250 ms save debounce
+        Assert.DoesNotContain(fake.Requests, r => r.Call == "PUT /api/settings");
+    }
+
+    [AvaloniaFact]
+    public async Task ProcessorMetersRunAgainAfterAReload()
+    {
+        var fake = new FakeEngine();
+        var view = new ProcessorView(fake.Client);
+        var host = Open(view);
+        host.Content = null;
+        host.Content = view;
+        Dispatcher.UIThread.RunJobs();
+
+        fake.Raise("AudioLevels", 0.5f, 0.5f, 0f, 0f);
+
+        var outL = view.FindControl<TextBlock>("OutLVal")!;
+        for (var i = 0; i < 100 && outL.Text != "-6 dB"; i++) await Task.Delay(20);
+        Assert.Equal("-6 dB", outL.Text);
+    }
+
+    [AvaloniaTheory]
+    [InlineData("vu")]
+    [InlineData("peak")]
+    public void MeterDrawsInsideItselfAwayFromTheOrigin(string kind)
+    {
+        Control Meter() => kind == "vu"
+            ? new Controls.AnalogVuMeter { Width = 200, Height = 120 }
+            : new Controls.SegmentedPeakMeter { Width = 200, Height = 120 };
+        var second = Meter();
+        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+        row.Children.Add(Meter());
+        row.Children.Add(second);
+        Open(row);
+        Assert.Equal(200, second.Bounds.X);
+
+        var drawing = new DrawingGroup();
+        using (var ctx = drawing.Open()) second.Render(ctx);
+
+        var drawn = drawing.GetBounds();
+        Assert.True(new Avalonia.Rect(second.Bounds.Size).Contains(drawn), $"drawn at {drawn}");
+    }
+
+    // The lifetime interface is not implementable in code, so a runtime proxy stands in; it counts Shutdown calls.
+    public class TrayLifetime : DispatchProxy
+    {
+        public Window Main = null!;
+        public int Shutdowns;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == "get_MainWindow") return Main;
+            if (method.Name == "Shutdown") Shutdowns++;
+            return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+        }
+    }
 }
