@@ -161,7 +161,7 @@ public class EngineApiTests(EngineFixture engine)
     }
 
     [Fact]
-    public void Reset_token_read_during_a_restart_does_not_throw()
+    public async Task Reset_token_read_during_a_restart_does_not_throw()
     {
         var workers = new WorkerController();
         using var done = new CancellationTokenSource(TimeSpan.FromSeconds(2));
@@ -173,7 +173,7 @@ public class EngineApiTests(EngineFixture engine)
 
         while (!done.IsCancellationRequested)
             _ = workers.AutomationResetToken;
-        restarts.Wait();
+        await restarts;
     }
 
     [Fact]
