@@ -20,6 +20,7 @@ public sealed class DiagnosticSniffer : IDisposable
     private int _packetSeq;
     private string? _lastRaw;
     private Dictionary<string, string>? _lastFields;
+    private readonly object _lastLock = new();
 
     public bool IsRunning { get; private set; }
     public string? BindIp { get; private set; }
@@ -135,10 +136,9 @@ public sealed class DiagnosticSniffer : IDisposable
             evidence = sys.Evidence,
             suggestedConfig,
         };
-        // Remembered so ReanalyzeAsync can resend the most recent packet or file; the three fields
-        // are written without a lock, so a concurrent packet can interleave them.
-        _lastRaw = content;
-        _lastFields = fields;
+        // Remembered so ReanalyzeAsync can resend the most recent packet or file; the raw text and
+        // its fields are written and read together under a lock, so they always belong to one packet.
+        lock (_lastLock) { _lastRaw = content; _lastFields = fields; }
         LastPacket = result;
         await _hub.Clients.All.SendAsync("SnifferPacket", result);
         await AnalyzeWithClaudeAsync(content, fields, seq);
@@ -148,9 +148,11 @@ public sealed class DiagnosticSniffer : IDisposable
     {
         // Nothing captured yet, so there is nothing to reanalyse; returns quietly without
         // notifying the page.
-        if (_lastRaw == null || _lastFields == null) return;
+        string? raw; Dictionary<string, string>? fields;
+        lock (_lastLock) { raw = _lastRaw; fields = _lastFields; }
+        if (raw == null || fields == null) return;
         var seq = Interlocked.Increment(ref _packetSeq);
-        await AnalyzeWithClaudeAsync(_lastRaw, _lastFields, seq);
+        await AnalyzeWithClaudeAsync(raw, fields, seq);
     }
 
     private void PushPacket(SniffPacketData packet, string protocol)
@@ -172,8 +174,7 @@ public sealed class DiagnosticSniffer : IDisposable
             evidence = sys.Evidence,
             suggestedConfig = packet.SuggestedConfig,
         };
-        _lastRaw = packet.Raw;
-        _lastFields = packet.Fields;
+        lock (_lastLock) { _lastRaw = packet.Raw; _lastFields = packet.Fields; }
         LastPacket = result;
         _ = _hub.Clients.All.SendAsync("SnifferPacket", result);
         // Not awaited so the listener's receive callback is never blocked by the AI round-trip;
