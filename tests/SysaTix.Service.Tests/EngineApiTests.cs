@@ -114,33 +114,6 @@ public class EngineApiTests(EngineFixture engine)
     }
 
     [Fact]
-    public async Task Support_bundle_upload_carries_an_accented_station_name()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        await Client.PatchSettingsAsync(new JsonObject { ["stationName"] = "Radio Café", ["supportBundleUrl"] = $"http://127.0.0.1:{port}/upload" });
-        try
-        {
-            var server = Task.Run(async () =>
-            {
-                using var client = await listener.AcceptTcpClientAsync();
-                return await AnswerOneRequestAsync(client, "{\"bundleId\":\"b-1\"}");
-            });
-
-            var (ok, id, _, error) = await Client.SendSupportBundleAsync("note");
-
-            Assert.True(ok, error);
-            Assert.Equal("b-1", id);
-            Assert.Contains("X-Station-Name: Radio Café", await server.WaitAsync(TimeSpan.FromSeconds(10)));
-        }
-        finally
-        {
-            await Client.PatchSettingsAsync(new JsonObject { ["supportBundleUrl"] = "" });
-        }
-    }
-
-    [Fact]
     public async Task Ldr_heartbeat_attempt_that_times_out_is_retried()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -61,7 +61,8 @@ public class IngestStandInTests(EngineFixture engine)
     [Fact]
     public async Task Support_bundle_is_sent_and_the_bundle_id_comes_back()
     {
-        await Client.PatchSettingsAsync(new JsonObject { ["supportBundleUrl"] = Ingest + "/support" });
+        // A station name with an accented letter goes out in a header too.
+        await Client.PatchSettingsAsync(new JsonObject { ["supportBundleUrl"] = Ingest + "/support", ["stationName"] = "Radio Café" });
 
         var (ok, bundleId, bytes, error) = await Client.SendSupportBundleAsync("no audio since 9");
 
