@@ -45,6 +45,9 @@ public sealed class LoudnessMeter
     private readonly System.Collections.Generic.Queue<double> _gatedBlocks = new();
     private const int MaxGatedBlocks = 4500; // ~30 minutes of 400 ms blocks, bounded memory
 
+    // −70 LUFS absolute gate as a mean-square, for the gating blocks and the short-term values
+    private static readonly double AbsoluteGateMs = Math.Pow(10.0, (-70.0 + 0.691) / 10.0);
+
     // Short-term values above the absolute gate, for the loudness range
     private readonly System.Collections.Generic.Queue<double> _shortTermValues = new();
     private const int MaxShortTermValues = 600; // ~30 minutes of 3 s values, bounded memory
@@ -167,11 +170,10 @@ public sealed class LoudnessMeter
                 var msShortTerm = _shortTermRaw[0] / _shortTermSamples;
                 _shortTermLufs = (float)(-0.691 + 10.0 * Math.Log10(Math.Max(msShortTerm, 1e-20)));
                 // Values that reach the −70 LUFS absolute gate feed the loudness range.
-                if (msShortTerm >= Math.Pow(10.0, (-70.0 + 0.691) / 10.0))
+                if (msShortTerm >= AbsoluteGateMs)
                 {
                     if (_shortTermValues.Count >= MaxShortTermValues) _shortTermValues.Dequeue();
                     _shortTermValues.Enqueue(msShortTerm);
-                    UpdateIntegrated();
                 }
                 _shortTermRaw[0] = 0;
                 _shortTermSamples = 0;
@@ -185,8 +187,7 @@ public sealed class LoudnessMeter
         //   1) Relative gate threshold computation
         //   2) Integrated mean accumulation
         // Blocks below the −70 LUFS boundary are rejected.
-        var absThresholdMs = Math.Pow(10.0, (-70.0 + 0.691) / 10.0);
-        if (blockMeanSquare < absThresholdMs)
+        if (blockMeanSquare < AbsoluteGateMs)
             return; // below absolute gate — reject, no state mutation
 
         // Oldest blocks drop first once the cap is reached, so the integrated value covers at most
