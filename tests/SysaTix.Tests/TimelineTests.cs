@@ -101,15 +101,6 @@ public class TimelineTests
     }
 
     [Fact]
-    public void Token_age_counts_from_its_unix_seconds_name()
-    {
-        double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d;
-        var token = new Token((now - 30).ToString(System.Globalization.CultureInfo.InvariantCulture));
-
-        Assert.InRange(token.Age, 29, 31);
-    }
-
-    [Fact]
     public void Token_age_reads_its_name_on_a_comma_decimal_culture_and_counts_a_non_numeric_name_from_creation()
     {
         double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000d;
