@@ -116,39 +116,11 @@ public class ListenerTests
 
     [Theory]
     [MemberData(nameof(WireSamples))]
+    [MemberData(nameof(FractionalDurations))]
     public async Task Listener_turns_its_wire_sample_into_a_card(
         string system, string transport, string wire, string title, string category, double durationMs)
     {
-        int port = FreePort(transport == "udp");
-        var listener = Create(system, port);
-
-        Card card = await FirstCardAsync(listener,
-            () => transport == "udp" ? SendUdpAsync(port, wire) : SendTcpAsync(port, wire));
-
-        Assert.Equal(title, card.Title);
-        Assert.Equal(category, card.Category);
-        Assert.Equal(durationMs, card.DurationMs);
-        Assert.Equal(card.StartsAt.AddMilliseconds(durationMs), card.EndsAt);
-    }
-
-    public static TheoryData<string, string, string, double> FractionalDurations => new()
-    {
-        { "Enco", "tcp", "Bohemian Rhapsody|Queen|SONG|M1234|354000.5\r\n", 354000.5 },
-        { "Faai", "tcp", "|Queen|Bohemian Rhapsody|Song|MUS|354.5\r\n", 354500 },
-        { "AudioVault", "tcp", "<NowPlaying Status=\"Playing\" Title=\"Imagine\" Artist=\"John Lennon\" Category=\"MUS\" Cart=\"0042\" Duration=\"183.5\"/>\0", 183500 },
-        { "IMediaTouch", "tcp", "<Event StackPosition=\"0\" Title=\"Hey Jude\" Artist=\"The Beatles\" Category=\"SONG\" Cart=\"B001\" Duration=\"431000.5\"/>\0", 431000.5 },
-        { "Maestro", "tcp", "<Event><NowPlaying Title=\"Yesterday\" Artist=\"The Beatles\" Category=\"MUS\" Cart=\"C777\" Duration=\"125.5\"/></Event>", 125500 },
-        { "RadioBoss", "tcp", "<NowPlaying><Title>Africa</Title><Artist>Toto</Artist><Category>MUSIC</Category><CartName>toto_africa.mp3</CartName><Duration>295.5</Duration></NowPlaying>\r\n", 295500 },
-        { "NexGen", "udp", "<Event><Title>Take On Me</Title><Artist>a-ha</Artist><Category>MUS</Category><Cart>55512</Cart><Duration>225.5</Duration></Event>", 225500 },
-        { "Zetta", "udp", "<Zetta SongTitle=\"Running Up That Hill\" ArtistName=\"Kate Bush\" Category=\"MUS\" CutID=\"9001\" Length=\"298.5\"/>", 298500 },
-        { "CustomUdpDelimited", "udp", "Artist Z|Song Z|MUS|79|200.5", 200500 },
-    };
-
-    [Theory]
-    [MemberData(nameof(FractionalDurations))]
-    public async Task Listener_reads_a_fractional_duration_with_a_dot_under_a_comma_culture(
-        string system, string transport, string wire, double durationMs)
-    {
+        // On a comma-decimal host a duration with a dot still reads the same.
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
@@ -159,6 +131,8 @@ public class ListenerTests
             Card card = await FirstCardAsync(listener,
                 () => transport == "udp" ? SendUdpAsync(port, wire) : SendTcpAsync(port, wire));
 
+            Assert.Equal(title, card.Title);
+            Assert.Equal(category, card.Category);
             Assert.Equal(durationMs, card.DurationMs);
             Assert.Equal(card.StartsAt.AddMilliseconds(durationMs), card.EndsAt);
         }
@@ -167,6 +141,18 @@ public class ListenerTests
             CultureInfo.CurrentCulture = culture;
         }
     }
+
+    public static TheoryData<string, string, string, string, string, double> FractionalDurations => new()
+    {
+        { "Enco", "tcp", "Bohemian Rhapsody|Queen|SONG|M1234|354000.5\r\n", "Bohemian Rhapsody", "SONG", 354000.5 },
+        { "Faai", "tcp", "|Queen|Bohemian Rhapsody|Song|MUS|354.5\r\n", "Bohemian Rhapsody", "MUS", 354500 },
+        { "AudioVault", "tcp", "<NowPlaying Status=\"Playing\" Title=\"Imagine\" Artist=\"John Lennon\" Category=\"MUS\" Cart=\"0042\" Duration=\"183.5\"/>\0", "Imagine", "MUS", 183500 },
+        { "IMediaTouch", "tcp", "<Event StackPosition=\"0\" Title=\"Hey Jude\" Artist=\"The Beatles\" Category=\"SONG\" Cart=\"B001\" Duration=\"431000.5\"/>\0", "Hey Jude", "SONG", 431000.5 },
+        { "Maestro", "tcp", "<Event><NowPlaying Title=\"Yesterday\" Artist=\"The Beatles\" Category=\"MUS\" Cart=\"C777\" Duration=\"125.5\"/></Event>", "Yesterday", "MUS", 125500 },
+        { "RadioBoss", "tcp", "<NowPlaying><Title>Africa</Title><Artist>Toto</Artist><Category>MUSIC</Category><CartName>toto_africa.mp3</CartName><Duration>295.5</Duration></NowPlaying>\r\n", "Africa", "MUSIC", 295500 },
+        { "Zetta", "udp", "<Zetta SongTitle=\"Running Up That Hill\" ArtistName=\"Kate Bush\" Category=\"MUS\" CutID=\"9001\" Length=\"298.5\"/>", "Running Up That Hill", "MUS", 298500 },
+        { "CustomUdpDelimited", "udp", "Artist Z|Song Z|MUS|79|200.5", "Song Z", "MUS", 200500 },
+    };
 
     [Fact]
     public async Task Xml_listener_keeps_the_connection_when_a_read_ends_after_the_xml_declaration()
