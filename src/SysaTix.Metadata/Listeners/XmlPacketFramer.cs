@@ -23,11 +23,11 @@ public static class XmlPacketFramer
             int nullIdx = snapshot.IndexOf('\0');
             if (nullIdx < 0) { break; }
 
-            string null_packet = snapshot[..nullIdx].Trim();
+            string nullPacket = snapshot[..nullIdx].Trim();
             buffer.Remove(0, nullIdx + 1);
-            if (null_packet.Length > 0)
+            if (nullPacket.Length > 0)
             {
-                packet = null_packet;
+                packet = nullPacket;
                 return true;
             }
             // Discard bare null bytes (some servers send a leading null on connect).
@@ -73,9 +73,9 @@ public static class XmlPacketFramer
 
             if (terminator is null) { break; }
 
-            int end_of_junk = s.IndexOf(terminator, i + 2, StringComparison.Ordinal);
-            if (end_of_junk < 0) { return false; }
-            i = end_of_junk + terminator.Length;
+            int junkEnd = s.IndexOf(terminator, i + 2, StringComparison.Ordinal);
+            if (junkEnd < 0) { return false; }
+            i = junkEnd + terminator.Length;
         }
 
         if (i >= s.Length || s[i] != '<') { return false; }
