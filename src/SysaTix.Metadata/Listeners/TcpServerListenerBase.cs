@@ -58,12 +58,11 @@ public abstract class TcpServerListenerBase : IAutomationListener
 
     public async Task RunAsync(CancellationToken ct)
     {
-        IPAddress bindAddr = _bindAddr;
-        _server = new TcpListener(bindAddr, _port);
+        _server = new TcpListener(_bindAddr, _port);
         _server.Start();
         Logger.LogInformation(
             "{Name} listener started on {Addr}:{Port}.",
-            GetType().Name, bindAddr, _port);
+            GetType().Name, _bindAddr, _port);
 
         try
         {

@@ -50,11 +50,10 @@ public abstract class UdpListenerBase : IAutomationListener
 
     public async Task RunAsync(CancellationToken ct)
     {
-        IPAddress bindAddr = _bindAddr;
-        using var udp = new UdpClient(new IPEndPoint(bindAddr, _port));
+        using var udp = new UdpClient(new IPEndPoint(_bindAddr, _port));
         Logger.LogInformation(
             "{Name} UDP listener started on {Addr}:{Port}.",
-            GetType().Name, bindAddr, _port);
+            GetType().Name, _bindAddr, _port);
 
         while (!ct.IsCancellationRequested)
         {

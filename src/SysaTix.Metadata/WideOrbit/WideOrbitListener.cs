@@ -44,10 +44,9 @@ public sealed class WideOrbitListener : IAutomationListener, IDisposable
 
     public async Task RunAsync(CancellationToken ct)
     {
-        var bindAddr = _bindAddr;
-        _listener = new TcpListener(bindAddr, _port);
+        _listener = new TcpListener(_bindAddr, _port);
         _listener.Start();
-        _logger.LogInformation("WideOrbit listener started on {Addr}:{Port}.", bindAddr, _port);
+        _logger.LogInformation("WideOrbit listener started on {Addr}:{Port}.", _bindAddr, _port);
 
         try
         {
