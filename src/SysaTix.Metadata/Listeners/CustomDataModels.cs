@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace SysaTix.Metadata.Listeners;
 
 /// <summary>
-/// The transport protocol used by <see cref="GenericTcpListener"/> and <see cref="GenericUdpListener"/>.
+/// The transport protocol used by <see cref="CustomListener"/>.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CustomSourceMode
@@ -33,8 +33,8 @@ public enum CustomSourceMode
 }
 
 /// <summary>
-/// The wire format of the packets received by <see cref="GenericTcpListener"/> or
-/// <see cref="GenericUdpListener"/>. <see cref="Auto"/> examines the first
+/// The wire format of the packets received by <see cref="CustomListener"/>.
+/// <see cref="Auto"/> examines the first
 /// non-whitespace byte of each packet to choose the parser automatically.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]

@@ -1,8 +1,8 @@
 namespace SysaTix.Metadata.Listeners;
 
 /// <summary>
-/// Data emitted by <see cref="GenericTcpListener"/> and <see cref="GenericUdpListener"/>
-/// when the configuration field is <c>Sniff Packet Data</c>. It gives the user a usable
+/// Data emitted by <see cref="CustomListener"/>
+/// when the configuration field is <c>SniffOnly</c>. It gives the user a usable
 /// in-app starting point without requiring a Wireshark/Fiddler capture.
 /// </summary>
 /// <param name="PacketNumber">Sequential packet counter within the current run.</param>
