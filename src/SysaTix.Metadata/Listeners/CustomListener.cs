@@ -146,7 +146,7 @@ public sealed class CustomListener : IAutomationListener, IDisposable
     {
         var bindAddr = string.IsNullOrEmpty(_config.BindIp)
                        ? IPAddress.Any
-                       : IPAddress.Parse(_config.BindIp!);
+                       : IPAddress.Parse(_config.BindIp);
 
         var server = new TcpListener(bindAddr, _config.Port);
         server.Start();
@@ -301,7 +301,7 @@ public sealed class CustomListener : IAutomationListener, IDisposable
     {
         var bindAddr = string.IsNullOrEmpty(_config.BindIp)
                        ? IPAddress.Any
-                       : IPAddress.Parse(_config.BindIp!);
+                       : IPAddress.Parse(_config.BindIp);
 
         using var udp = new UdpClient(new IPEndPoint(bindAddr, _config.Port));
 

@@ -27,7 +27,7 @@ public sealed class RadioBossListener : XmlTcpListenerBase
         if (root is null) return null;
 
         // RadioBOSS wraps events in <NowPlaying> or sets it as root
-        XElement np = root.Name.LocalName == "NowPlaying" ? root : root.Element("NowPlaying")!;
+        XElement? np = root.Name.LocalName == "NowPlaying" ? root : root.Element("NowPlaying");
         if (np is null) return null;
 
         string title    = Attr(np, "Title", "title");
