@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Net.Sockets;
 using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;

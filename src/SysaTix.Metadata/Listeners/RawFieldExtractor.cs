@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Xml.Linq;
-using SysaTix.Core.Models;
 
 namespace SysaTix.Metadata.Listeners;
 
