@@ -330,7 +330,7 @@ public static class RawFieldExtractor
         {
             string[] signals = ["scheduleevent", "eventtype", "cartnum", "woafr"];
             float s = Score(keys, signals);
-            scores.Add(("WideOrbit", s, $"ScheduleEvent/EventType/CartNum"));
+            scores.Add(("WideOrbit", s, "ScheduleEvent/EventType/CartNum"));
         }
 
         // RadioBOSS — NowPlaying element
