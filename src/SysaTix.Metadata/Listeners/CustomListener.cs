@@ -10,7 +10,7 @@ namespace SysaTix.Metadata.Listeners;
 
 /// <summary>
 /// Generic metadata listener that supports any transport (File / TCP / UDP) and any
-/// packet format (XML / JSON / Pipe) through runtime configuration.
+/// packet format (XML / JSON / Delimited) through runtime configuration.
 ///
 /// Field extraction is done directly from the raw packet text at runtime using the
 /// field addresses in the configuration.  Categories are mapped through the shared

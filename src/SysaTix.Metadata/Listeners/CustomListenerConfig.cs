@@ -21,7 +21,7 @@ namespace SysaTix.Metadata.Listeners;
 ///     Same properties.  Top-level keys use simple names; nested ones use dot paths.
 ///     Example values:  "title",  "evt.artist",  "source.cart",  "metadata.track_info.title"
 ///
-///   Format = Pipe
+///   Format = Delimited
 ///     Fields are split on Delimiter and named through DelimitedFields.
 /// </summary>
 public sealed class CustomListenerConfig
@@ -55,9 +55,9 @@ public sealed class CustomListenerConfig
     public CustomParserFormat Format { get; init; } = CustomParserFormat.Auto;
 
 
-    // ── Pipe format ───────────────────────────────────────────────────────────
+    // ── Delimited format ──────────────────────────────────────────────────────
 
-    /// <summary>Field separator for Pipe format.  Defaults to "|".</summary>
+    /// <summary>Field separator for Delimited format.  Defaults to "|".</summary>
     public string Delimiter { get; init; } = "|";
 
     /// <summary>
