@@ -145,8 +145,8 @@ public sealed class MarkedPcmBuffer()
   /// </summary>
   public (byte[] before, byte[] after) PcmView(Token? token = null)
   {
-    List<byte[]> data = [];
-    List<byte[]>? optional = token is null ? null : [];
+    List<byte[]> before = [];
+    List<byte[]>? after = token is null ? null : [];
     bool started = token is null;
 
     foreach (BufferEntry entry in _buff)
@@ -160,18 +160,15 @@ public sealed class MarkedPcmBuffer()
       if (entry.Pcm.Length == 0) continue;
       if (!started || token is null)
       {
-        data.Add(entry.Pcm);
+        before.Add(entry.Pcm);
       }
       else
       {
-        optional?.Add(entry.Pcm);
+        after?.Add(entry.Pcm);
       }
     }
 
-    byte[] d = [.. data.SelectMany(b => b)];
-    byte[] o = optional?.SelectMany(b => b).ToArray() ?? [];
-
-    return (d, o);
+    return ([.. before.SelectMany(b => b)], after?.SelectMany(b => b).ToArray() ?? []);
   }
 
   /// <summary>
