@@ -105,10 +105,10 @@ public sealed class TokenDelay
     }
   }
 
-  private sealed class TokenDelayEntry(Token Token, double? StartWordClock)
+  private sealed class TokenDelayEntry(Token token, double? startWordClock)
   {
-    public Token Token { get; } = Token;
-    public double? StartWordClock { get; } = StartWordClock;
+    public Token Token { get; } = token;
+    public double? StartWordClock { get; } = startWordClock;
     public int DelayedBytes { get; set; }
   }
 }
