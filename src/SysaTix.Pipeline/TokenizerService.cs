@@ -172,7 +172,7 @@ public sealed class TokenizerService
     {
         foreach (var wd in _inBuff.GetTokens().Where(t => t.IsWatchdog && t.IsPending))
         {
-            var watchdogValidated = false;
+            var watchdogInvalidated = false;
             // Watchdog names and valid token names must parse as numbers, or double.Parse throws
             // and the tick aborts inside the lock. They are read the same on every culture.
             var wdVal = double.Parse(wd.Name, CultureInfo.InvariantCulture);
@@ -187,11 +187,11 @@ public sealed class TokenizerService
                 {
                     wd.Invalidate();
                     _logger.LogInformation("Watchdog {Name} invalidated — previous token too close.", wd.Name);
-                    watchdogValidated = true;
+                    watchdogInvalidated = true;
                 }
             }
 
-            if (!watchdogValidated)
+            if (!watchdogInvalidated)
             {
                 foreach (var t in _inBuff.GetTokens().Where(t => !t.IsWatchdog && t.IsValid))
                 {
@@ -200,13 +200,13 @@ public sealed class TokenizerService
                     if (diff < _config.WatchdogThresholdLeft || diff < _config.WatchdogThresholdRight)
                     {
                         wd.Invalidate();
-                        watchdogValidated = true;
+                        watchdogInvalidated = true;
                         break;
                     }
                 }
             }
 
-            if (!watchdogValidated)
+            if (!watchdogInvalidated)
             {
                 wd.Validate();
                 _logger.LogInformation("Watchdog {Name} validated.", wd.Name);
