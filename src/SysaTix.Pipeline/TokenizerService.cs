@@ -24,7 +24,7 @@ public sealed class TokenizerService
     private readonly Lock _lock = new();
     private Token? _previousToken;
     private long _nextSequence;
-    private SysaTix.Audio.PcmJitterBuffer? _jitterBuffer;
+    private PcmJitterBuffer? _jitterBuffer;
 
     public TokenizerService(TokenizerConfig config, ILogger<TokenizerService> logger)
     {
