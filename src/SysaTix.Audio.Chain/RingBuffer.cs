@@ -84,7 +84,7 @@ public sealed class RingBuffer<T> where T : struct
         {
             int firstPart = _buffer.Length - localWrite;
             source[..firstPart].CopyTo(_buffer.AsSpan(localWrite, firstPart));
-            source[firstPart..(firstPart + (toWrite - firstPart))].CopyTo(_buffer.AsSpan(0, toWrite - firstPart));
+            source[firstPart..toWrite].CopyTo(_buffer.AsSpan(0, toWrite - firstPart));
         }
 
         // The data is written before the position is published, so the reader never sees an index
