@@ -70,7 +70,7 @@ public sealed class ProcessorPipeline : IDisposable
             int toRead = Math.Min(available, MaxBlockSamples);
             // Rounds down to an even count so a block never splits a left/right pair. For example,
             // 4095 becomes 4094.
-            toRead = toRead - (toRead % 2);  // stereo-aligned
+            toRead = toRead - (toRead % AudioConstants.Channels);  // stereo-aligned
 
             int n = _input.Read(_processBuffer.AsSpan(0, toRead));
             if (n == 0) continue;
