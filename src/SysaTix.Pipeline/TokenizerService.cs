@@ -121,9 +121,9 @@ public sealed class TokenizerService
                     // Tokens are placed by the current wall clock in Unix seconds with millisecond
                     // precision, for example 1700000000123 ms becomes 1700000000.123, not by the
                     // time carried in the audio.
-                    var wc = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
-                    _inBuff.AppendTokenAt(wc, cmd.Token);
-                    _logger.LogInformation("Token {Name} from {Source} inserted at {WC:F3}.", cmd.Token.Name, cmd.Token.Source, wc);
+                    var wordClock = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+                    _inBuff.AppendTokenAt(wordClock, cmd.Token);
+                    _logger.LogInformation("Token {Name} from {Source} inserted at {WC:F3}.", cmd.Token.Name, cmd.Token.Source, wordClock);
                     break;
                 case TokenCommandType.Validate:
                     foreach (var t in _inBuff.GetTokens())
@@ -175,11 +175,11 @@ public sealed class TokenizerService
             var watchdogInvalidated = false;
             // Watchdog names and valid token names must parse as numbers, or double.Parse throws
             // and the tick aborts inside the lock. They are read the same on every culture.
-            var wdVal = double.Parse(wd.Name, CultureInfo.InvariantCulture);
+            var watchdogTime = double.Parse(wd.Name, CultureInfo.InvariantCulture);
 
             if (_previousToken != null)
             {
-                var distLeft = wdVal - double.Parse(_previousToken.Name, CultureInfo.InvariantCulture);
+                var distLeft = watchdogTime - double.Parse(_previousToken.Name, CultureInfo.InvariantCulture);
                 // Only a previous token that is earlier than the watchdog counts here, for example
                 // a previous token at 10.0 and a watchdog at 10.4 gives 0.4, which is inside the
                 // 1.0 default.
@@ -196,7 +196,7 @@ public sealed class TokenizerService
                 foreach (var t in _inBuff.GetTokens().Where(t => !t.IsWatchdog && t.IsValid))
                 {
                     // Here the distance is absolute, so valid tokens on either side are compared.
-                    var diff = Math.Abs(wdVal - double.Parse(t.Name, CultureInfo.InvariantCulture));
+                    var diff = Math.Abs(watchdogTime - double.Parse(t.Name, CultureInfo.InvariantCulture));
                     if (diff < _config.WatchdogThresholdLeft || diff < _config.WatchdogThresholdRight)
                     {
                         wd.Invalidate();
