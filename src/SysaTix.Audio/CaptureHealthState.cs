@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace SysaTix.Audio;
 
 /// <summary>
-/// Phase 6 Layer 0 §3.2 — captures the source device's
+/// Captures the source device's
 /// effective sample-rate drift relative to its nominal rate.
 /// USB clocks are crystal oscillators with ±30 ppm
 /// tolerance, so a 48 kHz device can run anywhere from ~47.99856 to

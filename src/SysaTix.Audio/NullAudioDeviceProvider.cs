@@ -1,7 +1,7 @@
 namespace SysaTix.Audio;
 
 /// <summary>
-/// Default Phase 3 provider — no audio backend, no devices. Register Phase 4's
+/// Default provider — no audio backend, no devices. Register the
 /// PortAudio-backed provider in DI to enable real enumeration.
 /// </summary>
 public sealed class NullAudioDeviceProvider : IAudioDeviceProvider

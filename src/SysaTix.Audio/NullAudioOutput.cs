@@ -1,6 +1,6 @@
 namespace SysaTix.Audio;
 
-/// <summary>Phase 4 default — sink that drops all audio. Replaced by PortAudioOutput.</summary>
+/// <summary>Default sink that drops all audio. Replaced by PortAudioOutput.</summary>
 public sealed class NullAudioOutput : IAudioOutput, IDisposable
 {
   /// <summary>

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace SysaTix.Audio;
 
 /// <summary>
-/// Phase 6 Layer 0 §3.1 — clocked playback decoupling between VBAN intake
+/// Clocked playback decoupling between VBAN intake
 /// and PortAudio output. Pushing PCM 1:1 with VBAN packets exposes the
 /// output to wakeup jitter on every push; this buffer absorbs that jitter by
 /// buffering inbound bursts and pulling fixed-size chunks at fixed wall-clock
