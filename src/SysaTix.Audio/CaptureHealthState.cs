@@ -32,7 +32,7 @@ public sealed class CaptureHealthState
       }
       // Interlocked add keeps concurrent callers from losing counts; the nominal rate is a plain
       // last-writer-wins store.
-      Interlocked.Add(ref this._frames, (long) inFrames);
+      Interlocked.Add(ref this._frames, inFrames);
       this._nominalRate = nominalRate;
     }
 
@@ -57,11 +57,11 @@ public sealed class CaptureHealthState
       /// Example: 480,000 frames over 10.0 s gives 48,000 Hz; zero elapsed time yields 0 instead of
       /// dividing by zero.
       /// </summary>
-      public double EffectiveRate => this.Elapsed.TotalSeconds <= 0.0 ? 0.0 : (double) this.Frames / this.Elapsed.TotalSeconds;
+      public double EffectiveRate => this.Elapsed.TotalSeconds <= 0.0 ? 0.0 : this.Frames / this.Elapsed.TotalSeconds;
 
       /// <summary>
       /// Example: 48,001.44 Hz against a nominal 48,000 gives (1.00003 − 1) × 1e6 = +30 ppm.
       /// </summary>
-      public double DriftPpm => this.NominalRate <= 0 || this.Elapsed.TotalSeconds <= 0.0 ? 0.0 : (this.EffectiveRate / (double) this.NominalRate - 1.0) * 1000000.0;
+      public double DriftPpm => this.NominalRate <= 0 || this.Elapsed.TotalSeconds <= 0.0 ? 0.0 : (this.EffectiveRate / this.NominalRate - 1.0) * 1000000.0;
     }
   }
