@@ -26,25 +26,25 @@ public sealed class CaptureHealthState
     private int _nominalRate;
     public void RecordFrames(int inFrames, int nominalRate)
     {
-      if (!this._sw.IsRunning)
+      if (!_sw.IsRunning)
       {
-        this._sw.Start();
+        _sw.Start();
       }
       // Interlocked add keeps concurrent callers from losing counts; the nominal rate is a plain
       // last-writer-wins store.
-      Interlocked.Add(ref this._frames, inFrames);
-      this._nominalRate = nominalRate;
+      Interlocked.Add(ref _frames, inFrames);
+      _nominalRate = nominalRate;
     }
 
     public void Reset()
     {
-      Interlocked.Exchange(ref this._frames, 0L);
+      Interlocked.Exchange(ref _frames, 0L);
       // Restart zeroes and restarts the clock together, so a snapshot taken after Reset never
       // pairs old frames with new time.
-      this._sw.Restart();
+      _sw.Restart();
     }
 
-    public CaptureHealthState.Snapshot Get() => new CaptureHealthState.Snapshot(this._sw.Elapsed, Interlocked.Read(ref this._frames), this._nominalRate);
+    public Snapshot Get() => new Snapshot(_sw.Elapsed, Interlocked.Read(ref _frames), _nominalRate);
 
     public readonly record struct Snapshot(TimeSpan Elapsed, long Frames, int NominalRate)
     {
@@ -57,11 +57,11 @@ public sealed class CaptureHealthState
       /// Example: 480,000 frames over 10.0 s gives 48,000 Hz; zero elapsed time yields 0 instead of
       /// dividing by zero.
       /// </summary>
-      public double EffectiveRate => this.Elapsed.TotalSeconds <= 0.0 ? 0.0 : this.Frames / this.Elapsed.TotalSeconds;
+      public double EffectiveRate => Elapsed.TotalSeconds <= 0.0 ? 0.0 : Frames / Elapsed.TotalSeconds;
 
       /// <summary>
       /// Example: 48,001.44 Hz against a nominal 48,000 gives (1.00003 − 1) × 1e6 = +30 ppm.
       /// </summary>
-      public double DriftPpm => this.NominalRate <= 0 || this.Elapsed.TotalSeconds <= 0.0 ? 0.0 : (this.EffectiveRate / this.NominalRate - 1.0) * 1000000.0;
+      public double DriftPpm => NominalRate <= 0 || Elapsed.TotalSeconds <= 0.0 ? 0.0 : (EffectiveRate / NominalRate - 1.0) * 1000000.0;
     }
   }
