@@ -15,7 +15,7 @@ public sealed class NullAudioDeviceProvider : IAudioDeviceProvider
   /// <summary>
   /// Always empty; the id/display tuple shape matches the PortAudio provider.
   /// </summary>
-  public IReadOnlyList<(string id, string display)> ListInputDevices() => NullAudioDeviceProvider.Empty;
+  public IReadOnlyList<(string id, string display)> ListInputDevices() => Empty;
 
-  public IReadOnlyList<(string id, string display)> ListOutputDevices() => NullAudioDeviceProvider.Empty;
+  public IReadOnlyList<(string id, string display)> ListOutputDevices() => Empty;
 }
