@@ -65,7 +65,7 @@ public sealed class PortAudioOutput : IAudioOutput
             null,
             outParams,
             _format.SampleRate,
-            (uint)FramesPerBuffer,
+            FramesPerBuffer,
             StreamFlags.NoFlag,
             _callback,
             IntPtr.Zero);
