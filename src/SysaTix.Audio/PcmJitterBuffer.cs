@@ -143,7 +143,7 @@ public sealed class PcmJitterBuffer : IDisposable
   }
 
   /// <summary>
-  /// Producer entry. Called from <see cref="PortAudioOutput"/> with the
+  /// Producer entry, subscribed to the capture source's DataAvailable; takes the
   /// source's wall-clock-ish timestamp and the burst of decoded PCM. The
   /// bytes are appended unchanged; resampling and pacing happen on the pull
   /// thread.
