@@ -33,14 +33,13 @@ public sealed class CrossoverBank
 
         for (var i = 0; i < _crossoverCount; i++)
         {
-            // Here "section" is the channel index, not a filter stage.
-            for (var section = 0; section < 2; section++)
+            for (var channel = 0; channel < 2; channel++)
             {
-                _lpFilters[i, section] = new BiquadFilter();
-                _lpFilters[i, section].SetLinkwitzRiley4(crossoverFrequencies[i], sampleRate, highPass: false);
+                _lpFilters[i, channel] = new BiquadFilter();
+                _lpFilters[i, channel].SetLinkwitzRiley4(crossoverFrequencies[i], sampleRate, highPass: false);
 
-                _hpFilters[i, section] = new BiquadFilter();
-                _hpFilters[i, section].SetLinkwitzRiley4(crossoverFrequencies[i], sampleRate, highPass: true);
+                _hpFilters[i, channel] = new BiquadFilter();
+                _hpFilters[i, channel].SetLinkwitzRiley4(crossoverFrequencies[i], sampleRate, highPass: true);
             }
         }
     }
