@@ -43,7 +43,7 @@ public sealed class StreamingLinearResampler
         }
 
         // Allocates an upper bound of frames and trims afterwards.
-        var out0 = new float[Math.Max((int)((inFrames - _pos) / _step) + 2, 0) * 2];
+        var output = new float[Math.Max((int)((inFrames - _pos) / _step) + 2, 0) * 2];
         var outFrame = 0;
 
         // Interpolation stops before the last frame, whose right neighbour is not yet known; it
@@ -66,8 +66,8 @@ public sealed class StreamingLinearResampler
             }
 
             var i1 = i0 + 1;
-            out0[outFrame * 2] = l0 + frac * (input[i1 * 2] - l0);
-            out0[outFrame * 2 + 1] = r0 + frac * (input[i1 * 2 + 1] - r0);
+            output[outFrame * 2] = l0 + frac * (input[i1 * 2] - l0);
+            output[outFrame * 2 + 1] = r0 + frac * (input[i1 * 2 + 1] - r0);
 
             outFrame++;
             _pos += _step;
@@ -79,11 +79,11 @@ public sealed class StreamingLinearResampler
         // continues from the held frame without a gap.
         _pos -= inFrames;
 
-        if (outFrame * 2 != out0.Length)
+        if (outFrame * 2 != output.Length)
         {
-            Array.Resize(ref out0, outFrame * 2);
+            Array.Resize(ref output, outFrame * 2);
         }
 
-        return out0;
+        return output;
     }
 }
