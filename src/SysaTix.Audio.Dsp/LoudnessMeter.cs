@@ -42,14 +42,14 @@ public sealed class LoudnessMeter
     private long _gateBlockSampleCount;
 
     // Gate list for integrated loudness
-    private readonly System.Collections.Generic.Queue<double> _gatedBlocks = new();
+    private readonly Queue<double> _gatedBlocks = new();
     private const int MaxGatedBlocks = 4500; // ~30 minutes of 400 ms blocks, bounded memory
 
     // −70 LUFS absolute gate as a mean-square, for the gating blocks and the short-term values
     private static readonly double AbsoluteGateMs = Math.Pow(10.0, (-70.0 + 0.691) / 10.0);
 
     // Short-term values above the absolute gate, for the loudness range
-    private readonly System.Collections.Generic.Queue<double> _shortTermValues = new();
+    private readonly Queue<double> _shortTermValues = new();
     private const int MaxShortTermValues = 600; // ~30 minutes of 3 s values, bounded memory
 
     // Loudness Range: 10th–95th percentile gap of the short-term values (EBU Tech 3342)
