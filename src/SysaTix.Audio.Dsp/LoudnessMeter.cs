@@ -93,8 +93,8 @@ public sealed class LoudnessMeter
         _gateBlockSamples = (int)(IntegrationGateSec * sampleRate);
 
         // Ring buffers are sized in 0.4 s blocks, so 3 s gives ceil(7.5) = 8 entries.
-        var momentaryBufLen = (int)Math.Ceiling(MomentaryWindowSec / 0.4);   // 1 block
-        var shortTermBufLen = (int)Math.Ceiling(ShortTermWindowSec / 0.4);   // 7.5 blocks ≈ 8
+        var momentaryBufLen = (int)Math.Ceiling(MomentaryWindowSec / IntegrationGateSec);   // 1 block
+        var shortTermBufLen = (int)Math.Ceiling(ShortTermWindowSec / IntegrationGateSec);   // 7.5 blocks ≈ 8
 
         _momentaryBuf = new double[momentaryBufLen];
         _shortTermBuf = new double[shortTermBufLen];
