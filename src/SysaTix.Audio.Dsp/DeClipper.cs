@@ -32,7 +32,7 @@ public sealed class DeClipper
         public float PrePre;
     }
 
-    private readonly ChannelState[] _ch;
+    private readonly ChannelState[] _channelStates;
     private readonly int _channels;
 
     /// <summary>
@@ -41,9 +41,9 @@ public sealed class DeClipper
     public DeClipper(int channels = 2)
     {
         _channels = channels;
-        _ch = new ChannelState[channels];
+        _channelStates = new ChannelState[channels];
         for (var ch = 0; ch < channels; ch++)
-            _ch[ch] = default;
+            _channelStates[ch] = default;
     }
 
     public void Process(Span<float> buffer)
@@ -55,7 +55,7 @@ public sealed class DeClipper
 
     private void ProcessChannel(Span<float> buf, int ch, int frames)
     {
-        ref var st = ref _ch[ch];
+        ref var st = ref _channelStates[ch];
         var thresh = Threshold;
         var stride = _channels;
 
