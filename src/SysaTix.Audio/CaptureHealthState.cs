@@ -48,11 +48,6 @@ public sealed class CaptureHealthState
 
     public readonly record struct Snapshot(TimeSpan Elapsed, long Frames, int NominalRate)
     {
-      public TimeSpan Elapsed { get; init; } = Elapsed;
-
-      public long Frames { get; init; } = Frames;
-
-      public int NominalRate { get; init; } = NominalRate;
       /// <summary>
       /// Example: 480,000 frames over 10.0 s gives 48,000 Hz; zero elapsed time yields 0 instead of
       /// dividing by zero.
