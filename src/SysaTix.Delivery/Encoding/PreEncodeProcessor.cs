@@ -50,7 +50,7 @@ internal sealed class PreEncodeProcessor
         bool msWidth = _config.MsWidthEnabled;
         bool dither = _config.DitherEnabled;
         // MsBlend 0 keeps full width and 1 collapses to mono; 0.25 scales the side signal by 0.75.
-        double msBlend = 1.0 - _config.MsBlend; // scale factor for the Side component
+        double sideScale = 1.0 - _config.MsBlend; // scale factor for the Side component
 
         // The minus 3 drops a trailing partial frame, so a count that is not a multiple of 4 never
         // reads past the slice; a count under 4 runs no iterations.
@@ -65,9 +65,9 @@ internal sealed class PreEncodeProcessor
             // --- Mid-Side width ---
             if (msWidth)
             {
-                // With msBlend 1, mid plus side gives back the original left and right exactly.
+                // With sideScale 1, mid plus side gives back the original left and right exactly.
                 double mid  = (left + right) * 0.5;
-                double side = (left - right) * 0.5 * msBlend;
+                double side = (left - right) * 0.5 * sideScale;
                 left  = mid + side;
                 right = mid - side;
             }
