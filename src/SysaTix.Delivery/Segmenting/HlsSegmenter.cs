@@ -82,7 +82,7 @@ public sealed class HlsSegmenter
         _encoder.Start();
         // Start time in Unix seconds with millisecond precision, used for naming until a token
         // supplies the event time.
-        _currentSegmentStartTime = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+        _currentSegmentStartTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
         _currentSegmentBytes = 0;
 
         try
