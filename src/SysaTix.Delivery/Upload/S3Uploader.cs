@@ -67,7 +67,7 @@ public sealed class S3Uploader
         // existing client in place.
         var region = RegionEndpoint.GetBySystemName(cfg.Region);
         var client = !string.IsNullOrEmpty(cfg.AccessKey) && !string.IsNullOrEmpty(cfg.SecretKey)
-            ? (IAmazonS3)new AmazonS3Client(cfg.AccessKey, cfg.SecretKey, region)
+            ? new AmazonS3Client(cfg.AccessKey, cfg.SecretKey, region)
             : new AmazonS3Client(region);
         // Rebuild on a region/key change and say so.
         if (_s3 is not null)
