@@ -199,8 +199,7 @@ public sealed class HlsSegmenter
         // Only ADTS frames carry the flipped header bit.
         if (IsAdtsCodec(_encConfig.Codec))
         {
-            bool key = _config.FlipBitCheck?.Invoke(card) == true;
-            if (key) FlipAdtsCopyrightBit(data);
+            if (_config.FlipBitCheck?.Invoke(card) == true) FlipAdtsCopyrightBit(data);
         }
         var name = _namer.Next(_currentSegmentStartTime);
         // Assumes 8192 PCM bytes per frame, e.g. 163,840 bytes gives 20.
