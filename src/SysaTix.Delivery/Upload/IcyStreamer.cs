@@ -218,7 +218,7 @@ public sealed class IcyStreamer : IDisposable
                                     _config.Name, _config.Host, _config.Port);
                                 // Push current metadata to Icecast so the player overlay immediately
                                 // shows the correct song+category. No byte-stream write → safe mid-stream.
-                                if (_config.Protocol == IcyProtocol.Icecast && _currentCard is var c && c != null)
+                                if (_config.Protocol == IcyProtocol.Icecast && _currentCard is { } c)
                                     _ = PushIcecastMetadataAsync(c, ct);
                             }
                         }
