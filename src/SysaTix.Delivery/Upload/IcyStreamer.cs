@@ -581,11 +581,11 @@ public sealed class IcyStreamer : IDisposable
 
         // Category: inject when we have one (any card type — AUDIO, PROMO, TRACK, etc.)
         if (!string.IsNullOrEmpty(categoryValue))
-            sb.Append("StreamCategory='").Append(IcySanitize(categoryValue!)).Append("';");
+            sb.Append("StreamCategory='").Append(IcySanitize(categoryValue)).Append("';");
 
         // "Type" = the cart code, mirroring admin-API StreamType for SHOUTcast.
         if (!string.IsNullOrEmpty(card?.Cart))
-            sb.Append("StreamType='").Append(IcySanitize(card!.Cart)).Append("';");
+            sb.Append("StreamType='").Append(IcySanitize(card.Cart)).Append("';");
 
         string payload = sb.ToString();
         byte[] payloadBytes = System.Text.Encoding.UTF8.GetBytes(payload);
