@@ -75,7 +75,8 @@ public sealed record IcyStreamerConfig
     public Core.Monitoring.IEncoderTap? Tap { get; init; }
 
     /// <summary>
-    /// Gets or initializes a delegate that determines if a card should use flipped volume bits.
+    /// Gets or initializes a delegate that determines if a card is in a flip-bit category, whose song and
+    /// category the category replacement, when set, stands in for.
     /// </summary>
     public Func<Core.Models.Card, bool>? FlipBitCheck { get; init; }
 
