@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Logging;
 using SysaTix.Core.Models;

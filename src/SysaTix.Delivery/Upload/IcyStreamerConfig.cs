@@ -1,5 +1,3 @@
-using System;
-
 namespace SysaTix.Delivery.Upload;
 
 /// <summary>

@@ -1,17 +1,9 @@
 using System.Net.Http.Headers;
-using System.Text;
 using System.Security.Cryptography;
 using SysaTix.Core.Models;
 using SysaTix.Delivery.Segmenting;
 using Microsoft.Extensions.Logging;
-using System.Net.Http;
-using System.Text.Json;
 using System.Globalization;
-using System.Linq;
-using System;
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace SysaTix.Delivery.Upload;
 
