@@ -201,9 +201,9 @@ public sealed class AisUploader : IDisposable
     private static string BuildMasterM3u8(string codec, string bitrate, string mountPoint)
     {
         // "128k" gives 128000; a bitrate that does not parse falls back to 128000.
-        var kbps = int.TryParse(bitrate.TrimEnd('k', 'K'), out var v) ? v * 1000 : 128_000;
+        var bandwidth = int.TryParse(bitrate.TrimEnd('k', 'K'), out var v) ? v * 1000 : 128_000;
         var codecs = CodecInfo.HlsCodecs(codec, bitrate);
-        return $"#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH={kbps},CODECS=\"{codecs}\"\n{mountPoint}/playlist.m3u8";
+        return $"#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH={bandwidth},CODECS=\"{codecs}\"\n{mountPoint}/playlist.m3u8";
     }
 
     private static string BuildStreamingM3u8((string name, double duration)[] segments, int mediaSequence)
