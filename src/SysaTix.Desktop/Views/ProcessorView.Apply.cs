@@ -120,10 +120,9 @@ public partial class ProcessorView : UserControl
             // The file is opened before the envelope is built, so a server query that fails here
             // leaves an empty or partial file behind after the error footer.
             await using var stream = await file.OpenWriteAsync();
-            var utf8 = Encoding.UTF8;
             var preset = await BuildPresetEnvelopeAsync();
             // Serialized as indented UTF-8 text; the loader reads it back with a StreamReader.
-            var bytes = utf8.GetBytes(preset.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            var bytes = Encoding.UTF8.GetBytes(preset.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
             await stream.WriteAsync(bytes);
             ShowFooter("✓ Preset saved", isError: false);
         }

@@ -156,8 +156,7 @@ namespace SysaTix.Desktop.Views
 
         private static Slider MakeSlider(double min, double max, double tick, double value)
         {
-            var s = new Slider { Minimum = min, Maximum = max, TickFrequency = tick, Value = value, Height = 18 };
-            return s;
+            return new Slider { Minimum = min, Maximum = max, TickFrequency = tick, Value = value, Height = 18 };
         }
 
         private static TextBlock MakeValLabel(string initial)
@@ -343,19 +342,19 @@ namespace SysaTix.Desktop.Views
                         // A missing key keeps the slider's current value, so a partial band object
                         // changes only the keys it contains. The slider clamps values outside its
                         // range, for example a threshold of -50 becomes -40.
-                        bu.Threshold.Value = (float?)co["thresholdDb"]?.GetValue<float>() ?? bu.Threshold.Value;
-                        bu.Ratio.Value = (float?)co["ratio"]?.GetValue<float>() ?? bu.Ratio.Value;
-                        bu.Attack.Value = (float?)co["attackMs"]?.GetValue<float>() ?? bu.Attack.Value;
-                        bu.Release.Value = (float?)co["releaseMs"]?.GetValue<float>() ?? bu.Release.Value;
-                        bu.Makeup.Value = (float?)co["makeupGainDb"]?.GetValue<float>() ?? bu.Makeup.Value;
+                        bu.Threshold.Value = co["thresholdDb"]?.GetValue<float>() ?? bu.Threshold.Value;
+                        bu.Ratio.Value = co["ratio"]?.GetValue<float>() ?? bu.Ratio.Value;
+                        bu.Attack.Value = co["attackMs"]?.GetValue<float>() ?? bu.Attack.Value;
+                        bu.Release.Value = co["releaseMs"]?.GetValue<float>() ?? bu.Release.Value;
+                        bu.Makeup.Value = co["makeupGainDb"]?.GetValue<float>() ?? bu.Makeup.Value;
                         // Unlike the sliders, a missing gateEnabled turns the gate off instead of
                         // keeping the current state. Setting it also shows or hides the gate
                         // controls through the toggle handler.
                         bu.GateEnabled.IsChecked = co["gateEnabled"]?.GetValue<bool>() ?? false;
-                        bu.GateThr.Value = (float?)co["gateThresholdDb"]?.GetValue<float>() ?? bu.GateThr.Value;
-                        bu.GateRng.Value = (float?)co["gateRangeDb"]?.GetValue<float>() ?? bu.GateRng.Value;
-                        bu.GateAtt.Value = (float?)co["gateAttackMs"]?.GetValue<float>() ?? bu.GateAtt.Value;
-                        bu.GateRel.Value = (float?)co["gateReleaseMs"]?.GetValue<float>() ?? bu.GateRel.Value;
+                        bu.GateThr.Value = co["gateThresholdDb"]?.GetValue<float>() ?? bu.GateThr.Value;
+                        bu.GateRng.Value = co["gateRangeDb"]?.GetValue<float>() ?? bu.GateRng.Value;
+                        bu.GateAtt.Value = co["gateAttackMs"]?.GetValue<float>() ?? bu.GateAtt.Value;
+                        bu.GateRel.Value = co["gateReleaseMs"]?.GetValue<float>() ?? bu.GateRel.Value;
                     }
             // When TormentSlider is not found, the badge falls back to 50.
             UpdateTormentBadge(this.FindControl<Slider>("TormentSlider")?.Value ?? 50);
