@@ -116,7 +116,7 @@ namespace SysaTix.Desktop.Views
                 bandCol.Children.Add(gateControls);
 
                 // The bands go into every other column (0, 2, 4, 6). The odd columns of BandsHost
-                // are presumably used as gaps.
+                // are the 8-pixel gaps between them.
                 Grid.SetColumn(bandCol, i * 2);
                 host.Children.Add(bandCol);
 
