@@ -218,12 +218,12 @@ namespace SysaTix.Desktop.Views
                 try
                 {
                     var settings = await _engine.GetSettingsAsync();
-                    var stun = settings?["ProcessorEnabled"] as JsonValue;
+                    var enabledValue = settings?["ProcessorEnabled"] as JsonValue;
                     // Accepts either "ProcessorEnabled" or "processorEnabled" from the settings
                     // object and falls back to true when neither holds a value. A key holding a
                     // non-boolean value makes GetValue throw, and the empty catch below then
                     // leaves the toggle as ApplyFromJson set it.
-                    bool enabled = stun?.GetValue<bool>() ?? (settings?["processorEnabled"] as JsonValue)?.GetValue<bool>() ?? true;
+                    bool enabled = enabledValue?.GetValue<bool>() ?? (settings?["processorEnabled"] as JsonValue)?.GetValue<bool>() ?? true;
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         _suppressLive = true;
@@ -296,10 +296,10 @@ namespace SysaTix.Desktop.Views
             // Accepts either a wrapper with a "processor" object or the processor settings at the
             // top level.
             var s = p["processor"] as JsonObject ?? p;
-            var stun = p["processorEnabled"] as JsonValue;
+            var enabledValue = p["processorEnabled"] as JsonValue;
             // The top-level "processorEnabled" flag takes precedence over the nested "enabled"
             // flag. When both are absent, the processor defaults to on.
-            bool enabled = stun?.GetValue<bool>() ?? (s["enabled"] as JsonValue)?.GetValue<bool>() ?? true;
+            bool enabled = enabledValue?.GetValue<bool>() ?? (s["enabled"] as JsonValue)?.GetValue<bool>() ?? true;
             SetToggle("EnabledToggle", enabled);
             SetSlider("InputGain", GetTop(s, "inputGainDb", 0));
             SetSlider("TargetLufs", GetTop(s, "targetLufs", -16));
