@@ -328,22 +328,22 @@ public partial class ProcessorView : UserControl
         var pLo = Presets[lo];
         var pHi = Presets[hi];
 
-        SetSlider("TargetLufs",    Lp(pLo.Tl, pHi.Tl));
-        SetSlider("OutputCeiling", Lp(pLo.Oc, pHi.Oc));
+        SetSlider("TargetLufs",    Lp(pLo.TargetLufs, pHi.TargetLufs));
+        SetSlider("OutputCeiling", Lp(pLo.OutputCeiling, pHi.OutputCeiling));
 
-        SetSlider("AgcTarget",  Lp(pLo.AgcRms, pHi.AgcRms));
-        SetSlider("AgcAttack",  Lp(pLo.AgcAtt, pHi.AgcAtt));
-        SetSlider("AgcRelease", Lp(pLo.AgcRel, pHi.AgcRel));
-        SetSlider("AgcMaxGain", Lp(pLo.AgcMx,  pHi.AgcMx));
-        SetSlider("AgcMinGain", Lp(pLo.AgcMn,  pHi.AgcMn));
-        SetSlider("AgcDrive",   Lp(pLo.Drv,    pHi.Drv));
+        SetSlider("AgcTarget",  Lp(pLo.AgcTargetRms, pHi.AgcTargetRms));
+        SetSlider("AgcAttack",  Lp(pLo.AgcAttack, pHi.AgcAttack));
+        SetSlider("AgcRelease", Lp(pLo.AgcRelease, pHi.AgcRelease));
+        SetSlider("AgcMaxGain", Lp(pLo.AgcMaxGain, pHi.AgcMaxGain));
+        SetSlider("AgcMinGain", Lp(pLo.AgcMinGain, pHi.AgcMinGain));
+        SetSlider("AgcDrive",   Lp(pLo.AgcDrive, pHi.AgcDrive));
 
-        SetSlider("LimThreshold", Lp(pLo.Lthr, pHi.Lthr));
-        SetSlider("LimLookahead", Lp(pLo.Lla,  pHi.Lla));
+        SetSlider("LimThreshold", Lp(pLo.LimThreshold, pHi.LimThreshold));
+        SetSlider("LimLookahead", Lp(pLo.LimLookahead, pHi.LimLookahead));
 
-        SetSlider("StereoWidth",     Lp(pLo.StW,  pHi.StW));
-        SetSlider("StereoDiffusion", Lp(pLo.StD,  pHi.StD));
-        SetSlider("StereoDepth",     Lp(pLo.StDp, pHi.StDp));
+        SetSlider("StereoWidth",     Lp(pLo.StereoWidth, pHi.StereoWidth));
+        SetSlider("StereoDiffusion", Lp(pLo.StereoDiffusion, pHi.StereoDiffusion));
+        SetSlider("StereoDepth",     Lp(pLo.StereoDepth, pHi.StereoDepth));
 
         // Binary toggles switch on at fixed sweep positions.
         SetToggle("AgcEnabled",    t >= 12);

@@ -42,9 +42,9 @@ public partial class ProcessorView : UserControl
         public DateTime LastTick = DateTime.UtcNow;
     }
     private record SinPreset(
-        float Tl, float Oc, bool AgcEn, float Drv, float AgcRms,
-        float AgcAtt, float AgcRel, float AgcMx, float AgcMn,
-        float Lthr, float Lla, bool StEn, float StW, float StD, float StDp);
+        float TargetLufs, float OutputCeiling, bool AgcEnabled, float AgcDrive, float AgcTargetRms,
+        float AgcAttack, float AgcRelease, float AgcMaxGain, float AgcMinGain,
+        float LimThreshold, float LimLookahead, bool StereoEnabled, float StereoWidth, float StereoDiffusion, float StereoDepth);
 
     private sealed class BandUi
     {
