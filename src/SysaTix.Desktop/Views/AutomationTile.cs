@@ -13,31 +13,31 @@ public sealed class AutomationTile : AvaloniaObject
 {
     public string TypeName
     {
-        get => (string)GetValue(TypeNameProperty)!;
+        get => GetValue(TypeNameProperty);
         set => SetValue(TypeNameProperty, value);
     }
 
     public string Icon
     {
-        get => (string)GetValue(IconProperty)!;
+        get => GetValue(IconProperty);
         set => SetValue(IconProperty, value);
     }
 
     public string Label
     {
-        get => (string)GetValue(LabelProperty)!;
+        get => GetValue(LabelProperty);
         set => SetValue(LabelProperty, value);
     }
 
     public IBrush TileBackground
     {
-        get => (IBrush)GetValue(TileBackgroundProperty)!;
+        get => GetValue(TileBackgroundProperty);
         set => SetValue(TileBackgroundProperty, value);
     }
 
     public IBrush TileBorder
     {
-        get => (IBrush)GetValue(TileBorderProperty)!;
+        get => GetValue(TileBorderProperty);
         set => SetValue(TileBorderProperty, value);
     }
 
