@@ -178,7 +178,7 @@ public partial class MainWindow : Window
     /// This only stores the latest values. The render tick reads them, so hub pushes arriving off
     /// the UI thread never touch controls. The third and fourth arguments are ignored.
     /// </summary>
-    private void OnEngineAudioLevels(float l, float r, float a, float __)
+    private void OnEngineAudioLevels(float l, float r, float _, float __)
     {
         _vuLInput = l;
         _vuRInput = r;
