@@ -109,13 +109,13 @@ public partial class UploadView : UserControl
             _lastCodecTag = (this.FindControl<ComboBox>("CodecCombo")?.SelectedItem as ComboBoxItem)?.Tag as string ?? "mp3";
             SetComboText("BitrateCombo", s["bitrate"]?.GetValue<string>() ?? "48k");
 
-            if (this.FindControl<NumericUpDown?>("TokenDelayInput") is { } tdi)
+            if (this.FindControl<NumericUpDown>("TokenDelayInput") is { } tdi)
                 tdi.Value = (decimal)(s["tokenDelayMs"]?.GetValue<double?>() ?? 0);
-            if (this.FindControl<ToggleSwitch?>("WatchdogToggle") is { } wdToggle)
+            if (this.FindControl<ToggleSwitch>("WatchdogToggle") is { } wdToggle)
                 wdToggle.IsChecked = (s["watchdogEnabled"] as JsonValue)?.GetValue<bool>() ?? true;
-            if (this.FindControl<NumericUpDown?>("WdLeftInput") is { } wdLeft)
+            if (this.FindControl<NumericUpDown>("WdLeftInput") is { } wdLeft)
                 wdLeft.Value = (decimal)(s["watchdogThresholdLeftSeconds"]?.GetValue<double?>() ?? 1.0);
-            if (this.FindControl<NumericUpDown?>("WdRightInput") is { } wdRight)
+            if (this.FindControl<NumericUpDown>("WdRightInput") is { } wdRight)
                 wdRight.Value = (decimal)(s["watchdogThresholdRightSeconds"]?.GetValue<double?>() ?? 1.0);
         }
         finally
@@ -125,10 +125,10 @@ public partial class UploadView : UserControl
 
         // GPIO automation config.
         var gpio = s["gpio"] as JsonObject;
-        var gEnabledToggle = this.FindControl<ToggleSwitch?>("GpioEnabled");
+        var gEnabledToggle = this.FindControl<ToggleSwitch>("GpioEnabled");
         if (gEnabledToggle != null)
             gEnabledToggle.IsChecked = (gpio?["enabled"] as JsonValue)?.GetValue<bool>() ?? false;
-        var gBody = this.FindControl<StackPanel?>("GpioBody");
+        var gBody = this.FindControl<StackPanel>("GpioBody");
         // The body's visibility follows the toggle as just set, so a disabled config opens
         // collapsed.
         if (gBody != null) gBody.IsVisible = gEnabledToggle?.IsChecked ?? false;
@@ -136,7 +136,7 @@ public partial class UploadView : UserControl
         // The bool is turned into "True"/"False" to match the combo item tags; SaveAsync compares
         // the tag back to "True" case-insensitively.
         SetSelectedTag("GpioActiveCombo", (gpio?["activeHigh"] as JsonValue)?.GetValue<bool>().ToString() ?? "True");
-        if (this.FindControl<NumericUpDown?>("GpioDebounceInput") is { } gDeb)
+        if (this.FindControl<NumericUpDown>("GpioDebounceInput") is { } gDeb)
             gDeb.Value = (decimal)((gpio?["debounceMs"] as JsonValue)?.GetValue<int>() ?? 50);
         // Rescan the port list and select the engine's saved port.
         _ = OnScanComPortsAndSelect((gpio?["comPort"] as JsonValue)?.GetValue<string>());
