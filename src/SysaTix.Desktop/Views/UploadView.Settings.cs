@@ -137,7 +137,7 @@ public partial class UploadView : UserControl
         // the tag back to "True" case-insensitively.
         SetSelectedTag("GpioActiveCombo", (gpio?["activeHigh"] as JsonValue)?.GetValue<bool>().ToString() ?? "True");
         if (this.FindControl<NumericUpDown>("GpioDebounceInput") is { } gDeb)
-            gDeb.Value = (decimal)((gpio?["debounceMs"] as JsonValue)?.GetValue<int>() ?? 50);
+            gDeb.Value = (gpio?["debounceMs"] as JsonValue)?.GetValue<int>() ?? 50;
         // Rescan the port list and select the engine's saved port.
         _ = OnScanComPortsAndSelect((gpio?["comPort"] as JsonValue)?.GetValue<string>());
         // Populate pin lists.
