@@ -52,7 +52,7 @@ public partial class UploadView : UserControl
     }
 
 /// <summary>Scan COM ports and select the given one.</summary>
-private async System.Threading.Tasks.Task OnScanComPortsAndSelect(string? select)
+private async System.Threading.Tasks.Task ScanComPortsAndSelectAsync(string? select)
 {
     try
     {

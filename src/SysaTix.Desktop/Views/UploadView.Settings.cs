@@ -139,7 +139,7 @@ public partial class UploadView : UserControl
         if (this.FindControl<NumericUpDown>("GpioDebounceInput") is { } gDeb)
             gDeb.Value = (gpio?["debounceMs"] as JsonValue)?.GetValue<int>() ?? 50;
         // Rescan the port list and select the engine's saved port.
-        _ = OnScanComPortsAndSelect((gpio?["comPort"] as JsonValue)?.GetValue<string>());
+        _ = ScanComPortsAndSelectAsync((gpio?["comPort"] as JsonValue)?.GetValue<string>());
         // Populate pin lists.
         _gpioOnPins.Clear(); _gpioOffPins.Clear();
         // Missing pin arrays become empty lists; entries that are not JSON values are skipped.
