@@ -81,7 +81,7 @@ public partial class SettingsView : UserControl
     /// Green for true, red for false and grey for null; a null TextBlock is ignored, so callers
     /// need no check.
     /// </summary>
-    internal static void SetLicenseMessageStatus(TextBlock? tb, string text, bool? ok)
+    internal static void SetStatusText(TextBlock? tb, string text, bool? ok)
     {
         if (tb == null) return;
         tb.Text = text;

@@ -164,16 +164,16 @@ public partial class SettingsView : UserControl
             // re-enables it.
             testButton.IsEnabled = false;
         }
-        SetLicenseMessageStatus(heartbeatLine, "Testing…", null);
-        SetLicenseMessageStatus(nowPlayingLine, "", null);
-        SetLicenseMessageStatus(sentLine, "", null);
+        SetStatusText(heartbeatLine, "Testing…", null);
+        SetStatusText(nowPlayingLine, "", null);
+        SetStatusText(sentLine, "", null);
         try
         {
             // The test runs against the saved settings, so the current fields are saved first and
             // nothing is tested if that fails.
             if (!await SaveLdrNowAsync())
             {
-                SetLicenseMessageStatus(heartbeatLine, "✗ Couldn't save the settings, so nothing was tested.", false);
+                SetStatusText(heartbeatLine, "✗ Couldn't save the settings, so nothing was tested.", false);
                 return;
             }
             JsonObject? result = await _engine.TestLdrAsync(default(CancellationToken));
@@ -182,16 +182,16 @@ public partial class SettingsView : UserControl
             // A missing section or "ok" field counts as a failure rather than throwing.
             bool heartbeatOk = (heartbeat?["ok"] as JsonValue)?.GetValue<bool>() ?? false;
             bool nowPlayingOk = (nowPlaying?["ok"] as JsonValue)?.GetValue<bool>() ?? false;
-            SetLicenseMessageStatus(heartbeatLine, (heartbeatOk ? "✓" : "✗") + " Heartbeat (API key): " + heartbeat?["detail"]?.GetValue<string>(), heartbeatOk);
-            SetLicenseMessageStatus(nowPlayingLine, (nowPlayingOk ? "✓" : "✗") + " Now playing: " + nowPlaying?["detail"]?.GetValue<string>(), nowPlayingOk);
+            SetStatusText(heartbeatLine, (heartbeatOk ? "✓" : "✗") + " Heartbeat (API key): " + heartbeat?["detail"]?.GetValue<string>(), heartbeatOk);
+            SetStatusText(nowPlayingLine, (nowPlayingOk ? "✓" : "✗") + " Now playing: " + nowPlaying?["detail"]?.GetValue<string>(), nowPlayingOk);
             string? sent = result?["sent"]?.GetValue<string>();
             // The sent line stays blank when the result has no "sent" text.
-            SetLicenseMessageStatus(sentLine, string.IsNullOrEmpty(sent) ? "" : "The now-playing check sent " + sent + ".", null);
+            SetStatusText(sentLine, string.IsNullOrEmpty(sent) ? "" : "The now-playing check sent " + sent + ".", null);
         }
         catch (Exception ex)
         {
             // Any failure is reported on the first line only; the other two stay as cleared above.
-            SetLicenseMessageStatus(heartbeatLine, "✗ " + ex.Message, false);
+            SetStatusText(heartbeatLine, "✗ " + ex.Message, false);
         }
         finally
         {
