@@ -199,8 +199,7 @@ public partial class StatusView : UserControl
                 // active, even if inactive ones exist.
                 foreach (var m in mounts.Where(m => m.Active))
                 {
-                    var mountName = m.Name;
-                    var row = new MountRow(mountName,
+                    var row = new MountRow(m.Name,
                         $"{m.Type} · {m.Codec ?? "—"} · {m.Bitrate ?? "—"}");
                     if (statusMap is not null && statusMap.TryGetValue(m.Name, out var status))
                         row.Seed(status.Ok, status.Error, status.ConnectedAtUtc);
