@@ -199,8 +199,8 @@ public partial class MixerView : UserControl
                 try
                 {
                     // Mixer enable switch first.
-                    var mixToggle0 = this.FindControl<ToggleSwitch>("MixerEnableToggle");
-                    if (mixToggle0 is not null) mixToggle0.IsChecked = mixerEnabled;
+                    var mixToggle = this.FindControl<ToggleSwitch>("MixerEnableToggle");
+                    if (mixToggle is not null) mixToggle.IsChecked = mixerEnabled;
                     UpdateMixerStateLabel(mixerEnabled);
                     UpdateStripDimming(mixerEnabled);
 
