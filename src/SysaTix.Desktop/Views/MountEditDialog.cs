@@ -128,7 +128,7 @@ public sealed class MountEditDialog : Window
             _futuriPanel.Children.Add(cb);
         }
 
-        ((SelectingItemsControl)_typeCombo).SelectionChanged += (_, _) => ApplyType();
+        _typeCombo.SelectionChanged += (_, _) => ApplyType();
         // Once the operator types a new name, "leave blank to keep" no longer applies,
         // so force re-entry of the password then.
         _nameInput.TextChanged += (_, _) =>
