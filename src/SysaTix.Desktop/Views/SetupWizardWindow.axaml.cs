@@ -197,13 +197,13 @@ public partial class SetupWizardWindow : Window
         var dest = SelectedDestination();
         // The "(unnamed)" text only appears when Text is null. An empty box shows an empty name.
         var mount = this.FindControl<TextBox>("MountNameInput")?.Text ?? "(unnamed)";
-        var host_ = this.FindControl<TextBox>("HostInput")?.Text ?? "";
+        var ingestHost = this.FindControl<TextBox>("HostInput")?.Text ?? "";
         var codecTag = (this.FindControl<ComboBox>("CodecCombo")?.SelectedItem as ComboBoxItem)?.Tag as string ?? "aac";
         var bitrate = (this.FindControl<ComboBox>("BitrateCombo")?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "128k";
 
         host.Children.Add(Row("Station name", string.IsNullOrEmpty(station) ? "—" : station));
         host.Children.Add(Row("Audio input", inputLabel));
-        host.Children.Add(Row("Destination", $"{dest} → {host_}"));
+        host.Children.Add(Row("Destination", $"{dest} → {ingestHost}"));
         host.Children.Add(Row("Mount", $"{mount} ({codecTag} {bitrate})"));
     }
 
