@@ -146,7 +146,7 @@ namespace SysaTix.Desktop.Controls
 
             // The red arc spans 0 to +3 dB, the top end of the scale.
             var overloadStart = DbToAngleDeg(0.0);
-            var overloadEnd = DbToAngleDeg(3.0);
+            var overloadEnd = DbToAngleDeg(MaxDb);
             DrawArc(ctx, cx, cy, radius * 0.97, overloadStart, overloadEnd, OverloadBrush, 4);
 
             foreach (var db in new[] { -10.0, -7, -5, -3, -2, -1, 0, 1, 2, 3 })
