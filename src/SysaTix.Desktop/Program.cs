@@ -11,7 +11,7 @@ static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // A second launch hands its arguments to the running instance and
+        // A second launch asks the running instance to show its window and
         // exits here, before any engine, tray icon, or window is created.
         if (!Services.SingleInstance.TryClaim())
         {
