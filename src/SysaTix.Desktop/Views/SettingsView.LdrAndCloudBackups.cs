@@ -176,7 +176,7 @@ public partial class SettingsView : UserControl
                 SetStatusText(heartbeatLine, "✗ Couldn't save the settings, so nothing was tested.", false);
                 return;
             }
-            JsonObject? result = await _engine.TestLdrAsync(default(CancellationToken));
+            JsonObject? result = await _engine.TestLdrAsync();
             JsonNode? heartbeat = result?["heartbeat"];
             JsonNode? nowPlaying = result?["nowPlaying"];
             // A missing section or "ok" field counts as a failure rather than throwing.
