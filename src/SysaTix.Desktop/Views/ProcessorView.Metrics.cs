@@ -35,10 +35,10 @@ public partial class ProcessorView : UserControl
             else if (now > PeakHeldUntil) Peak = Math.Max(Input, Peak - 0.4f * dt);
         }
         /// <summary>
-        /// Both branches store the latest sample, so Input always follows the newest value and only
+        /// Stores the latest sample, so Input always follows the newest value and only
         /// Displayed and Peak smooth it.
         /// </summary>
-        public void Sample(float linear) { if (linear > Input) Input = linear; else Input = linear; }
+        public void Sample(float linear) => Input = linear;
         public DateTime LastTick = DateTime.UtcNow;
     }
     private record SinPreset(
