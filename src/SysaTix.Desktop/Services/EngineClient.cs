@@ -52,7 +52,7 @@ public sealed class EngineClient : IDisposable, IAsyncDisposable
         _hub.On<float[]>("MixerLevels", peaks => MixerLevels?.Invoke(peaks));
         _hub.On<NowPlayingDto>("NowPlaying", c => NowPlaying?.Invoke(c));
         _hub.On<string, int, int, string, string>("SegmentUploaded",
-            (n, s, q, c, b) => SegmentUploaded?.Invoke(n, s, q, c, b));
+            (name, size, seq, codec, bitrate) => SegmentUploaded?.Invoke(name, size, seq, codec, bitrate));
         _hub.On<string, bool, string>("MountStatus", (n, ok, err) => MountStatus?.Invoke(n, ok, err));
         // The sniffer's field mapping for a packet or a re-analyze: { seq, fieldMappings, error }.
         _hub.On<JsonObject>("SnifferAiMapping", m => SnifferAiMapping?.Invoke(m));
