@@ -42,7 +42,7 @@ public class ChunkLedgerWorker : BackgroundService
     private long _prevRefillCount;
     private long _prevCaptureFrames;
     private TimeSpan _prevCaptureElapsed;
-    private readonly Dictionary<Guid, (long Packets, long Bytes, long Frames)> _prevSubs = new();
+    private readonly Dictionary<Guid, (long Packets, long Gaps, long Dropped)> _prevSubs = new();
     private readonly Dictionary<Guid, (long Writes, long TotalTicks)> _prevIcyWrites = new();
 
     public ChunkLedgerWorker(
@@ -123,48 +123,47 @@ public class ChunkLedgerWorker : BackgroundService
         foreach (var (id, icy) in _delivery.IcyStreamerSnapshot())
         {
             var snap = icy.GetLedgerSnapshot();
-            long packets = snap.Item1;
-            long bytes = snap.Item2;
+            long packets = snap.Consumed;
+            long gaps = snap.Gaps;
             long dropped = _tokenizer.Broadcaster.GetDropCount(id);
 
             // A subscriber seen for the first time gets a zero baseline, so its first window
             // reports its whole running total.
-            var prev = _prevSubs.TryGetValue(id, out var p) ? p : (0L, 0L, 0L);
-            long pDelta = packets - prev.Item1;
-            long bDelta = bytes - prev.Item2;
-            long drDelta = dropped - prev.Item3;
-            // The second slot of the tuple holds bytes for ICY and samples for HLS. The dictionary
-            // is shared by both loops, so one Guid must not appear in both snapshots. Entries are
-            // never removed, so departed subscribers stay in the map.
-            _prevSubs[id] = (packets, bytes, dropped);
+            var prev = _prevSubs.TryGetValue(id, out var p) ? p : (Packets: 0L, Gaps: 0L, Dropped: 0L);
+            long pDelta = packets - prev.Packets;
+            long gapsDelta = gaps - prev.Gaps;
+            long drDelta = dropped - prev.Dropped;
+            // The dictionary is shared by the ICY and HLS loops, so one Guid must not appear in both
+            // snapshots. Entries are never removed, so departed subscribers stay in the map.
+            _prevSubs[id] = (packets, gaps, dropped);
 
             line.Append("icy[").Append(icy.Name).Append("]=")
-                .Append(pDelta).Append('/').Append(bDelta).Append(' ');
+                .Append(pDelta).Append('/').Append(gapsDelta).Append(' ');
 
             // Any growth in the second ledger counter is reported as a gap, and so is any
             // broadcaster drop.
-            if (bDelta > 0 || drDelta > 0)
+            if (gapsDelta > 0 || drDelta > 0)
             {
                 degraded = true;
-                alarmReasons.Add($"ICY[{icy.Name}] gaps={bDelta} broadcasterDrops={drDelta}");
+                alarmReasons.Add($"ICY[{icy.Name}] gaps={gapsDelta} broadcasterDrops={drDelta}");
             }
 
             var writes = icy.GetWriteLatencySnapshot();
-            long writesNow = writes.Item1;
-            long totalTicksNow = writes.Item2;
-            long maxTicksNow = writes.Item3;
+            long writesNow = writes.Count;
+            long totalTicksNow = writes.TicksSum;
+            long maxTicksNow = writes.TicksMax;
 
             var prevWrite = _prevIcyWrites.TryGetValue(id, out var pw) ? pw : (Writes: 0L, TotalTicks: 0L);
             long wDelta = writesNow - prevWrite.Writes;
             // The total-ticks delta is taken only when writes happened. Dividing it by wDelta
             // gives the window average rather than the lifetime average.
-            long tAvgTicks = wDelta > 0 ? totalTicksNow - prevWrite.TotalTicks : 0L;
+            long ticksDelta = wDelta > 0 ? totalTicksNow - prevWrite.TotalTicks : 0L;
             _prevIcyWrites[id] = (writesNow, totalTicksNow);
 
             // Example: 600 writes and 1,200,000 ticks at a frequency of 10,000,000 gives 1,200,000
             // / 600 × 1000 / 10,000,000 = 0.2 ms.
             double avgMs = wDelta > 0 && Stopwatch.Frequency > 0
-                ? (double)tAvgTicks / wDelta * 1000.0 / Stopwatch.Frequency
+                ? (double)ticksDelta / wDelta * 1000.0 / Stopwatch.Frequency
                 : 0.0;
             // The max is not a window delta: it is whatever the streamer currently reports,
             // converted from ticks to ms.
@@ -201,23 +200,23 @@ public class ChunkLedgerWorker : BackgroundService
         foreach (var (id, segmenter, label) in _delivery.HlsSegmenterSnapshot())
         {
             var snap = segmenter.GetLedgerSnapshot();
-            long packets = snap.Item1;
-            long samples = snap.Item2;
+            long packets = snap.Consumed;
+            long gaps = snap.Gaps;
             long dropped = _tokenizer.Broadcaster.GetDropCount(id);
 
-            var prev = _prevSubs.TryGetValue(id, out var p) ? p : (0L, 0L, 0L);
-            long pDelta = packets - prev.Item1;
-            long sDelta = samples - prev.Item2;
-            long drDelta = dropped - prev.Item3;
-            _prevSubs[id] = (packets, samples, dropped);
+            var prev = _prevSubs.TryGetValue(id, out var p) ? p : (Packets: 0L, Gaps: 0L, Dropped: 0L);
+            long pDelta = packets - prev.Packets;
+            long gapsDelta = gaps - prev.Gaps;
+            long drDelta = dropped - prev.Dropped;
+            _prevSubs[id] = (packets, gaps, dropped);
 
             line.Append("hls[").Append(label).Append("]=")
-                .Append(pDelta).Append('/').Append(sDelta).Append(' ');
+                .Append(pDelta).Append('/').Append(gapsDelta).Append(' ');
 
-            if (sDelta > 0 || drDelta > 0)
+            if (gapsDelta > 0 || drDelta > 0)
             {
                 degraded = true;
-                alarmReasons.Add($"HLS[{label}] gaps={sDelta} broadcasterDrops={drDelta}");
+                alarmReasons.Add($"HLS[{label}] gaps={gapsDelta} broadcasterDrops={drDelta}");
             }
         }
 
