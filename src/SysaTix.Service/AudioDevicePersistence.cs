@@ -112,11 +112,11 @@ public sealed class AudioDevicePersistence
     /// wrote it — this is a pure union merge.</summary>
     private static void PatchMixerChannel(JsonObject root, int idx, string deviceId)
     {
-        var streamin = EnsureObject(root, "SysaTix");
+        var section = EnsureObject(root, "SysaTix");
         // A missing MixerChannels node, or one that is not an array, is replaced with an empty
         // array.
-        var channels = streamin["MixerChannels"] as JsonArray ?? new JsonArray();
-        streamin["MixerChannels"] = channels;
+        var channels = section["MixerChannels"] as JsonArray ?? new JsonArray();
+        section["MixerChannels"] = channels;
 
         // Padding with empty objects keeps array positions matched to channel indexes. For idx 3
         // on a two-entry array, entries 2 and 3 are added.
