@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Options;
-using SysaTix.Service;
 
 namespace SysaTix.Service;
 
@@ -99,7 +98,7 @@ public sealed class AudioDevicePersistence
     {
         var obj = root;
         // Walks every key but the last, creating missing objects. For ["SysaTix",
-        // "AudioDeviceId"] that yields {"StreamingDemon"...} only at the first level, then the
+        // "AudioDeviceId"] that yields {"SysaTix"...} only at the first level, then the
         // leaf is set on it.
         for (var i = 0; i < keys.Length - 1; i++)
             obj = EnsureObject(obj, keys[i]);
