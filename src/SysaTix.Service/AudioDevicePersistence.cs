@@ -73,7 +73,7 @@ public sealed class AudioDevicePersistence
             return;
         }
 
-        var path = Path.Combine(_env.ContentRootPath, "appsettings.override.json");
+        var path = Path.Combine(_env.ContentRootPath, Program.OverrideFileName);
         try
         {
             // The mutate delegate only adds or replaces the targeted leaf, so other keys in the
