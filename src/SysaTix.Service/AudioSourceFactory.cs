@@ -71,7 +71,7 @@ public sealed class AudioSourceFactory
         {
             var ch = ChannelAt(s, i);
             var active = ch.Source != AudioSourceType.None;
-            IAudioSource real;
+            IAudioSource source;
             if (active)
             {
                 // The key joins source type and configured device id, so two strips naming the
@@ -90,17 +90,17 @@ public sealed class AudioSourceFactory
                         resolved => _devicePersistence?.PersistMixerChannelAsync(idx, resolved));
                     bySource[key] = existing;
                 }
-                real = existing;
+                source = existing;
             }
             else
-                real = new NullAudioSource();
+                source = new NullAudioSource();
 
             // A separate copy is needed because these providers are built for every channel,
             // including ones that reuse a shared source.
             var capturedIdx = i;
             channels.Add(new MixedAudioSource.ChannelConfig
             {
-                Source = real,
+                Source = source,
                 GainDbProvider = () => _liveMixer?.GetGainDb(capturedIdx) ?? ChannelAt(_settings.CurrentValue, capturedIdx).GainDb,
                 OnProvider = () => _liveMixer?.GetOn(capturedIdx) ?? ChannelAt(_settings.CurrentValue, capturedIdx).On,
                 CanDriveTempo = active,
