@@ -156,7 +156,7 @@ public sealed class AudioSourceFactory
 
         // Every source type other than WasapiLoopback, RTP and None falls through to plain Wasapi
         // capture. Only the Wasapi sources receive the persistence callback.
-        IAudioSource captured = type == AudioSourceType.WasapiLoopback
+        return type == AudioSourceType.WasapiLoopback
             ? new WasapiLoopbackSource(_format, deviceIdProvider,
                 _loggerFactory.CreateLogger<WasapiLoopbackSource>(), _captureHealth)
                 { OnDeviceResolved = onDeviceResolved }
@@ -164,6 +164,5 @@ public sealed class AudioSourceFactory
                 _loggerFactory.CreateLogger<WasapiCapture>(),
                 processor: null, health: _captureHealth)
                 { OnDeviceResolved = onDeviceResolved };
-        return captured;
     }
 }
