@@ -64,10 +64,9 @@ public sealed class AudioSourceFactory
         // NullAudioSource (a silent source has no effect on the additive sum),
         // matching the always-six-strip control-panel layout. Channels with the
         // same source and device share one capture instance.
-        const int max = MixerChannelCount;
         var bySource = new Dictionary<string, IAudioSource>(StringComparer.Ordinal);
-        var channels = new List<MixedAudioSource.ChannelConfig>(max);
-        for (var i = 0; i < max; i++)
+        var channels = new List<MixedAudioSource.ChannelConfig>(MixerChannelCount);
+        for (var i = 0; i < MixerChannelCount; i++)
         {
             var ch = ChannelAt(s, i);
             var active = ch.Source != AudioSourceType.None;
@@ -107,7 +106,7 @@ public sealed class AudioSourceFactory
             });
         }
         _loggerFactory.CreateLogger<AudioSourceFactory>()
-            .LogInformation("Mixer engaged: {N} channels (primary={Primary}).", max, ChannelAt(s, 0).Source);
+            .LogInformation("Mixer engaged: {N} channels (primary={Primary}).", MixerChannelCount, ChannelAt(s, 0).Source);
         return new MixedAudioSource(channels);
     }
 
