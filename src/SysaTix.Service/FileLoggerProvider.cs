@@ -94,13 +94,13 @@ internal sealed class FileLogger : ILogger
         if (exception is not null) line += Environment.NewLine + exception;
         // The file name is taken per write, so entries after midnight go into the next day's file
         // automatically.
-        var cutFile = Path.Combine(_dir, $"SysaTix-{DateTime.Now:yyyyMMdd}.log");
+        var dayFile = Path.Combine(_dir, $"SysaTix-{DateTime.Now:yyyyMMdd}.log");
         try
         {
             // The shared lock stops lines from concurrent loggers interleaving or colliding on the
             // file handle.
             using (_lock.EnterScope())
-                File.AppendAllText(cutFile, line + Environment.NewLine);
+                File.AppendAllText(dayFile, line + Environment.NewLine);
         }
         catch { /* never throw from logging */ }
 
