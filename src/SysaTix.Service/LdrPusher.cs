@@ -142,7 +142,6 @@ public sealed partial class LdrPusher : IDisposable
             // An empty 2xx body is reported as OK, on the reading that LDR ignored a repeat of its
             // current entry.
             if (detail.Length == 0)
-                // An empty reply is taken as LDR ignoring a repeat of its current entry.
                 return new LdrCheck(true, "LDR accepted the login but ignored the post: it already shows this song as the current entry (LDR ignores repeats).");
             return new LdrCheck(false, "LDR did not reply \"success\": " + detail);
         }
