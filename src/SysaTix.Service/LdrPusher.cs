@@ -271,11 +271,11 @@ public sealed partial class LdrPusher : IDisposable
     {
         // Both XML and JSON "message" values are collected. Duplicates are dropped so a repeated
         // message shows once.
-        var names = Regex.Matches(body ?? "", @"<message>(.*?)</message>|""message""\s*:\s*""(.*?)""",
+        var messages = Regex.Matches(body ?? "", @"<message>(.*?)</message>|""message""\s*:\s*""(.*?)""",
                 RegexOptions.IgnoreCase | RegexOptions.Singleline)
             .Select(m => (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Trim())
             .Where(s => s.Length > 0).Distinct().ToList();
-        return names.Count > 0 ? Snip(string.Join("; ", names)) : Snip(body ?? "");
+        return messages.Count > 0 ? Snip(string.Join("; ", messages)) : Snip(body ?? "");
     }
 
     private static string Snip(string body)
