@@ -44,14 +44,14 @@ public sealed class ItunesArtService
 			foreach (JsonElement r in results.EnumerateArray())
 			{
 				if (!r.TryGetProperty("artworkUrl100", out JsonElement art)) continue;
-				string? a = art.GetString();
-				if (string.IsNullOrEmpty(a)) continue;
+				string? artworkUrl = art.GetString();
+				if (string.IsNullOrEmpty(artworkUrl)) continue;
 				// Only the size segment changes, e.g. ".../100x100bb.jpg" becomes
 				// ".../600x600bb.jpg". URLs without it are returned unchanged.
-				a = a.Replace("100x100bb", "600x600bb");
-				_cache[key] = a;
-				_logger.LogDebug("iTunes art: [{Artist}] {Title} → {Url}", artist, title, a);
-				return a;
+				artworkUrl = artworkUrl.Replace("100x100bb", "600x600bb");
+				_cache[key] = artworkUrl;
+				_logger.LogDebug("iTunes art: [{Artist}] {Title} → {Url}", artist, title, artworkUrl);
+				return artworkUrl;
 			}
 		}
 		catch (OperationCanceledException) { return null; }
