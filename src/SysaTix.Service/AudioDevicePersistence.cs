@@ -96,13 +96,13 @@ public sealed class AudioDevicePersistence
 
     private static void PatchPath(JsonObject root, string[] keys, string value)
     {
-        var obj = root;
+        var node = root;
         // Walks every key but the last, creating missing objects. For ["SysaTix",
         // "AudioDeviceId"] that yields {"SysaTix"...} only at the first level, then the
         // leaf is set on it.
         for (var i = 0; i < keys.Length - 1; i++)
-            obj = EnsureObject(obj, keys[i]);
-        obj[keys[^1]] = value;   // implicit string conversion -> JsonValue
+            node = EnsureObject(node, keys[i]);
+        node[keys[^1]] = value;   // implicit string conversion -> JsonValue
     }
 
     /// <summary>Pads the channel list with blank entries if needed, then sets
